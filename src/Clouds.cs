@@ -593,4 +593,443 @@ namespace NaturalWeather
 		static readonly int idShadowFactor = Shader.PropertyToID("_ShadowFactor");
 		static readonly Dictionary<Material, float> shadowsKept = new Dictionary<Material, float>();
 	}
+
+	/// <summary>
+	/// The mod's own clouds, drawn in flight. Each frame it keeps the map of the world's
+	/// cloud current and hands it to the cloud shader, with the light through the air, the
+	/// lightning in the cloud, the storm towers near and the craft's wake. Under the cloud,
+	/// in it and a little above it they are drawn by a command buffer on the scene camera.
+	/// From high above they are laid round the world as a shell that every camera draws.
+	/// While they are drawn, the other mods' clouds over that world are hidden.
+	/// </summary>
+	[KSPAddon(KSPAddon.Startup.Flight, false)]
+	public sealed class Clouds : MonoBehaviour
+	{
+		/// <summary>The folder the shader bundles are in, ending in '/'.</summary>
+		public static string Folder
+		{
+			get { return KSPUtil.ApplicationRootPath + "GameData/NaturalWeather/PluginData/"; }
+		}
+
+		/// <summary>
+		/// Whether our clouds are drawn this frame. The sun through the cloud is then the drawn
+		/// cloud's, and the bolts in front of it are drawn with it.
+		/// </summary>
+		public static bool Drawing;
+
+		/// <summary>
+		/// Whether the cloud near the camera is drawn apart from the far cloud, after the bolts
+		/// in front of the far cloud. This is so while the camera is inside the deck.
+		/// </summary>
+		public static bool Split;
+
+		/// <summary>The share of the sunlight that reaches the camera through the drawn cloud. It
+		/// is 1 while none is drawn.</summary>
+		public static float SunThrough = 1f;
+
+		/// <summary>
+		/// Raised while the clouds' buffer for a camera is filled, after the far cloud is in it,
+		/// so that what is in front of the cloud is drawn over it.
+		/// </summary>
+		public static event Action<CommandBuffer, Camera> InFront;
+
+		/// <summary>
+		/// Heaps made beforehand of lumps (the page's "Heaps built of lumps"). Read by the map's
+		/// worker, which then gives a rain deck the depth below.
+		/// </summary>
+		public static volatile bool FormTwo = true;
+
+		/// <summary>How deep a sheet of rain cloud is drawn in the second form, from its base. The
+		/// weather gives such a deck only its own depth, and the lumps need room.</summary>
+		public const float DeckDeep2 = 2000f;
+
+		/// <summary>What the clouds are doing, said, for the readout.</summary>
+		public static string Report = "";
+
+		// The noise repeats every Wrap metres in the deck's frame. Places are handed to the shader
+		// within one span of it, where a float still holds centimetres.
+		const double Wrap = 32768d;
+		// Degrees round the camera whose cloud counts towards the heights: at least two of the
+		// map's squares either way.
+		const double Near = 3d;
+		// Storm cells within this many metres are drawn as towers.
+		const double CellReach = 60000d;
+		const int Slots = 4, Towers = 4;
+		// Above the highest cloud by this much, the clouds are laid round the world instead.
+		const float Above = 30000f;
+		// The shader's passes: the cloud into a picture, the picture laid over the scene, the near
+		// cloud drawn apart, and the shadows on the opaque scene.
+		const int March = 0, Lay = 1, Close = 2, Shade = 3;
+		static readonly CameraEvent When = CameraEvent.AfterForwardOpaque;
+
+		static Shader shader;
+		static bool tried;
+		static string why = "";
+
+		readonly CloudMap map = new CloudMap();
+		Material mat;
+		Mesh sheet;
+		CommandBuffer draw;
+		Camera on;
+		bool askedDepth;
+		GameObject laid;
+		CelestialBody body;
+
+		// The deck's own frame: the world's axes, turning with it, and how far the wind has moved
+		// the deck in it since the flight began.
+		Vector3d fx, fy, fz, drift;
+		double driftAt;
+
+		// The page's settings as last taken up; -1 until the first frame takes them.
+		int quality = -1;
+		float amount = 1f, thick = 1f, bright = 1f;
+
+		readonly Vector3d[] flashAt = new Vector3d[Slots];
+		readonly float[] flashBright = new float[Slots], flashDown = new float[Slots];
+		readonly List<Keystone.WeatherCell> cells = new List<Keystone.WeatherCell>();
+
+		static readonly int idA = Shader.PropertyToID("_CloudA"), idB = Shader.PropertyToID("_CloudB"), idC = Shader.PropertyToID("_CloudC");
+		static readonly int idAir = Shader.PropertyToID("_CloudAir"), idAirLook = Shader.PropertyToID("_CloudAirLook");
+		static readonly int idRayleigh = Shader.PropertyToID("_CloudRayleigh"), idSky = Shader.PropertyToID("_CloudSky");
+		static readonly int idBody = Shader.PropertyToID("_CloudBody"), idNoise = Shader.PropertyToID("_CloudNoise");
+		static readonly int idAxisX = Shader.PropertyToID("_CloudAxisX"), idAxisY = Shader.PropertyToID("_CloudAxisY"), idAxisZ = Shader.PropertyToID("_CloudAxisZ");
+		static readonly int idSun = Shader.PropertyToID("_CloudSun"), idDeck = Shader.PropertyToID("_CloudDeck");
+		static readonly int idLook = Shader.PropertyToID("_CloudLook"), idDraw = Shader.PropertyToID("_CloudDraw");
+		static readonly int idPicture = Shader.PropertyToID("_CloudPicture"), idFlashDown = Shader.PropertyToID("_CloudFlashDown");
+		static readonly int[] idFlash = { Shader.PropertyToID("_CloudFlash0"), Shader.PropertyToID("_CloudFlash1"), Shader.PropertyToID("_CloudFlash2"), Shader.PropertyToID("_CloudFlash3") };
+		static readonly int[] idTower = { Shader.PropertyToID("_CloudTower0"), Shader.PropertyToID("_CloudTower1"), Shader.PropertyToID("_CloudTower2"), Shader.PropertyToID("_CloudTower3") };
+		static readonly int[] idTowerSize = { Shader.PropertyToID("_CloudTowerSize0"), Shader.PropertyToID("_CloudTowerSize1"), Shader.PropertyToID("_CloudTowerSize2"), Shader.PropertyToID("_CloudTowerSize3") };
+
+		/// <summary>
+		/// Gets the clouds ready at the main menu: the shader out of its bundle, and the home
+		/// world's table of light through the air started on its worker.
+		/// </summary>
+		public static void Ahead()
+		{
+			if (!tried) Load();
+			CelestialBody home = FlightGlobals.GetHomeBody();
+			if (home != null && home.atmosphere) CloudAir.Of(home);
+		}
+
+		// The shader is in the platform's bundle, whatever the graphics. It is looked for once.
+		static void Load()
+		{
+			tried = true;
+			try
+			{
+				string platform = Application.platform == RuntimePlatform.WindowsPlayer ? "windows"
+					: Application.platform == RuntimePlatform.LinuxPlayer ? "linux" : "mac";
+				string path = Folder + "clouds-" + platform + ".bundle";
+				AssetBundle bundle = System.IO.File.Exists(path) ? AssetBundle.LoadFromFile(path) : null;
+				if (bundle != null)
+				{
+					foreach (Shader s in bundle.LoadAllAssets<Shader>())
+						if (s != null && s.name == "NaturalWeather/Clouds" && s.isSupported) shader = s;
+					// Unloading with false keeps the shader already taken from the bundle.
+					bundle.Unload(false);
+				}
+				if (shader == null)
+					why = bundle == null ? "their shader's file is not there" : "there is no shader for them on " + SystemInfo.graphicsDeviceType + " in this build";
+			}
+			catch (Exception e) { shader = null; why = "their shader did not load (" + e.Message + ")"; }
+			Debug.Log("[Natural Weather] clouds: " + (shader != null ? "shader loaded" : "not drawn: " + why));
+		}
+
+		void Awake()
+		{
+			// Keystone's flashes are kept from the start, so that a flash is there the moment the
+			// clouds are seen.
+			Keystone.Weather.Flashed += CloudFlashes.Add;
+		}
+
+		void LateUpdate()
+		{
+			Apply();
+			body = FlightGlobals.currentMainBody;
+			Camera cam = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : null;
+			bool wanted = CloudsPage.Wanted && Weather.On && cam != null && CloudSource.Worth(body);
+			if (wanted && !tried) Load();
+			double ut = Planetarium.GetUniversalTime();
+			Vector3d camAt = cam != null ? (Vector3d)cam.transform.position : Vector3d.zero;
+			double lat = wanted ? body.GetLatitude(camAt) : 0, lon = wanted ? body.GetLongitude(camAt) : 0;
+			// Until the first map is made for this world there is nothing to draw, and the other
+			// clouds stay.
+			if (!wanted || shader == null || !map.Update(body, ut, lat, lon, Near, false))
+			{
+				Off();
+				Report = !CloudsPage.Wanted || !Weather.On || body == null ? ""
+					: !CloudSource.Worth(body) ? CloudSource.WhyNot(body)
+					: shader == null ? (tried ? "The clouds are not drawn: " + why + "." : "")
+					: "The clouds' map is being made.";
+				return;
+			}
+			if (mat == null) mat = new Material(shader) { name = "Natural Weather: clouds" };
+			double alt = body.GetAltitude(camAt);
+			Keystone.WeatherHere here = CloudSource.At(body, lat, lon, ut);
+			Follow(camAt, here, ut);
+			Place(cam);
+
+			mat.SetTexture(idA, map.A);
+			mat.SetTexture(idB, map.B);
+			mat.SetTexture(idC, map.C);
+			mat.SetVector(idAxisX, (Vector3)fx);
+			mat.SetVector(idAxisY, (Vector3)fy);
+			mat.SetVector(idAxisZ, (Vector3)fz);
+			mat.SetVector(idDeck, new Vector4(map.LowestBase, map.HighestTop, map.HighCloud, map.FogTop));
+			// A third, a half or the whole of the screen's size, with more steps through the
+			// cloud the finer it is.
+			int picture = 3 - Mathf.Clamp(quality, 0, 2);
+			mat.SetVector(idLook, new Vector4(amount, thick, bright, 32 + 32 * (3 - picture)));
+			CelestialBody sun = Planetarium.fetch != null ? Planetarium.fetch.Sun : null;
+			if (sun != null) mat.SetVector(idSun, (Vector3)(sun.position - camAt).normalized);
+
+			// The light through the air. Its table is handed over once its worker has made it.
+			CloudAir air = CloudAir.Of(body);
+			if (air.Ready) mat.SetTexture(idAir, air.Lut);
+			mat.SetVector(idAirLook, new Vector4(air.Top, air.RayleighHeight, air.HazeHeight, air.Scatterers ? 1 : 0));
+			mat.SetVector(idRayleigh, new Vector4(air.Rayleigh.x, air.Rayleigh.y, air.Rayleigh.z, air.Haze));
+			mat.SetColor(idSky, air.Sky);
+
+			int lit = CloudFlashes.Now(body, ut, flashAt, flashBright, flashDown);
+			for (int i = 0; i < Slots; i++)
+				mat.SetVector(idFlash[i], i < lit ? new Vector4((float)flashAt[i].x, (float)flashAt[i].y, (float)flashAt[i].z, flashBright[i]) : Vector4.zero);
+			mat.SetVector(idFlashDown, new Vector4(flashDown[0], flashDown[1], flashDown[2], flashDown[3]));
+
+			// The storm cells near are drawn as towers, at their places on the world.
+			cells.Clear();
+			CloudSource.Cells(body, lat, lon, CellReach, ut, cells);
+			for (int i = 0; i < Towers; i++)
+			{
+				Vector4 at = Vector4.zero, size = Vector4.zero;
+				if (i < cells.Count)
+				{
+					Keystone.WeatherCell c = cells[i];
+					Vector3d foot = body.GetWorldSurfacePosition(c.Latitude, c.Longitude, 0) - body.position;
+					at = new Vector4((float)foot.x, (float)foot.y, (float)foot.z, c.Radius);
+					size = new Vector4(c.Base, c.Top, c.Strength, c.Rain);
+				}
+				mat.SetVector(idTower[i], at);
+				mat.SetVector(idTowerSize[i], size);
+			}
+
+			bool far = alt > Mathf.Max(map.HighestTop, map.HighCloud) + Above;
+			Split = !far && alt > map.LowestBase && alt < map.HighestTop;
+			bool shadows = Weather.Shown(CloudsPage.Shadows);
+			mat.SetVector(idDraw, new Vector4(Split ? 1 : 0, 1f / picture, shadows ? 1 : 0, lit));
+			if (far) { Unhook(); Laid(); }
+			else
+			{
+				if (laid != null) laid.SetActive(false);
+				Fill(cam, picture, shadows);
+			}
+			Drawing = true;
+			SunThrough = Through(here, alt, amount, thick);
+
+			if (Weather.Shown(CloudsPage.HideEve)) CloudsEve.Hide(body);
+			else if (CloudsEve.Count > 0) CloudsEve.Show();
+			Report = "Clouds drawn from " + CloudSource.Name + (far ? ", laid round " + body.bodyName : "")
+				+ (cells.Count > 0 ? "; " + cells.Count + " storm " + (cells.Count == 1 ? "cell" : "cells") + " near" : "")
+				+ (CloudsWake.Said != "" ? "; " + CloudsWake.Said : "")
+				+ (CloudsEve.Count > 0 ? "; " + CloudsEve.Count + " of the other clouds hidden" : "") + ".";
+		}
+
+		/// <summary>Takes up the page's settings. A change to those the map is made with forgets
+		/// it, so that it is made afresh at once.</summary>
+		void Apply()
+		{
+			amount = Weather.Times(CloudsPage.Amount);
+			thick = Weather.Times(CloudsPage.Thickness);
+			bright = Weather.Times(CloudsPage.Brightness);
+			int q = CloudsPage.Quality != null ? (int)CloudsPage.Quality : 1;
+			bool made = Weather.Shown(CloudsPage.Made);
+			if (q == quality && made == FormTwo) return;
+			quality = q;
+			FormTwo = made;
+			// At the lowest detail the map is made at half its detail too.
+			CloudMap.HeldStride = q == 0 ? 2 : 0;
+			map.Forget();
+		}
+
+		/// <summary>
+		/// Moves the deck with the wind over the camera, in the world's own turning frame, and
+		/// has the craft's wake follow it through the deck.
+		/// </summary>
+		void Follow(Vector3d camAt, Keystone.WeatherHere here, double ut)
+		{
+			fx = body.transform.right; fy = body.transform.up; fz = body.transform.forward;
+			// A jump in time, a warp or a load, moves the deck by ten minutes' wind at most.
+			double dt = Math.Max(0d, Math.Min(600d, ut - driftAt));
+			driftAt = ut;
+			Vector3d east, north, up;
+			Provider.Axes(body, camAt, out east, out north, out up);
+			drift += Deck(east * here.Drift.x + north * here.Drift.y) * dt;
+			CloudsWake.Follow(body, ut, drift, fx, fy, fz, map.LowestBase, map.HighestTop, Wrap);
+		}
+
+		// A world direction or offset on the deck's axes.
+		Vector3d Deck(Vector3d v)
+		{
+			return new Vector3d(Vector3d.Dot(v, fx), Vector3d.Dot(v, fy), Vector3d.Dot(v, fz));
+		}
+
+		/// <summary>Puts a camera's own place into the material: where the world's centre is from
+		/// it, and where it is in the drifting deck, within one span of the noise. The wake is
+		/// handed from the same place.</summary>
+		void Place(Camera cam)
+		{
+			Vector3d rel = (Vector3d)cam.transform.position - body.position;
+			Vector3d at = Deck(rel) - drift;
+			mat.SetVector(idBody, new Vector4((float)-rel.x, (float)-rel.y, (float)-rel.z, (float)body.Radius));
+			mat.SetVector(idNoise, new Vector4((float)Spanned(at.x), (float)Spanned(at.y), (float)Spanned(at.z), (float)Wrap));
+			CloudsWake.Hand(mat, Planetarium.GetUniversalTime(), at, Wrap, Weather.Shown(CloudsPage.Stirred));
+		}
+
+		static double Spanned(double x)
+		{
+			return x - Wrap * Math.Floor(x / Wrap);
+		}
+
+		/// <summary>
+		/// Fills the buffer on the scene camera: the shadows on the scene, the cloud into a
+		/// picture of the quality's size, the picture laid over the scene, then what is in front
+		/// of the far cloud, and last the near cloud where it is drawn apart.
+		/// </summary>
+		void Fill(Camera cam, int picture, bool shadows)
+		{
+			if (sheet == null)
+			{
+				// One triangle bigger than the screen, with bounds that never cull it.
+				sheet = new Mesh { name = "Natural Weather: clouds over the picture" };
+				sheet.vertices = new[] { new Vector3(-1, -1, 0), new Vector3(3, -1, 0), new Vector3(-1, 3, 0) };
+				sheet.triangles = new[] { 0, 1, 2 };
+				sheet.bounds = new Bounds(Vector3.zero, Vector3.one * 1e6f);
+			}
+			if (draw == null) draw = new CommandBuffer { name = "Natural Weather: clouds" };
+			if (on != cam)
+			{
+				Unhook();
+				// The cloud stops at the scene's depth, so the camera is asked for it where it had
+				// none, and only then let go of it again.
+				if ((cam.depthTextureMode & DepthTextureMode.Depth) == 0) { cam.depthTextureMode |= DepthTextureMode.Depth; askedDepth = true; }
+				cam.AddCommandBuffer(When, draw);
+				on = cam;
+			}
+			// Emptied and filled afresh each frame, so it never holds more than one of each.
+			draw.Clear();
+			if (shadows) draw.DrawMesh(sheet, Matrix4x4.identity, mat, 0, Shade);
+			draw.GetTemporaryRT(idPicture, -picture, -picture, 0, FilterMode.Bilinear, RenderTextureFormat.DefaultHDR);
+			draw.SetRenderTarget(idPicture);
+			draw.DrawMesh(sheet, Matrix4x4.identity, mat, 0, March);
+			draw.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
+			draw.DrawMesh(sheet, Matrix4x4.identity, mat, 0, Lay);
+			if (InFront != null) InFront(draw, cam);
+			if (Split) draw.DrawMesh(sheet, Matrix4x4.identity, mat, 0, Close);
+			draw.ReleaseTemporaryRT(idPicture);
+		}
+
+		/// <summary>
+		/// Lays the clouds round the world as a shell at the deck's top, drawn by every camera
+		/// that sees it, each with its own place put in by LaidFor.
+		/// </summary>
+		void Laid()
+		{
+			if (laid == null)
+			{
+				laid = new GameObject("Natural Weather: clouds laid round the world");
+				laid.layer = 0;
+				laid.AddComponent<MeshFilter>().sharedMesh = Shell();
+				MeshRenderer r = laid.AddComponent<MeshRenderer>();
+				r.sharedMaterial = mat;
+				r.shadowCastingMode = ShadowCastingMode.Off;
+				r.receiveShadows = false;
+				laid.AddComponent<CloudsLaid>().Owner = this;
+			}
+			laid.SetActive(true);
+			laid.transform.position = (Vector3)body.position;
+			laid.transform.rotation = body.transform.rotation;
+			laid.transform.localScale = Vector3.one * (float)(body.Radius + Math.Max(map.HighestTop, 3000f));
+		}
+
+		// A sphere of radius 1, 48 round by 24 from pole to pole.
+		static Mesh Shell()
+		{
+			Vector3[] v = new Vector3[49 * 25];
+			int[] t = new int[48 * 24 * 6];
+			for (int j = 0, k = 0; j <= 24; j++)
+				for (int i = 0; i <= 48; i++)
+				{
+					float up = Mathf.PI * j / 24f, round = 2f * Mathf.PI * i / 48f;
+					v[i + j * 49] = new Vector3(Mathf.Sin(up) * Mathf.Cos(round), Mathf.Cos(up), Mathf.Sin(up) * Mathf.Sin(round));
+					if (i == 48 || j == 24) continue;
+					int a = i + j * 49;
+					t[k++] = a; t[k++] = a + 1; t[k++] = a + 49;
+					t[k++] = a + 1; t[k++] = a + 50; t[k++] = a + 49;
+				}
+			Mesh m = new Mesh { name = "Natural Weather: the clouds' shell" };
+			m.vertices = v;
+			m.triangles = t;
+			m.bounds = new Bounds(Vector3.zero, Vector3.one * 2f);
+			return m;
+		}
+
+		/// <summary>The material the laid clouds are drawn with by a camera, with that camera's
+		/// place put in. Null while nothing is drawn, which leaves the renderer as it is.</summary>
+		public Material LaidFor(Camera cam)
+		{
+			if (!Drawing || cam == null || mat == null || body == null) return null;
+			Place(cam);
+			return mat;
+		}
+
+		/// <summary>
+		/// The share of the sun that gets through the cloud over a place at this height, as it is
+		/// drawn: with more or less cloud and thicker or thinner as the page says. The sun comes
+		/// whole through the gaps, and dimmed by the depth of cloud it crosses elsewhere.
+		/// </summary>
+		static float Through(Keystone.WeatherHere here, double alt, float amount, float thick)
+		{
+			float sun = 1f;
+			foreach (Keystone.CloudLayer l in new[] { here.Low, here.Middle, here.High })
+			{
+				if (l.Cover < 0.01f || alt > l.Top) continue;
+				// The share of the layer still overhead: 1 under its base, a half halfway up it.
+				float over = alt > l.Base ? (float)((l.Top - alt) / Math.Max(1d, l.Top - l.Base)) : 1f;
+				float cover = Mathf.Clamp01(l.Cover * amount);
+				sun *= 1f - cover + cover * Mathf.Exp(-0.75f * Provider.Tau(l) * thick * over);
+			}
+			return sun;
+		}
+
+		// Takes the buffer off the camera it is on, and gives back the depth it asked for.
+		void Unhook()
+		{
+			if (on != null && draw != null) on.RemoveCommandBuffer(When, draw);
+			if (on != null && askedDepth) on.depthTextureMode &= ~DepthTextureMode.Depth;
+			on = null;
+			askedDepth = false;
+		}
+
+		// Nothing drawn: the buffer off, the shell hidden, the sun whole, the other clouds back.
+		void Off()
+		{
+			Unhook();
+			if (laid != null) laid.SetActive(false);
+			Drawing = Split = false;
+			SunThrough = 1f;
+			if (CloudsEve.Count > 0) CloudsEve.Show();
+		}
+
+		void OnDestroy()
+		{
+			Keystone.Weather.Flashed -= CloudFlashes.Add;
+			Off();
+			CloudsEve.Release();
+			map.Release();
+			if (draw != null) { draw.Release(); draw = null; }
+			if (sheet != null) Destroy(sheet);
+			if (laid != null) { Destroy(laid.GetComponent<MeshFilter>().sharedMesh); Destroy(laid); }
+			if (mat != null) Destroy(mat);
+			Report = "";
+		}
+	}
 }

@@ -180,7 +180,7 @@ namespace NaturalWeather
             if (lamp != null) Destroy(lamp.gameObject);
             if (flashLight != null) Destroy(flashLight.gameObject);
             if (nearLight != null) Destroy(nearLight.gameObject);
-            foreach (AudioSource a in voices) if (a != null) { if (a.clip != null) Destroy(a.clip); Destroy(a.gameObject); }
+            foreach (AudioSource a in voices) if (a != null) { if (a.clip != null && a.clip.name == "thunder") Destroy(a.clip); Destroy(a.gameObject); }
             if (core != null) Destroy(core);
             if (glow != null) Destroy(glow);
             if (soft != null) Destroy(soft);

@@ -367,7 +367,48 @@ namespace NaturalWeather
         private static int HeldCells(World w, double lat, double lon, double radius, double ut,
             List<Keystone.WeatherCell> into)
         {
-            return 0;
+            // The storm above each showcase of Violent: the downburst's thunderstorm, the
+            // tornado's supercell over the centre, and the shower the waterspout hangs from out
+            // to sea. Each lives where and while its showcase does, as strong as the held weight.
+            if (Chosen != HeldBurst && Chosen != HeldTornado && Chosen != HeldSpout) return 0;
+            float life = 1f, through = 0.5f;
+            double cLat = -0.0972, cLon = -74.5577, east = 0;
+            uint id = 0x5E1D0000u + (uint)Chosen;
+            float cellBase = 1100f;
+            if (Chosen == HeldBurst)
+            {
+                // The burst's own 360 s round: it grows from 20 to 100 s and fades from 200 to
+                // 340 s, and each round is a new cell.
+                double t = ut % 360;
+                life = Noise.Smooth(20, 100, (float)t) * (1 - Noise.Smooth(200, 340, (float)t));
+                through = Noise.Clamp01((float)((t - 20) / 320));
+                id = Noise.Hash(id ^ (uint)System.Math.Floor(ut / 360));
+                cLat = -0.05; cLon = -74.5; cellBase = 1400f;
+            }
+            else if (Chosen == HeldSpout) east = 5200;
+            float strength = (Chosen == HeldSpout ? 0.6f : 0.9f) * life * ChosenWeight;
+            if (strength <= 0.02f) return 0;
+            cLon += east / (w.Radius * System.Math.Cos(cLat * Deg)) / Deg;
+            float size = Chosen == HeldSpout ? 6000f : 9000f;
+            if (Distance(w, lat, lon, cLat, cLon) > radius + size) return 0;
+            // A thunderstorm reaches the climate's tops; the shower only a share of the way.
+            float top = cellBase + 1500f + (Chosen == HeldSpout ? 0.4f : 1f)
+                        * System.Math.Max(0f, w.Climate.Tops - cellBase - 1500f);
+            into.Add(new Keystone.WeatherCell
+            {
+                Id = (int)id & int.MaxValue,
+                Latitude = cLat,
+                Longitude = cLon,
+                Radius = size,
+                Base = cellBase,
+                Top = top,
+                Life = through,
+                Strength = strength,
+                Rain = Noise.Clamp01((float)System.Math.Pow(strength, 1.2) * w.Climate.Water),
+                Thunder = Chosen != HeldSpout && w.Climate.Lightning > 0f,
+                Drift = new Vector3d(0, 0, 0)
+            });
+            return 1;
         }
 
         // How long a cell lives, in simulated seconds at the current pace.

@@ -217,7 +217,6 @@ namespace NaturalWeather
             Model.Pace = (float)Pace;
             Model.WindStrength = (float)Wind;
             Model.GustStrength = (float)Gusts;
-            Model.Chosen = (int)Chosen;
             Model.FogOn = (bool)Fog;
             Model.DustOn = (bool)Dust;
             Model.Allowed = Allowed;

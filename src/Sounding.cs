@@ -362,7 +362,7 @@ internal static class Sounding
 
 	/// <summary>A wind barb in knots: a short stroke five, a long one ten, a flag (a
 	/// triangle, filled) fifty, the strokes on the other side in the southern hemisphere.</summary>
-	private static void Barb(Canvas c, float x, float y, float east, float north, bool northern)
+	internal static void Barb(Canvas c, float x, float y, float east, float north, bool northern)
 	{
 		float speed = Mathf.Sqrt(east * east + north * north) * 1.94384f;
 		var grey = new Color(0.95f, 0.95f, 0.95f, 0.9f);

@@ -129,7 +129,7 @@ namespace NaturalWeather
                 float deficit = 1.5f * Density(w) * c.Speed * c.Speed / 100f;
                 // At least one metre, so the centre itself doesn't divide by zero.
                 float r = (float)Math.Max(dist, 1.0);
-                p -= deficit * (float)Math.Exp(-Math.Pow(c.Rmw / r, 1.5));
+                p -= deficit * (1f - (float)Math.Exp(-Math.Pow(c.Rmw / r, 1.5)));
             }
             return p;
         }
