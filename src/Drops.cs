@@ -179,6 +179,7 @@ namespace NaturalWeather
         public void Clear()
         {
             count = 0;
+            Covered = 0f;
             Array.Clear(wet, 0, wet.Length);
             Array.Clear(mist, 0, mist.Length);
             MistMost = 0f;

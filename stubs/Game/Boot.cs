@@ -55,9 +55,18 @@ public static class Game
         }
         else if (scene == GameScenes.SPACECENTER)
         {
+            // The scene's camera stands at the space centre, 10 m above the pad, looking east.
             var go = new GameObject("Camera 00");
             go.tag = "MainCamera";
             go.AddComponent<Camera>();
+            CelestialBody home = FlightGlobals.GetHomeBody();
+            if (home != null)
+            {
+                Worlds.Centre(home, Worlds.CentreLat, Worlds.CentreLon, Worlds.CentreAlt);
+                Vector3d up = home.GetRelSurfaceNVector(Worlds.CentreLat, Worlds.CentreLon);
+                Vector3d east = home.GetRelSurfaceNVector(Worlds.CentreLat, Worlds.CentreLon + 1e-4) - up;
+                go.transform.rotation = Quaternion.LookRotation((Vector3)east.normalized, (Vector3)up);
+            }
         }
         setUp?.Invoke();
         if (FlightCamera.fetch != null) FlightCamera.fetch.Follow();

@@ -152,8 +152,9 @@ public static class KSPUtil
     // The calendar of the home world: 6-hour days, 426-day years.
     public static IDateTimeFormatter dateTimeFormatter = new DateTimeFormatter(21600, 9203545);
 
-    // The install's root folder (with a trailing slash): GAME_ROOT if set, else the first folder
-    // up from this assembly (or the working folder) that holds GameData and src.
+    // The install's root folder (with a trailing slash): GAME_ROOT if set, else the repository the
+    // build came from (kept in the assembly as "GameRoot"), else the first folder up from this
+    // assembly (or the working folder) that holds GameData and src. A test may set it.
     public static string ApplicationRootPath
     {
         get => root ?? (root = FindRoot());
@@ -164,6 +165,8 @@ public static class KSPUtil
     {
         string env = Environment.GetEnvironmentVariable("GAME_ROOT");
         if (!string.IsNullOrEmpty(env)) return env.TrimEnd('/', '\\') + "/";
+        foreach (var m in typeof(KSPUtil).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
+            if (m.Key == "GameRoot" && Directory.Exists(Path.Combine(m.Value, "GameData"))) return Path.GetFullPath(m.Value).TrimEnd('/', '\\') + "/";
         foreach (string start in new[] { Path.GetDirectoryName(typeof(KSPUtil).Assembly.Location), Directory.GetCurrentDirectory() })
             for (string d = start; !string.IsNullOrEmpty(d); d = Path.GetDirectoryName(d))
                 if (Directory.Exists(Path.Combine(d, "GameData")) && Directory.Exists(Path.Combine(d, "src")))

@@ -165,9 +165,10 @@ public class FlightIntegrator : MonoBehaviour
     }
 
     // The part's velocity through the air (its rigidbody's plus the frame's) is stored in
-    // dragVector; the drag force follows from it. Aero.cs patches the store.
+    // dragVector; the drag force follows from it. Aero.cs patches the store; virtual, as
+    // ModularFlightIntegrator replaces it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected void UpdateAerodynamics(Part part)
+    protected virtual void UpdateAerodynamics(Part part)
     {
         if (part.rb == null || part.vessel == null || part.vessel.mainBody == null) return;
         part.dragVector = part.rb.velocity + (Vector3)Krakensbane.GetFrameVelocity();

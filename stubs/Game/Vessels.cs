@@ -174,7 +174,8 @@ public class Vessel : MonoBehaviour
         Ground();
     }
 
-    // Landed or splashed: the lowest part within its size of the ground or the water.
+    // Landed or splashed: the lowest part within its size of the ground, or touching the water (so a
+    // craft coming down is held only once it meets the sea, and its splashdown fires).
     void Ground()
     {
         if (mainBody == null) return;
@@ -186,7 +187,7 @@ public class Vessel : MonoBehaviour
             double lat = mainBody.GetLatitude(at), lon = mainBody.GetLongitude(at), alt = mainBody.GetAltitude(at);
             double ground = mainBody.TerrainAltitude(lat, lon, true);
             bool sea = mainBody.ocean && ground < 0;
-            if (alt - (sea ? 0 : ground) > p.halfSize + 0.5) continue;
+            if (alt - (sea ? 0 : ground) > p.halfSize + (sea ? 0.001 : 0.5)) continue;
             if (sea) splashed = true; else landed = true;
         }
         Landed = landed && !splashed;

@@ -10,7 +10,7 @@ namespace Keystone
     {
         public CloudLayer Low, Middle, High;
         public float Rain, Snow, Freezing, Pellets, Hail;
-        public float HailSize;          // metres across
+        public float HailSize;          // millimetres across
         public float Storm;             // thunder nearby
         public float Fog, FogDeep;      // fog amount, and its depth in metres
         public FogKind FogOf;

@@ -1,7 +1,9 @@
 // Stand-in for the engine's web requests (UnityEngine.Networking): UnityWebRequest.Get does the real
-// request with HttpClient on a worker thread; the operation SendWebRequest answers is done when the
+// request with HttpClient on a thread of its own; the operation SendWebRequest answers is done when the
 // worker is (a coroutine that yields it waits until then). Only the members the plug-in calls.
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -11,24 +13,22 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandler : IDisposable
     {
         internal byte[] bytes;
-        public byte[] data => bytes;
         public string text => bytes == null ? null : System.Text.Encoding.UTF8.GetString(bytes);
-        public bool isDone { get; internal set; }
         public void Dispose() { }
     }
 
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal UnityWebRequest request;
-        public UnityWebRequest webRequest => request;
         public override bool isDone => request.isDone;
     }
 
     public sealed class UnityWebRequest : IDisposable
     {
         // The weather server stand-in: where NATURAL_WEATHER_WEB is set (host[:port]), requests to
-        // these hosts go over plain http to it instead, with the same path and query.
-        public const string WebVariable = "NATURAL_WEATHER_WEB";
+        // these hosts go over plain http to it instead, with the same path and query. Unset, they go
+        // nowhere (no run reaches the internet) and fail as with no network.
+        const string WebVariable = "NATURAL_WEATHER_WEB";
         static readonly string[] mappedHosts = { "geocoding-api.open-meteo.com", "api.open-meteo.com" };
         static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true }) { Timeout = Timeout.InfiniteTimeSpan };
 
@@ -36,10 +36,19 @@ namespace UnityEngine.Networking
         volatile bool netError, httpError;
         volatile string err;
 
+        // The engine's frames take real time and the stand-in's hardly any, so while a request is out
+        // each frame lasts up to its own length in real time: an answer comes within as many frames as
+        // it would in the engine.
+        static readonly List<Task> outstanding = new List<Task>();
+        static UnityWebRequest() { Frames.AfterFrame += Pace; }
+        static void Pace()
+        {
+            outstanding.RemoveAll(t => t.IsCompleted);
+            if (outstanding.Count > 0) Task.WaitAny(outstanding.ToArray(), (int)Math.Ceiling(Time.unscaledDeltaTime * 1000));
+        }
+
         public string url { get; set; }
-        public string method { get; set; } = "GET";
         public int timeout { get; set; }   // seconds; 0 is none
-        public long responseCode { get; private set; }
         public DownloadHandler downloadHandler { get; set; } = new DownloadHandler();
 
         public bool isDone => work != null && work.IsCompleted;
@@ -49,16 +58,15 @@ namespace UnityEngine.Networking
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest { url = uri };
 
-        // Where a request really goes: the mapped hosts are sent to NATURAL_WEATHER_WEB when it is set.
-        public static string Mapped(string uri)
+        // Where a request really goes: the mapped hosts to NATURAL_WEATHER_WEB; null (nowhere) when it is unset.
+        static string Mapped(string uri)
         {
             string to = Environment.GetEnvironmentVariable(WebVariable);
-            if (string.IsNullOrEmpty(to) || uri == null) return uri;
             foreach (string host in mappedHosts)
             {
                 string from = "https://" + host + "/";
-                if (uri.StartsWith(from, StringComparison.OrdinalIgnoreCase))
-                    return "http://" + to.TrimEnd('/') + "/" + uri.Substring(from.Length);
+                if (uri != null && uri.StartsWith(from, StringComparison.OrdinalIgnoreCase))
+                    return string.IsNullOrEmpty(to) ? null : "http://" + to.Replace("http://", "").TrimEnd('/') + "/" + uri.Substring(from.Length);
             }
             return uri;
         }
@@ -69,33 +77,37 @@ namespace UnityEngine.Networking
             string target = Mapped(url);
             int seconds = timeout;
             DownloadHandler into = downloadHandler;
-            work = Task.Run(async () =>
+            // A thread of its own, as the engine's requests do not wait on the pool the plug-in's own work fills.
+            work = Task.Factory.StartNew(() =>
             {
+                if (target == null) { netError = true; err = "Cannot resolve destination host"; return; }
                 using (var cut = seconds > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(seconds)) : new CancellationTokenSource())
                 {
                     try
                     {
-                        using (var req = new HttpRequestMessage(new HttpMethod(method), target))
-                        using (HttpResponseMessage res = await client.SendAsync(req, cut.Token).ConfigureAwait(false))
+                        using (var req = new HttpRequestMessage(HttpMethod.Get, target))
+                        using (HttpResponseMessage res = client.Send(req, cut.Token))
+                        using (var body = new MemoryStream())
                         {
-                            responseCode = (long)res.StatusCode;
-                            byte[] body = await res.Content.ReadAsByteArrayAsync(cut.Token).ConfigureAwait(false);
-                            if (into != null) { into.bytes = body; into.isDone = true; }
-                            if (responseCode >= 400)
+                            int code = (int)res.StatusCode;
+                            res.Content.ReadAsStream(cut.Token).CopyTo(body);
+                            if (into != null) into.bytes = body.ToArray();
+                            if (code >= 400)
                             {
                                 httpError = true;
-                                err = "HTTP/1.1 " + responseCode + " " + res.ReasonPhrase;
+                                err = "HTTP/1.1 " + code + " " + res.ReasonPhrase;
                             }
                         }
                     }
                     catch (OperationCanceledException) { netError = true; err = "Request timeout"; }
+                    catch (HttpRequestException e) when (e.InnerException is System.Net.Sockets.SocketException) { netError = true; err = "Cannot connect to destination host"; }
                     catch (Exception e) { netError = true; err = e.GetBaseException().Message; }
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
+            outstanding.Add(work);
             return new UnityWebRequestAsyncOperation { request = this };
         }
 
-        public void Abort() { }
         public void Dispose() => downloadHandler?.Dispose();
     }
 }
