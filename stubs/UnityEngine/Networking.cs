@@ -1,11 +1,12 @@
 // Stand-in for the engine's web requests (UnityEngine.Networking): UnityWebRequest.Get does the real
-// request with HttpClient on a thread of its own; the operation SendWebRequest answers is done when the
+// request (HTTP over a socket) on a thread of its own; the operation SendWebRequest answers is done when the
 // worker is (a coroutine that yields it waits until then). Only the members the plug-in calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Http;
-using System.Threading;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
@@ -13,7 +14,7 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandler : IDisposable
     {
         internal byte[] bytes;
-        public string text => bytes == null ? null : System.Text.Encoding.UTF8.GetString(bytes);
+        public string text => bytes == null ? null : Encoding.UTF8.GetString(bytes);
         public void Dispose() { }
     }
 
@@ -30,7 +31,6 @@ namespace UnityEngine.Networking
         // nowhere (no run reaches the internet) and fail as with no network.
         const string WebVariable = "NATURAL_WEATHER_WEB";
         static readonly string[] mappedHosts = { "geocoding-api.open-meteo.com", "api.open-meteo.com" };
-        static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true }) { Timeout = Timeout.InfiniteTimeSpan };
 
         Task work;
         volatile bool netError, httpError;
@@ -77,35 +77,48 @@ namespace UnityEngine.Networking
             string target = Mapped(url);
             int seconds = timeout;
             DownloadHandler into = downloadHandler;
-            // A thread of its own, as the engine's requests do not wait on the pool the plug-in's own work fills.
+            // A thread of its own, with blocking calls only: the engine's requests run outside the
+            // thread pool, which the plug-in's own work may keep busy (HttpClient waits on it to open a
+            // connection, so it is not used here).
             work = Task.Factory.StartNew(() =>
             {
-                if (target == null) { netError = true; err = "Cannot resolve destination host"; return; }
-                using (var cut = seconds > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(seconds)) : new CancellationTokenSource())
+                try
                 {
-                    try
-                    {
-                        using (var req = new HttpRequestMessage(HttpMethod.Get, target))
-                        using (HttpResponseMessage res = client.Send(req, cut.Token))
-                        using (var body = new MemoryStream())
-                        {
-                            int code = (int)res.StatusCode;
-                            res.Content.ReadAsStream(cut.Token).CopyTo(body);
-                            if (into != null) into.bytes = body.ToArray();
-                            if (code >= 400)
-                            {
-                                httpError = true;
-                                err = "HTTP/1.1 " + code + " " + res.ReasonPhrase;
-                            }
-                        }
-                    }
-                    catch (OperationCanceledException) { netError = true; err = "Request timeout"; }
-                    catch (HttpRequestException e) when (e.InnerException is System.Net.Sockets.SocketException) { netError = true; err = "Cannot connect to destination host"; }
-                    catch (Exception e) { netError = true; err = e.GetBaseException().Message; }
+                    if (target == null) throw new SocketException((int)SocketError.HostNotFound);
+                    byte[] got = Fetch(new Uri(target), seconds > 0 ? seconds * 1000 : 0);
+                    // The answer: "HTTP/1.1 200 OK", headers, a blank line, the body. As ASCII each byte
+                    // is one character, so the text's indexes are the bytes'.
+                    int head = Encoding.ASCII.GetString(got).IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                    string[] status = Encoding.ASCII.GetString(got, 0, Math.Max(0, head)).Split('\r')[0].Split(new[] { ' ' }, 3);
+                    if (head < 0 || status.Length < 2 || !int.TryParse(status[1], out int code)) throw new IOException("Received no data in response");
+                    if (into != null) into.bytes = got.Skip(head + 4).ToArray();
+                    if (code >= 400) { httpError = true; err = "HTTP/1.1 " + code + " " + (status.Length > 2 ? status[2] : ""); }
+                }
+                catch (Exception e)
+                {
+                    netError = true;
+                    SocketError why = (e.GetBaseException() as SocketException)?.SocketErrorCode ?? SocketError.SocketError;
+                    err = why == SocketError.HostNotFound ? "Cannot resolve destination host" : why == SocketError.TimedOut ? "Request timeout"
+                        : why == SocketError.ConnectionRefused ? "Cannot connect to destination host" : e.GetBaseException().Message;
                 }
             }, TaskCreationOptions.LongRunning);
             outstanding.Add(work);
             return new UnityWebRequestAsyncOperation { request = this };
+        }
+
+        // A plain HTTP/1.1 GET; the server closes the connection after its answer, which is read whole.
+        static byte[] Fetch(Uri to, int ms)
+        {
+            using (var tcp = new TcpClient { SendTimeout = ms, ReceiveTimeout = ms })
+            {
+                tcp.Connect(to.Host, to.Port);
+                NetworkStream net = tcp.GetStream();
+                byte[] ask = Encoding.ASCII.GetBytes("GET " + to.PathAndQuery + " HTTP/1.1\r\nHost: " + to.Authority + "\r\nConnection: close\r\n\r\n");
+                net.Write(ask, 0, ask.Length);
+                var all = new MemoryStream();
+                net.CopyTo(all);
+                return all.ToArray();
+            }
         }
 
         public void Dispose() => downloadHandler?.Dispose();

@@ -112,10 +112,10 @@ namespace WeatherServer
             Log?.WriteLine(status + " " + target);
         }
 
-        // The geocoding search: the city named exactly (case aside) first, then those whose name begins so.
+        // The geocoding search: the city named exactly (case and accents aside) first, then those whose name begins so.
         string Search(Dictionary<string, string> q)
         {
-            string name = Need(q, "name").Trim();
+            string name = Plain(Need(q, "name").Trim());
             int count = 10;
             if (q.TryGetValue("count", out string c) && (!int.TryParse(c, NumberStyles.None, Inv, out count) || count < 1 || count > 100))
                 throw new Bad(400, "Parameter 'count' must be a number from 1 to 100");
@@ -123,8 +123,8 @@ namespace WeatherServer
             var found = new List<Place>();
             if (name.Length >= 2)
             {
-                found.AddRange(places.FindAll(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)));
-                found.AddRange(places.FindAll(p => !found.Contains(p) && p.Name.StartsWith(name, StringComparison.OrdinalIgnoreCase)));
+                found.AddRange(places.FindAll(p => string.Equals(Plain(p.Name), name, StringComparison.OrdinalIgnoreCase)));
+                found.AddRange(places.FindAll(p => !found.Contains(p) && Plain(p.Name).StartsWith(name, StringComparison.OrdinalIgnoreCase)));
             }
             var sb = new StringBuilder("{");
             if (found.Count > 0)
@@ -259,6 +259,15 @@ namespace WeatherServer
                 for (string line; (line = r.ReadLine()) != null;)
                     if (line.Trim().Length > 0 && !line.StartsWith("#")) rows.Add(line.Split(','));
             return rows;
+        }
+
+        // A name without its accents, so "Reykjavík" finds Reykjavik.
+        static string Plain(string s)
+        {
+            var sb = new StringBuilder();
+            foreach (char c in s.Normalize(NormalizationForm.FormD))
+                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark) sb.Append(c);
+            return sb.ToString();
         }
 
         static string N(double v) => Math.Round(v, 5).ToString("0.#####", Inv);

@@ -38,7 +38,7 @@ namespace NaturalWeather.Tests
                 GUI.Type("London");
                 Player.Press(KeyCode.Return, at: 0.1);
                 Player.Run(2);
-
+                Assert.Empty(Player.Errors);
                 Assert.StartsWith("London, United Kingdom: rain, 11 °C, wind 6 m/s from the south-west, gusts 12", City.Words);
                 Assert.Contains(City.Words, GUI.Text);
                 Assert.Equal("London", Player.Page.Kept("city"));
