@@ -39,11 +39,10 @@ namespace NaturalWeather.Tests
             Input.Press(KeyCode.Y);
             GUI.Click("Now");
             Until(() => GUI.Text.Contains("How to read a METAR") && !GUI.Text.Contains("Reading the weather...")
-                && GUI.Text.Contains("Launch weather at"), "the METAR and the launch verdict");
+                && GUI.Text.Contains("Launch weather at the space centre's launch pad:"), "the METAR and the launch verdict for the pad");
             Assert.True(Centre.Open);
             Assert.Matches(@"\nKKSC \d{6}Z AUTO (\d{5}|VRB\d\d)(G\d\d)?KT .+ M?\d\d/M?\d\d Q\d{4}", GUI.Text);
             Assert.Matches(@"\n(Calm|Wind [^\n]+)\. [^\n]*Temperature -?\d+ °C, dew point -?\d+ °C", GUI.Text);
-            Assert.Contains("Launch weather at the space centre's launch pad:", GUI.Text);
 
             GUI.Click("Forecast");
             Until(() => Picture(900) != null && GUI.Text.Contains("\nTAF KKSC"), "the forecast");
@@ -67,7 +66,8 @@ namespace NaturalWeather.Tests
             Assert.Empty(Player.Errors);
         }
 
-        // Issue 5: the radar where the model has rain and where it has none; H and L at the pressure's extremes.
+        // Issue 5: the radar where the model has rain and where it has none (a stormy 800 km square, wide
+        // enough to hold both); H and L at the pressure's extremes.
         [Fact]
         public void AMapAgreesWithTheModelAtTwoPoints()
         {
@@ -77,7 +77,7 @@ namespace NaturalWeather.Tests
             double ut = Planetarium.GetUniversalTime();
             WeatherMap Make(WeatherMap.Show layers, bool whole)
             {
-                var made = new WeatherMap { W = w, Lat = whole ? 0 : Worlds.CentreLat, Lon = Worlds.CentreLon, Ut = ut, Now = ut, Half = whole ? 0 : 200000,
+                var made = new WeatherMap { W = w, Lat = whole ? 0 : Worlds.CentreLat, Lon = Worlds.CentreLon, Ut = ut, Now = ut, Half = whole ? 0 : 400000,
                     Whole = whole, Width = whole ? 640 : 500, Height = whole ? 320 : 500, Layers = layers, PlaceLat = Worlds.CentreLat, PlaceLon = Worlds.CentreLon };
                 made.Make();
                 return made;
@@ -162,7 +162,8 @@ namespace NaturalWeather.Tests
                 + "; forecast " + string.Join(" ", Launch.Forecast.Select(f => f.Chance + "% " + f.Why));
             try
             {
-                Player.Scene("spacecentre", "weather=1");
+                // Light winds aloft too: a strong jet's shear is no go under any sky.
+                Player.Scene("spacecentre", "weather=1", "wind=0.25");
                 Player.Run(100);
                 Judged();
                 Assert.True(Launch.Now.Go && Launch.Now.Rules.Count == 8 && Launch.Forecast.Length == 19, Said());

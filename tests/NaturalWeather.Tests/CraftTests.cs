@@ -17,14 +17,18 @@ namespace NaturalWeather.Tests
         static void Hold(int kind) { Model.Chosen = kind; Model.ChosenWeight = 1f; Model.Forget(); }
         static void Let() { Model.Chosen = 0; Model.ChosenWeight = 0f; Model.Forget(); }
 
-        static Vector3 Wind(Part p) =>
-            (Vector3)Keystone.Weather.Wind(p.vessel.mainBody, (Vector3d)p.transform.position, Planetarium.GetUniversalTime());
+        // The wind at a part when the physics step ran: the game's clock moves on after it, in the frame's
+        // Update (the wind's columns are taken every 2 s, so a frame may cross into the next one).
+        static Vector3 Wind(Part p) => (Vector3)Keystone.Weather.Wind(p.vessel.mainBody, (Vector3d)p.transform.position,
+            Planetarium.GetUniversalTime() - TimeWarp.deltaTime);
 
         [Fact]
         public void WindMovesCraftThroughThePatchedAerodynamics()
         {
             Player.BootForTests();
-            Player.Scene("flight", "alt=2000", "speed=100", "weather=9");
+            // Without gusts: the wind on the craft is sampled round its middle and spread over its parts
+            // by its gradient, which follows a smooth wind but not gusts a few metres across.
+            Player.Scene("flight", "alt=2000", "speed=100", "weather=9", "gusts=0");
             Hold(9);
             try { Craft(); } finally { Let(); }
         }
@@ -40,7 +44,7 @@ namespace NaturalWeather.Tests
             Assert.True(Wind(pod).magnitude > 1f, "wind " + Wind(pod));
             // What the game works its drag and lift from: the velocity through the air, less the wind at the part.
             foreach (var (part, air) in new[] { (pod, pod.dragVector), (wing.part, wing.airVelocity), (elevon.part, elevon.airVelocity) })
-                Assert.True((air - (part.rb.velocity - Wind(part))).magnitude < 0.3f, part.name + ": " + air + " vs " + (part.rb.velocity - Wind(part)));
+                Assert.True((air - (part.rb.velocity - Wind(part))).magnitude < 0.05f, part.name + ": " + air + " vs " + (part.rb.velocity - Wind(part)));
 
             Player.Set("push", "false");
             Frames.Step();
@@ -73,7 +77,7 @@ namespace NaturalWeather.Tests
         public void OtherModsReadTheWeatherWhileItIsOn()
         {
             Player.BootForTests();
-            Player.Scene("flight", "alt=1000", "speed=50", "weather=9");
+            Player.Scene("flight", "alt=1000", "speed=50", "weather=9", "gusts=0");   // as above
             Hold(9);
             try { Others(); } finally { Let(); }
         }
@@ -157,13 +161,14 @@ namespace NaturalWeather.Tests
             Hold(13);
             try
             {
-                // Where the hailstorm's stones are 20 mm or more now: the hail core of a storm cell near the pad.
+                // Where the hailstorm's stones are 20 mm or more now: the hail core of a storm cell within
+                // 200 km of the pad, the strongest first.
                 World w = World.Of(Player.Craft.mainBody);
                 double ut = Planetarium.GetUniversalTime(), lat = 0, lon = 0;
                 var cells = new List<Keystone.WeatherCell>();
-                Model.Cells(w, Player.Craft.latitude, Player.Craft.longitude, 100e3, ut, cells);
+                Model.Cells(w, Player.Craft.latitude, Player.Craft.longitude, 200e3, ut, cells);
                 bool found = false;
-                foreach (var c in cells.Where(c => c.Thunder))
+                foreach (var c in cells.Where(c => c.Thunder).OrderByDescending(c => c.Strength))
                     for (int k = 0; k < 16 && !found; k++)
                     {
                         lat = c.Latitude + 0.3 * c.Radius * Math.Cos(k * Math.PI / 8) / w.Radius * 180 / Math.PI;

@@ -12,13 +12,13 @@ namespace NaturalWeather.Tests
     // snow and drifting snow, with their passes on the scene camera.
     public class GroundTests
     {
-        // A flight in a kind of weather held everywhere, as if eased in long ago.
+        // A flight in a kind of weather held everywhere, as if eased in long ago (held from the scene's
+        // first frame, where the ground's wetness is worked out from the last twenty minutes' rain).
         static void Fly(int weather, params string[] args)
         {
             Player.BootForTests();
             Player.Out = null;
-            Player.Scene("flight", args);
-            Hold(weather);
+            Player.Scene("flight", args.Append("weather=" + weather).ToArray());
         }
 
         static void Hold(int weather)

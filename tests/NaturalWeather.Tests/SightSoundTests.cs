@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using NaturalWeather.Example;
@@ -85,15 +86,17 @@ namespace NaturalWeather.Tests
         public void StormFlashesAndAStrikeGetsABoltALampAndThunder()
         {
             Fly(6);
-            int flashes = Keystone.Weather.Flashes.Count;
-            for (int i = 0; i < 50 && Keystone.Weather.Flashes.Count == flashes; i++) Player.Run(0.2);
-            Assert.True(Keystone.Weather.Flashes.Count > flashes);
+            // The published flashes (the last 64 kept: emptied first, as earlier storms may have filled it);
+            // one comes within a minute of game time from the thunder cells about.
+            Keystone.Weather.Flashes.Clear();
+            for (int i = 0; i < 300 && Keystone.Weather.Flashes.Count == 0; i++) Player.Run(0.2);
+            Assert.NotEmpty(Keystone.Weather.Flashes);
             Assert.Matches(@"^\d+ flash(es)? in the last minute", Lightning.Report);
 
             Vessel craft = Player.Craft;
             craft.ActionGroups.SetGroup(KSPActionGroup.SAS, true);
             double hottest = craft.parts.Max(p => p.skinTemperature);
-            FlightCamera.fetch.distance = 2000f;
+            FlightCamera.fetch.distance = 6000f;
             Player.Run(0.1);
             Assert.StartsWith("Weather Test struck", WeatherDriver.Instance.GetComponent<Lightning>().StrikeNow());
             float struck = Time.unscaledTime;
@@ -104,16 +107,24 @@ namespace NaturalWeather.Tests
             Assert.True(craft.parts.Max(p => p.skinTemperature) > hottest + 100);
             Assert.False(craft.ActionGroups[KSPActionGroup.SAS]);
             // The thunder, made from the bolt on a worker (frames kept to real time meanwhile), is set
-            // to arrive at the speed of sound from about 2 km away.
-            bool heard = false;
-            for (int i = 0; i < 250 && !heard; i++)
+            // to arrive at the speed of sound from about 6 km away (17 s: time enough for a busy worker).
+            // Each voice as it is given a play (a voice already played may be given another).
+            float Far(AudioSource a) => (Time.unscaledTime + a.LastDelay - struck) * 343f;
+            AudioSource[] Voices() => Frames.Objects.Where(g => g != null && g.name == "NaturalWeather thunder")
+                .Select(g => g.GetComponent<AudioSource>()).Where(a => a.clip != null && a.clip.name == "thunder").ToArray();
+            var plays = Voices().ToDictionary(a => a, a => a.Plays);
+            var played = new List<float>();
+            for (int i = 0; i < 1000 && !played.Any(d => d > 5000f && d < 6600f); i++)
             {
                 System.Threading.Thread.Sleep(20);
                 Frames.Step();
-                heard = Frames.Objects.Where(g => g.name == "NaturalWeather thunder").Select(g => g.GetComponent<AudioSource>())
-                    .Any(a => a.clip.name == "thunder" && a.Plays > 0 && (Time.unscaledTime + a.LastDelay - struck) * 343f is float d && d > 1400f && d < 2200f);
+                foreach (AudioSource a in Voices().Where(a => a.Plays > (plays.TryGetValue(a, out int n) ? n : 0)))
+                {
+                    played.Add(Far(a));
+                    plays[a] = a.Plays;
+                }
             }
-            Assert.True(heard);
+            Assert.True(played.Any(d => d > 5000f && d < 6600f), "thunder from " + string.Join(", ", played) + " m");
             Player.Run(2);
             Assert.True(craft.ActionGroups[KSPActionGroup.SAS]);
             Assert.Empty(Player.Errors);
