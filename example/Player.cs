@@ -63,10 +63,17 @@ namespace NaturalWeather.Example
             Frames.Run(0.1f);
         }
 
-        /// <summary>Boots on a temporary copy of the repository's GameData, so nothing is written there.</summary>
+        /// <summary>Boots on a temporary copy of the repository's GameData, so nothing is written there.
+        /// The thread pool starts workers at once (up to 16), so a short job a test waits for in real time
+        /// (thunder, a page of the centre) is not queued behind the plug-in's long ones (a forecast)
+        /// on a machine with few cores.</summary>
         public static void BootForTests()
         {
-            if (!Booted) { Settle = true; Boot(TempRoot()); }
+            if (Booted) return;
+            System.Threading.ThreadPool.GetMinThreads(out int workers, out int io);
+            System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, 16), Math.Max(io, 16));
+            Settle = true;
+            Boot(TempRoot());
         }
 
         /// <summary>A fresh temporary folder holding a copy of the repository's GameData (gone when the
