@@ -240,20 +240,26 @@ namespace NaturalWeather
             for (long s = lastSlot + 1; s <= slot; s++)
             {
                 foreach (Keystone.WeatherCell c in cells)
-                {
-                    if (!c.Thunder || c.Strength < 0.25f) continue;
-                    // For example strength 0.5 and a climate factor of 1 give 2 per minute, so a 2
-                    // s slot fires with chance 2 × 2 / 60 ≈ 0.067.
-                    float perMinute = 8f * c.Strength * c.Strength * w.Climate.Lightning;
-                    // Hashed from cell and slot, so a given cell in a given slot always makes the
-                    // same choice and the same flash.
-                    uint h = Noise.Hash((uint)c.Id ^ Noise.Hash((uint)s * 2654435761u));
-                    if (Noise.Unit(h) > perMinute * 2f / 60f) continue;
-                    // The flash time lies somewhere inside its slot: s × 2 plus 0 to 2 s.
-                    pending.Add(Make(body, w, c, s * 2.0 + 2.0 * Noise.Unit(Noise.Hash(h ^ 81u)), h));
-                }
+                    if (Flash(body, w, c, s, out Keystone.WeatherFlash f)) pending.Add(f);
             }
             lastSlot = slot;
+        }
+
+        // Whether a thunder cell flashes in two-second slot s, and the flash it makes.
+        internal static bool Flash(CelestialBody body, World w, Keystone.WeatherCell c, long s, out Keystone.WeatherFlash f)
+        {
+            f = default(Keystone.WeatherFlash);
+            if (!c.Thunder || c.Strength < 0.25f) return false;
+            // For example strength 0.5 and a climate factor of 1 give 2 per minute, so a 2
+            // s slot fires with chance 2 × 2 / 60 ≈ 0.067.
+            float perMinute = 8f * c.Strength * c.Strength * w.Climate.Lightning;
+            // Hashed from cell and slot, so a given cell in a given slot always makes the
+            // same choice and the same flash.
+            uint h = Noise.Hash((uint)c.Id ^ Noise.Hash((uint)s * 2654435761u));
+            if (Noise.Unit(h) > perMinute * 2f / 60f) return false;
+            // The flash time lies somewhere inside its slot: s × 2 plus 0 to 2 s.
+            f = Make(body, w, c, s * 2.0 + 2.0 * Noise.Unit(Noise.Hash(h ^ 81u)), h);
+            return true;
         }
 
         // A flash somewhere in the cell, its place and shape all from the hash.

@@ -391,7 +391,7 @@ namespace NaturalWeather
             double span = wide ? 300 : 1200;
             var cells = new List<WeatherCell>();
             // The flashes are drawn again the way the live lightning draws them, slot by two-second
-            // slot from the thunder cells (Lightning.Schedule), the cells read once a minute;
+            // slot from the thunder cells (Lightning.Flash), the cells read once a minute;
             // oldest first, so the newest lie on top.
             for (double end = Ut - span + 60; end <= Ut + 1; end += 60)
             {
@@ -400,11 +400,7 @@ namespace NaturalWeather
                 for (long s = (long)Math.Floor((end - 60) / 2); s < (long)Math.Floor(end / 2); s++)
                     foreach (WeatherCell cell in cells)
                     {
-                        if (!cell.Thunder || cell.Strength < 0.25f) continue;
-                        float perMinute = 8f * cell.Strength * cell.Strength * W.Climate.Lightning;
-                        uint h = Noise.Hash((uint)cell.Id ^ Noise.Hash((uint)s * 2654435761u));
-                        if (Noise.Unit(h) > perMinute * 2f / 60f) continue;
-                        WeatherFlash f = Lightning.Make(W.Body, W, cell, s * 2.0 + 2.0 * Noise.Unit(Noise.Hash(h ^ 81u)), h);
+                        if (!Lightning.Flash(W.Body, W, cell, s, out WeatherFlash f)) continue;
                         double age = Ut - f.Time;
                         if (age < 0 || age > span || wide && !f.Ground || !Px(f.Latitude, f.Longitude, out Vector2 at)) continue;
                         Color col = age < 120 ? Color.white : age < 300 ? new Color(1f, 0.94f, 0.3f) : age < 600 ? new Color(1f, 0.6f, 0.15f)
