@@ -12,11 +12,6 @@ namespace NaturalWeather.Tests
     // (J15) and hail breaking its panels (J11).
     public class CraftTests
     {
-        // Holds a kind of weather at full weight at once (the driver eases it in over 45 s otherwise);
-        // Let() puts it back to "as it comes".
-        static void Hold(int kind) { Model.Chosen = kind; Model.ChosenWeight = 1f; Model.Forget(); }
-        static void Let() { Model.Chosen = 0; Model.ChosenWeight = 0f; Model.Forget(); }
-
         // The wind at a part when the physics step ran: the game's clock moves on after it, in the frame's
         // Update (the wind's columns are taken every 2 s, so a frame may cross into the next one).
         static Vector3 Wind(Part p) => (Vector3)Keystone.Weather.Wind(p.vessel.mainBody, (Vector3d)p.transform.position,
@@ -29,8 +24,7 @@ namespace NaturalWeather.Tests
             // Without gusts: the wind on the craft is sampled round its middle and spread over its parts
             // by its gradient, which follows a smooth wind but not gusts a few metres across.
             Player.Scene("flight", "alt=2000", "speed=100", "weather=9", "gusts=0");
-            Hold(9);
-            try { Craft(); } finally { Let(); }
+            Craft();
         }
 
         static void Craft()
@@ -78,8 +72,7 @@ namespace NaturalWeather.Tests
         {
             Player.BootForTests();
             Player.Scene("flight", "alt=1000", "speed=50", "weather=9", "gusts=0");   // as above
-            Hold(9);
-            try { Others(); } finally { Let(); }
+            Others();
         }
 
         static void Others()
@@ -130,27 +123,22 @@ namespace NaturalWeather.Tests
         {
             Player.BootForTests();
             Player.Scene("flight", "alt=250", "speed=60", "weather=11");
-            Hold(11);
-            try
-            {
-                ScreenMessages.Posted.Clear();
-                for (int i = 0; i < 1500 && Icing.Now < 0.5f; i++) Frames.Step();
-                Assert.True(Icing.Now >= 0.5f && Icing.Building, Icing.Report);
-                Assert.Matches(@"^Ice on the craft: 0\.\d mm \(light\), building [\d.]+ mm a minute in [a-z ]+\.$", Icing.Report);
-                Assert.Contains(ScreenMessages.Posted, m => m.message.StartsWith("Ice is forming on the craft ("));
-                // Its weight and drag on the pod: what is put on it besides the game's own drag.
-                Part pod = Player.Craft.rootPart;
-                Vector3d Extra() => pod.Force + (Vector3d)(pod.dragVectorDir * pod.dragScalar);
-                Assert.True(Vector3d.Dot(Extra(), -(Vector3d)pod.dragVectorDir) > 0.01, "drag " + Extra());
-                Assert.True(Vector3d.Dot(Extra(), -(Vector3d)Player.Craft.upAxis) > 0.001, "weight " + Extra());
+            ScreenMessages.Posted.Clear();
+            for (int i = 0; i < 1500 && Icing.Now < 0.5f; i++) Frames.Step();
+            Assert.True(Icing.Now >= 0.5f && Icing.Building, Icing.Report);
+            Assert.Matches(@"^Ice on the craft: 0\.\d mm \(light\), building [\d.]+ mm a minute in [a-z ]+\.$", Icing.Report);
+            Assert.Contains(ScreenMessages.Posted, m => m.message.StartsWith("Ice is forming on the craft ("));
+            // Its weight and drag on the pod: what is put on it besides the game's own drag.
+            Part pod = Player.Craft.rootPart;
+            Vector3d Extra() => pod.Force + (Vector3d)(pod.dragVectorDir * pod.dragScalar);
+            Assert.True(Vector3d.Dot(Extra(), -(Vector3d)pod.dragVectorDir) > 0.01, "drag " + Extra());
+            Assert.True(Vector3d.Dot(Extra(), -(Vector3d)Player.Craft.upAxis) > 0.001, "weight " + Extra());
 
-                Player.Set("icing", "false");
-                Frames.Step();
-                Assert.Equal(0f, Icing.Now);
-                Assert.True(Extra().magnitude < 1e-6, "still " + Extra());
-                Assert.Empty(Player.Errors);
-            }
-            finally { Let(); }
+            Player.Set("icing", "false");
+            Frames.Step();
+            Assert.Equal(0f, Icing.Now);
+            Assert.True(Extra().magnitude < 1e-6, "still " + Extra());
+            Assert.Empty(Player.Errors);
         }
 
         [Fact]
@@ -158,42 +146,37 @@ namespace NaturalWeather.Tests
         {
             Player.BootForTests();
             Player.Scene("flight", "weather=13");
-            Hold(13);
-            try
-            {
-                // Where the hailstorm's stones are 20 mm or more now: the hail core of a storm cell within
-                // 200 km of the pad, the strongest first.
-                World w = World.Of(Player.Craft.mainBody);
-                double ut = Planetarium.GetUniversalTime(), lat = 0, lon = 0;
-                var cells = new List<Keystone.WeatherCell>();
-                Model.Cells(w, Player.Craft.latitude, Player.Craft.longitude, 200e3, ut, cells);
-                bool found = false;
-                foreach (var c in cells.Where(c => c.Thunder).OrderByDescending(c => c.Strength))
-                    for (int k = 0; k < 16 && !found; k++)
-                    {
-                        lat = c.Latitude + 0.3 * c.Radius * Math.Cos(k * Math.PI / 8) / w.Radius * 180 / Math.PI;
-                        lon = c.Longitude + 0.3 * c.Radius * Math.Sin(k * Math.PI / 8) / w.Radius * 180 / Math.PI / Math.Cos(c.Latitude * Math.PI / 180);
-                        var h = Model.Here(w, lat, lon, ut);
-                        found = h.HailSize >= 20 && h.Hail * Math.Min(1, (h.HailSize - 18) / 22) > 0.5;
-                    }
-                Assert.True(found, "no large hail near");
+            // Where the hailstorm's stones are 20 mm or more now: the hail core of a storm cell within
+            // 200 km of the pad, the strongest first.
+            World w = World.Of(Player.Craft.mainBody);
+            double ut = Planetarium.GetUniversalTime(), lat = 0, lon = 0;
+            var cells = new List<Keystone.WeatherCell>();
+            Model.Cells(w, Player.Craft.latitude, Player.Craft.longitude, 200e3, ut, cells);
+            bool found = false;
+            foreach (var c in cells.Where(c => c.Thunder).OrderByDescending(c => c.Strength))
+                for (int k = 0; k < 16 && !found; k++)
+                {
+                    lat = c.Latitude + 0.3 * c.Radius * Math.Cos(k * Math.PI / 8) / w.Radius * 180 / Math.PI;
+                    lon = c.Longitude + 0.3 * c.Radius * Math.Sin(k * Math.PI / 8) / w.Radius * 180 / Math.PI / Math.Cos(c.Latitude * Math.PI / 180);
+                    var h = Model.Here(w, lat, lon, ut);
+                    found = h.HailSize >= 20 && h.Hail * Math.Min(1, (h.HailSize - 18) / 22) > 0.5;
+                }
+            Assert.True(found, "no large hail near");
 
-                string F(double x) => x.ToString("R", CultureInfo.InvariantCulture);
-                Player.Scene("flight", "lat=" + F(lat), "lon=" + F(lon), "weather=13", "hailbreaks=false");
-                var panel = Player.Craft.parts.Select(p => p.FindModuleImplementing<ModuleDeployablePart>()).First(m => m != null);
-                UnityEngine.Random.InitState(11);
-                ScreenMessages.Posted.Clear();
-                Player.Run(4);
-                Assert.Matches(@"^Hail here, stones of ([2-9]\d) mm\.$", Hail.Report);
-                Assert.Equal(ModuleDeployablePart.DeployState.EXTENDED, panel.deployState);
+            string F(double x) => x.ToString("R", CultureInfo.InvariantCulture);
+            Player.Scene("flight", "lat=" + F(lat), "lon=" + F(lon), "weather=13", "hailbreaks=false");
+            var panel = Player.Craft.parts.Select(p => p.FindModuleImplementing<ModuleDeployablePart>()).First(m => m != null);
+            UnityEngine.Random.InitState(11);
+            ScreenMessages.Posted.Clear();
+            Player.Run(4);
+            Assert.Matches(@"^Hail here, stones of ([2-9]\d) mm\.$", Hail.Report);
+            Assert.Equal(ModuleDeployablePart.DeployState.EXTENDED, panel.deployState);
 
-                Player.Set("hailbreaks", "true");
-                for (int i = 0; i < 1500 && panel.deployState != ModuleDeployablePart.DeployState.BROKEN; i++) Frames.Step();
-                Assert.Equal(ModuleDeployablePart.DeployState.BROKEN, panel.deployState);
-                Assert.Contains(ScreenMessages.Posted, m => m.message == "Hail has broken Solar Panel.");
-                Assert.Empty(Player.Errors);
-            }
-            finally { Let(); }
+            Player.Set("hailbreaks", "true");
+            for (int i = 0; i < 1500 && panel.deployState != ModuleDeployablePart.DeployState.BROKEN; i++) Frames.Step();
+            Assert.Equal(ModuleDeployablePart.DeployState.BROKEN, panel.deployState);
+            Assert.Contains(ScreenMessages.Posted, m => m.message == "Hail has broken Solar Panel.");
+            Assert.Empty(Player.Errors);
         }
     }
 }
