@@ -128,11 +128,13 @@ namespace NaturalWeather.Tests
             Assert.True(Icing.Now >= 0.5f && Icing.Building, Icing.Report);
             Assert.Matches(@"^Ice on the craft: 0\.\d mm \(light\), building [\d.]+ mm a minute in [a-z ]+\.$", Icing.Report);
             Assert.Contains(ScreenMessages.Posted, m => m.message.StartsWith("Ice is forming on the craft ("));
-            // Its weight and drag on the pod: what is put on it besides the game's own drag.
+            // Its weight and drag on the pod: what is put on it besides the game's own drag. The drag
+            // is along the air's way, which a gust may tilt; the weight is what pulls down across it.
             Part pod = Player.Craft.rootPart;
             Vector3d Extra() => pod.Force + (Vector3d)(pod.dragVectorDir * pod.dragScalar);
-            Assert.True(Vector3d.Dot(Extra(), -(Vector3d)pod.dragVectorDir) > 0.01, "drag " + Extra());
-            Assert.True(Vector3d.Dot(Extra(), -(Vector3d)Player.Craft.upAxis) > 0.001, "weight " + Extra());
+            Vector3d air = (Vector3d)pod.dragVectorDir;
+            Assert.True(Vector3d.Dot(Extra(), -air) > 0.01, "drag " + Extra());
+            Assert.True(Vector3d.Dot(Extra() - air * Vector3d.Dot(Extra(), air), -(Vector3d)Player.Craft.upAxis) > 0.001, "weight " + Extra());
 
             Player.Set("icing", "false");
             Frames.Step();

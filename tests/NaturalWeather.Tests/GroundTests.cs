@@ -21,12 +21,6 @@ namespace NaturalWeather.Tests
             Player.Scene("flight", args.Append("weather=" + weather).ToArray());
         }
 
-        static void Hold(int weather)
-        {
-            Player.Set("weather", weather.ToString());
-            Model.Chosen = weather; Model.ChosenWeight = 1f; Model.Forget();
-        }
-
         static Camera Cam => FlightCamera.fetch.mainCamera;
         static CommandBuffer Buffer(CameraEvent at, string name) => Cam.GetCommandBuffers(at).SingleOrDefault(b => b.name == name);
         static string[] Passes => Cam.GetCommandBuffers(CameraEvent.AfterForwardOpaque)
@@ -40,7 +34,7 @@ namespace NaturalWeather.Tests
             Fly(1);
             Player.Run(1);
             Assert.True(Wet.Ground == 0f && Wet.Puddles == 0f, Wet.Report);
-            Hold(5);
+            HeldWeatherTests.Hold(5);
             Player.Run(5);
             Assert.True(Wet.Ground > 0.1f && Wet.Puddles > 0.01f, Wet.Report);
             CommandBuffer onGround = Buffer(CameraEvent.AfterForwardOpaque, "Natural Weather: rain on the ground");
@@ -61,7 +55,7 @@ namespace NaturalWeather.Tests
             // Fair weather: the ground dries (a warped quarter of an hour).
             Player.Set("wetground", "true");
             float ground = Wet.Ground, puddles = Wet.Puddles;
-            Hold(1);
+            HeldWeatherTests.Hold(1);
             TimeWarp.SetRate(Array.IndexOf(TimeWarp.fetch.warpRates, 1000f), true);
             Player.Run(900);
             Assert.True(Wet.Ground < 0.5f * ground && Wet.Puddles < 0.5f * puddles, Wet.Report);

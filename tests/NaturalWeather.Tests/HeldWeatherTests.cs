@@ -19,6 +19,13 @@ namespace NaturalWeather.Tests
             Assert.True(Model.Chosen == kind && Model.ChosenWeight >= 1f, "not held: " + Model.Chosen + " at " + Model.ChosenWeight);
         }
 
+        // Sets the page's choice and holds it at full weight at once, without the driver's easing.
+        internal static void Hold(int weather)
+        {
+            Player.Set("weather", weather.ToString());
+            Model.Chosen = weather; Model.ChosenWeight = 1f; Model.Forget();
+        }
+
         // The weather centre's storm list as drawn: opened by its key, on its Storms tab, once built.
         internal static string StormList()
         {

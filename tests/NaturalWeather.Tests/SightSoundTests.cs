@@ -93,6 +93,9 @@ namespace NaturalWeather.Tests
             Assert.NotEmpty(Keystone.Weather.Flashes);
             Assert.Matches(@"^\d+ flash(es)? in the last minute", Lightning.Report);
 
+            // The storm's thunder is made on workers as the strike's is: clear sky from here, so the
+            // strike's is not queued behind a storm's worth of it on a machine with few cores.
+            HeldWeatherTests.Hold(1);
             Vessel craft = Player.Craft;
             craft.ActionGroups.SetGroup(KSPActionGroup.SAS, true);
             double hottest = craft.parts.Max(p => p.skinTemperature);
