@@ -721,7 +721,8 @@ namespace NaturalWeather
 					: Application.platform == RuntimePlatform.LinuxPlayer ? "linux" : "mac";
 				string path = Folder + "clouds-" + platform + ".bundle";
 				AssetBundle bundle = System.IO.File.Exists(path) ? AssetBundle.LoadFromFile(path) : null;
-				if (bundle != null)
+				bool there = bundle != null;
+				if (there)
 				{
 					foreach (Shader s in bundle.LoadAllAssets<Shader>())
 						if (s != null && s.name == "NaturalWeather/Clouds" && s.isSupported) shader = s;
@@ -729,7 +730,7 @@ namespace NaturalWeather
 					bundle.Unload(false);
 				}
 				if (shader == null)
-					why = bundle == null ? "their shader's file is not there" : "there is no shader for them on " + SystemInfo.graphicsDeviceType + " in this build";
+					why = !there ? "their shader's file is not there" : "there is no shader for them on " + SystemInfo.graphicsDeviceType + " in this build";
 			}
 			catch (Exception e) { shader = null; why = "their shader did not load (" + e.Message + ")"; }
 			Debug.Log("[Natural Weather] clouds: " + (shader != null ? "shader loaded" : "not drawn: " + why));

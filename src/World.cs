@@ -88,7 +88,9 @@ namespace NaturalWeather {
 
       // what the sky follows is the day the star comes round in, which locked worlds do not know
       Day = body.solarDayLength > 1 ? body.solarDayLength : Math.Max(1, body.rotationPeriod);
-      Seed = Noise.Hash((uint)(Name.GetHashCode() ^ 0x5BD1E995));
+      uint name = 0;
+      foreach (char c in Name) name = Noise.Hash(name ^ c);
+      Seed = Noise.Hash(name ^ 0x5BD1E995);
       Climate = Climate.Of(body);
       // NaN marks that the star has not been seen yet, and SunLongitude gives 0 until Keep sets
       // it.
