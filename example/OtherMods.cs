@@ -1,5 +1,6 @@
-// The other mods the plug-in finds by name, loaded only when asked (with=FAR,MFI,Breeze,Atmosphere,
-// EVE,Ocean,Scatterer): their stand-in assemblies loaded as the game loads them; the older cloud mod
+// The other mods the plug-in finds by name or that ask it, loaded only when asked (with=FAR,MFI,Breeze,
+// Light,Atmosphere,EVE,Ocean,Scatterer): their stand-in assemblies loaded as the game loads them; the
+// part of Natural Light that dims the sun by the weather's shade; the older cloud mod
 // (EVE, no assembly here) as scene objects of its shape with shaders from a placeholder bundle; a
 // Scatterer atmosphere config; and, at the end, a line for each saying what the plug-in made of it.
 using System;
@@ -17,7 +18,7 @@ namespace NaturalWeather.Example
 {
     public static class OtherMods
     {
-        public static readonly string[] Known = { "FAR", "MFI", "Breeze", "Atmosphere", "EVE", "Ocean", "Scatterer" };
+        public static readonly string[] Known = { "FAR", "MFI", "Breeze", "Light", "Atmosphere", "EVE", "Ocean", "Scatterer" };
         static readonly List<string> with = new List<string>();
         static readonly List<Renderer> eve = new List<Renderer>();
         static GameObject puffs;
@@ -60,6 +61,7 @@ namespace NaturalWeather.Example
             if (Has("FAR") || Has("MFI") || Has("Breeze")) Player.Load("ModularFlightIntegrator");
             if (Has("FAR")) Player.Load("FerramAerospaceResearch");
             if (Has("Breeze")) ModularFlightIntegrator.RegisterUpdateAerodynamicsOverride(Breeze);
+            if (Has("Light")) UnityEngine.Object.DontDestroyOnLoad(new GameObject("NaturalLight").AddComponent<NaturalLight>().gameObject);
             if (Has("Atmosphere")) Player.Load("Atmosphere");
             if (Has("Ocean")) Player.Load("NaturalOcean");
             if (Has("EVE")) Eve(Worlds.Kerbin);
@@ -74,6 +76,23 @@ namespace NaturalWeather.Example
             float speed = part.dragVector.magnitude;
             part.dragVectorDir = speed > 1e-4f ? part.dragVector / speed : Vector3.zero;
             part.dragScalar = (float)(0.5 * part.vessel.atmDensity * speed * speed / 1000.0 * part.dragArea);
+        }
+
+        // Natural Light's part: each frame it asks the weather how much of the sun reaches the camera
+        // and dims the scene's sunlight by it (the sun's full light is 1).
+        sealed class NaturalLight : MonoBehaviour
+        {
+            public static Keystone.WeatherShade Shade = Keystone.WeatherShade.Clear;
+
+            void Update()
+            {
+                CelestialBody body = FlightGlobals.currentMainBody, sun = Planetarium.fetch != null ? Planetarium.fetch.Sun : null;
+                Camera cam = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : Camera.main;
+                if (body == null || sun == null || cam == null || Sun.Instance == null) return;
+                Vector3d at = cam.transform.position;
+                Shade = Keystone.Weather.Shade(body, at, (sun.position - at).normalized, Planetarium.GetUniversalTime());
+                Sun.Instance.sunLight.intensity = Shade.Sun;
+            }
         }
 
         // EVE's clouds over a world, as its scenes hold them: the cloud layer under "<world>-clouds", the
@@ -124,6 +143,9 @@ namespace NaturalWeather.Example
                 said.Add("FAR: the wind at the root part " + V(wind) + " (from the plug-in), taken off its air velocity: "
                     + ((root.rb.velocity - wind - root.dragVector).magnitude < 0.01f) + "; Icing leaves the drag to FAR: " + Plug("Icing", "far"));
             }
+            if (Has("Light") && Sun.Instance != null)
+                said.Add("Natural Light: the sun's light " + F(Sun.Instance.sunLight.intensity) + " of its full (Weather.Shade at the camera: sun "
+                    + F(NaturalLight.Shade.Sun) + ", sky " + F(NaturalLight.Shade.Sky) + ", grey " + F(NaturalLight.Shade.Grey) + ")");
             if (Has("Atmosphere"))
             {
                 CloudsRaymarchedVolume rain = Layers().Select(l => l.layerRaymarchedVolume).FirstOrDefault(l => l.particleField != null);

@@ -18,7 +18,7 @@ namespace NaturalWeather.Example
     {
         static readonly Dictionary<string, string> before = new Dictionary<string, string>();   // page values the harness changed
         static readonly List<KeyValuePair<double, Action>> due = new List<KeyValuePair<double, Action>>();
-        static double sceneStart;
+        static double sceneStart, paused;
         static int temps;
 
         /// <summary>Whether each Scene holds the page's chosen weather at once, without the driver's
@@ -36,8 +36,9 @@ namespace NaturalWeather.Example
         /// <summary>The page's status line.</summary>
         public static string Status => Page != null && Page.Status != null ? Page.Status() : "";
         public static Vessel Craft => FlightGlobals.ActiveVessel;
-        /// <summary>Game seconds since the scene was loaded.</summary>
-        public static double Seconds => Planetarium.GetUniversalTime() - sceneStart;
+        /// <summary>Game seconds since the scene was loaded, and the seconds it stood paused (Escape
+        /// in flight), when the game's clock stops.</summary>
+        public static double Seconds => Planetarium.GetUniversalTime() - sceneStart + paused;
         public static IReadOnlyList<Exception> Errors => Frames.Errors;
 
         /// <summary>Boots the game once per process. root: the folder holding GameData (null: the
@@ -198,6 +199,7 @@ namespace NaturalWeather.Example
             if (TimeWarp.fetch != null)
                 TimeWarp.SetRate(Array.FindLastIndex(TimeWarp.fetch.warpRates, r => r <= Math.Max(1, warp)), true);
             sceneStart = Planetarium.GetUniversalTime();
+            paused = 0;
             Frames.Step();
         }
 
@@ -211,7 +213,9 @@ namespace NaturalWeather.Example
             return v;
         }
 
-        static double Number(string s) => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
+        /// <summary>A number argument; throws where it is not one.</summary>
+        public static double Number(string s) =>
+            double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double x) ? x : throw new ArgumentException("not a number: " + s);
 
         /// <summary>Presses a key at a time (game seconds from the scene's start; now if past).</summary>
         public static void Press(KeyCode key, double at = 0) => due.Add(new KeyValuePair<double, Action>(at, () => Input.Press(key)));
@@ -223,19 +227,21 @@ namespace NaturalWeather.Example
         /// pause cannot hang it), writing the status line to Out every `every` seconds and at the end.</summary>
         public static void Run(double seconds, double every = 0)
         {
-            double end = Planetarium.GetUniversalTime() + seconds, next = Seconds + every;
+            double end = Seconds + seconds, next = Seconds + every;
             bool said = false;
-            for (int n = 0, most = (int)Math.Ceiling(seconds / 0.02); Planetarium.GetUniversalTime() < end - 1e-6 && n < most; n++)
+            for (int n = 0, most = (int)Math.Ceiling(seconds / 0.02); Seconds < end - 1e-6 && n < most; n++)
             {
                 foreach (var d in due.Where(d => d.Key <= Seconds).ToList()) { due.Remove(d); d.Value(); }
                 Frames.Step();
+                if (FlightDriver.Pause) paused += Time.unscaledDeltaTime;
                 said = every > 0 && Seconds >= next - 1e-6;
                 if (said) { Out?.Invoke(Line()); next += every; }
             }
             if (every > 0 && !said) Out?.Invoke(Line());
         }
 
-        static string Line() => "[" + Seconds.ToString("F0", CultureInfo.InvariantCulture).PadLeft(5) + " s] " + Status;
+        static string Line() => "[" + Seconds.ToString("F0", CultureInfo.InvariantCulture).PadLeft(5) + " s] "
+            + (FlightDriver.Pause ? "Paused, " + UnityEngine.Object.FindObjectsOfType<AudioSource>().Count(a => a.Paused) + " sounds hushed. " : "") + Status;
 
         /// <summary>Each readout the plug-in keeps that says something now: every static string Report or
         /// FarReport, the brief other mods read, and the launch verdict.</summary>

@@ -3,7 +3,6 @@
 //   dotnet run --project example -- scene=flight weather=6 often=1 seconds=60 press=Y@10
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using UnityEngine;
 
 namespace NaturalWeather.Example
@@ -18,20 +17,20 @@ namespace NaturalWeather.Example
             var presses = new List<string>();
             bool page = false;
             string with = "";
-            foreach (string arg in args)
-            {
-                if (arg == "-h" || arg == "--help") { Console.WriteLine(Help); return 0; }
-                string key = arg.Split('=')[0].ToLowerInvariant(), value = arg.Substring(Math.Min(arg.Length, key.Length + 1));
-                if (key == "scene") scene = value;
-                else if (key == "seconds") seconds = double.Parse(value, CultureInfo.InvariantCulture);
-                else if (key == "press" || key == "click") presses.Add(arg);
-                else if (key == "open" && value == "page") page = true;
-                else if (key == "city") Player.Kept["city"] = value;
-                else if (key == "with") with = value;
-                else rest.Add(arg);
-            }
             try
             {
+                foreach (string arg in args)
+                {
+                    if (arg == "-h" || arg == "--help") { Console.WriteLine(Help); return 0; }
+                    string key = arg.Split('=')[0].ToLowerInvariant(), value = arg.Substring(Math.Min(arg.Length, key.Length + 1));
+                    if (key == "scene") scene = value;
+                    else if (key == "seconds") seconds = Player.Number(value);
+                    else if (key == "press" || key == "click") presses.Add(arg);
+                    else if (key == "open" && value == "page") page = true;
+                    else if (key == "city") Player.Kept["city"] = value;
+                    else if (key == "with") with = value;
+                    else rest.Add(arg);
+                }
                 Player.Boot(OtherMods.Root(with));
                 OtherMods.Load();
                 Player.Scene(scene, rest.ToArray());
@@ -40,7 +39,7 @@ namespace NaturalWeather.Example
                 {
                     // press=KEY@seconds, click=Label@seconds (the time is optional).
                     string[] what = p.Substring(p.IndexOf('=') + 1).Split('@');
-                    double at = what.Length > 1 ? double.Parse(what[1], CultureInfo.InvariantCulture) : 0;
+                    double at = what.Length > 1 ? Player.Number(what[1]) : 0;
                     if (p.StartsWith("press", StringComparison.OrdinalIgnoreCase)) Player.Press((KeyCode)Enum.Parse(typeof(KeyCode), what[0], true), at);
                     else Player.Click(what[0], at);
                 }
@@ -57,7 +56,7 @@ namespace NaturalWeather.Example
                     + ps.emission.rateOverTime.constant.ToString("F0") + " a second");
             foreach (MeshFilter m in UnityEngine.Object.FindObjectsOfType<MeshFilter>())
                 if (m.sharedMesh != null && m.gameObject.name.StartsWith("NaturalWeather")) Console.WriteLine("  Mesh " + m.gameObject.name + ": "
-                    + m.sharedMesh.vertexCount + " vertices, " + ((Vector3d)m.transform.position - Player.Craft.CoMD).magnitude.ToString("F0") + " m off");
+                    + m.sharedMesh.vertexCount + " vertices" + (Player.Craft != null ? ", " + ((Vector3d)m.transform.position - Player.Craft.CoMD).magnitude.ToString("F0") + " m off" : ""));
             foreach (AudioSource a in UnityEngine.Object.FindObjectsOfType<AudioSource>())
                 if (a.Plays > 0) Console.WriteLine("  Sound " + (a.GetComponent<Part>() != null ? a.GetComponent<Part>().vessel.vesselName + " " : "") + a.gameObject.name + ": " + (a.clip != null ? a.clip.name : "none")
                     + (a.isPlaying ? " playing" : a.Paused ? " paused" : " played") + ", volume " + a.volume.ToString("F2")
@@ -80,10 +79,11 @@ namespace NaturalWeather.Example
   open=page                  open the settings page's window (its panel: the weather here, launch, city)
   city=NAME                  a city typed in an earlier game: its weather is fetched (README: the
                              weather server and NATURAL_WEATHER_WEB) and held round the space centre
-  with=FAR,MFI,Breeze,Atmosphere,EVE,Ocean,Scatterer
+  with=FAR,MFI,Breeze,Light,Atmosphere,EVE,Ocean,Scatterer
                              other mods loaded with it (stand-ins): FAR (with ModularFlightIntegrator),
-                             ModularFlightIntegrator alone, another mod's wind through it, the
-                             volumetric clouds, EVE's clouds, the sea's waves, Scatterer's air
+                             ModularFlightIntegrator alone, another mod's wind through it, Natural
+                             Light's sun dimmed by the cloud, the volumetric clouds, EVE's clouds, the
+                             sea's waves, Scatterer's air
   KEY=VALUE                  any setting of the page ""Natural Weather"" by its key, e.g. weather=6
                              (0 as it comes, 1 clear, ... 5 rain, 6 storm, ...), often=1, wind=2";
     }

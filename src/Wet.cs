@@ -336,6 +336,7 @@ namespace NaturalWeather
                 + Mathf.RoundToInt(100f * Glass) + "% of it under water), air past the glass "
                 + airSaid.ToString("F1") + " m/s"
                 + (leeSaid > 0.05f ? " (" + Mathf.RoundToInt(100f * leeSaid) + "% in the camera's lee)" : "")
+                + "; " + thrown.Says()
                 + (shader == null && tried ? " (not drawn: " + why + ")" : "");
 
             bool wanted = glass > 0.5f || ground > 0.02f;

@@ -51,6 +51,7 @@ public static class Game
         if (scene == GameScenes.FLIGHT)
         {
             new GameObject("CameraManager").AddComponent<CameraManager>();
+            new GameObject("FlightDriver").AddComponent<FlightDriver>();
             FlightCamera.Create();
         }
         else if (scene == GameScenes.SPACECENTER)

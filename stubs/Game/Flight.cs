@@ -357,10 +357,12 @@ public static class FloatingOrigin
     public static void UnregisterParticleSystem(ParticleSystem ps) { ParticleSystems.Remove(ps); }
 }
 
-// The pause: stops the clock and tells the game.
-public static class FlightDriver
+// The pause: stops the clock and tells the game. In flight, Escape pauses and the next Escape goes on.
+public class FlightDriver : MonoBehaviour
 {
     public static bool Pause { get; private set; }
+
+    void Update() { if (Input.GetKeyDown(KeyCode.Escape)) SetPause(!Pause); }
 
     public static void SetPause(bool pause)
     {

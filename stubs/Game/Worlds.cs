@@ -91,6 +91,12 @@ public static class Worlds
             leg.halfSize = 0.3f;
             leg.AddModule<ModuleWheelBase>().wheelType = WheelType.LEG;
         }
+        // A light part with its lamp on, a spotlight of 20 m.
+        var lamp = new GameObject("Light");
+        lamp.transform.SetParent(v.AddPart("spotLight1", "Illuminator", new Vector3(0, 0.4f, 0.8f), 0.015f).transform, false);
+        Light light = lamp.AddComponent<Light>();
+        light.type = LightType.Spot;
+        light.range = 20f;
         Vector3d up = body.GetRelSurfaceNVector(lat, lon);
         Vector3d east = (body.GetRelSurfaceNVector(lat, lon + 1e-4) - up).normalized, north = Vector3d.Cross(east, up);
         double h = heading * Math.PI / 180;

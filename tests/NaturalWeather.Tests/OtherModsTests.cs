@@ -53,6 +53,13 @@ namespace NaturalWeather.Tests
         }
 
         [Fact]
+        public void NaturalLightDimsTheSunUnderCloudUnlessTheToggleIsOff()
+        {
+            Assert.True(Number(Example("with=Light", "weather=4", "seconds=4"), @"the sun's light ([\d.]+) of its full") < 0.5f);
+            Assert.Contains("Natural Light: the sun's light 1 of its full", Example("with=Light", "weather=4", "light=false", "seconds=4"));
+        }
+
+        [Fact]
         public void HisSkyTakesTheVolumetricCloudsAndQuietsTheirRain()
         {
             string o = Example("with=Atmosphere", "clouds=false", "seconds=4");

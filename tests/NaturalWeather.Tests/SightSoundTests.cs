@@ -37,7 +37,6 @@ namespace NaturalWeather.Tests
             Assert.Equal("", Rain.Report);
 
             Fly(5);
-            new GameObject("lamp").AddComponent<Light>().transform.position = (Vector3)Player.Craft.CoMD;
             Player.Run(2);
             var drops = Named<ParticleSystem>("drops");
             Assert.True(drops.emission.rateOverTime.constant > 100f && drops.particleCount > 100);
@@ -47,10 +46,10 @@ namespace NaturalWeather.Tests
             Assert.Equal("Raining here, in the light of 1 lamp.", Rain.Report);
             var hiss = Named<AudioSource>("NaturalWeather rain sound");
             Assert.True(hiss.isPlaying && hiss.volume > 0.05f && hiss.clip.name == "rain");
-            FlightDriver.SetPause(true);
+            Input.Press(KeyCode.Escape);   // the game's pause
             Frames.Step();
             Assert.True(hiss.Paused);
-            FlightDriver.SetPause(false);
+            Input.Press(KeyCode.Escape);
             Frames.Step();
             Assert.True(hiss.isPlaying);
             Player.Set("splashes", "false");
@@ -60,7 +59,7 @@ namespace NaturalWeather.Tests
             Fly(8);
             Player.Run(2);
             Assert.True(Named<ParticleSystem>("flakes").emission.rateOverTime.constant > 100f);
-            Assert.Equal("Snowing here.", Rain.Report);
+            Assert.Equal("Snowing here, in the light of 1 lamp.", Rain.Report);
             Assert.Empty(Player.Errors);
         }
 
