@@ -75,7 +75,8 @@ namespace NaturalWeather.Example
   speed= heading=            its speed over the ground (m/s) and heading (degrees, 90 = east)
   warp=N                     time warp rate (1, 5, 10, 50, 100, 1000, ...)
   pass=N                     another craft comes by at N m/s, 300 m over the camera
-  press=KEY@s click=Label@s  a key pressed (e.g. Y: the weather centre) or a button clicked at a time
+  press=KEY@s click=Label@s  a key pressed (e.g. Y: the weather centre; Escape: pause in flight) or a
+                             button clicked at a time
   open=page                  open the settings page's window (its panel: the weather here, launch, city)
   city=NAME                  a city typed in an earlier game: its weather is fetched (README: the
                              weather server and NATURAL_WEATHER_WEB) and held round the space centre
