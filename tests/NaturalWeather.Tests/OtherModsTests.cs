@@ -13,7 +13,7 @@ namespace NaturalWeather.Tests
     // in a process of its own, with the mod's argument; its last lines say what the plug-in made of it.
     public class OtherModsTests
     {
-        static string Example(params string[] args)
+        internal static string Example(params string[] args)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add("exec");

@@ -40,5 +40,15 @@ namespace NaturalWeather.Tests
             Assert.Matches(", wind ", Player.Status);
             Assert.Empty(Player.Errors);
         }
+
+        // Issue 17: a place and time have the same weather in every start of the game (a world's seed
+        // is its name's), so a saved game finds its weather again.
+        [Fact]
+        public void TheSameArgumentsGiveTheSameWeatherInAnotherStart()
+        {
+            string Lines(string output) => string.Join("\n", output.Split('\n').Where(l => l.StartsWith("[")));
+            string[] args = { "often=1", "lat=-10", "lon=-92", "seconds=20" };
+            Assert.Equal(Lines(OtherModsTests.Example(args)), Lines(OtherModsTests.Example(args)));
+        }
     }
 }
