@@ -182,7 +182,7 @@ namespace NaturalWeather
         void OnDestroy()
         {
             Release();
-            foreach (var voice in voices) if (voice != null) Destroy(voice.gameObject);
+            foreach (var voice in voices) if (voice != null) { if (voice.clip != null && voice.clip.name == "Natural Weather boom") Destroy(voice.clip); Destroy(voice.gameObject); }
             voices.Clear();
         }
         void Boom(Vessel v, Vector3 going, Vector3 rel, Vector3 toCam, float far, float c, float pressureKpa)

@@ -56,9 +56,9 @@ namespace NaturalWeather
 
         public static void Set(string name)
         {
-            // Null becomes empty, and the same name again changes nothing.
+            // Null becomes empty, and the same name again is fetched again at once.
             name = (name ?? "").Trim();
-            if (name == Typed) return;
+            if (name == Typed) { nextFetch = 0; return; }
             Typed = name;
             // A new name needs a new lookup of where it is.
             found = false;
@@ -109,8 +109,8 @@ namespace NaturalWeather
                         busy = false; yield break;
                     }
                     string text = req.downloadHandler.text;
-                    // An unknown place is not asked again until the name changes, since only Set
-                    // resets nextFetch.
+                    // An unknown place is not asked again until the name changes or Again is
+                    // pressed, since only Set resets nextFetch.
                     if (!Number(text, "latitude", out lat) || !Number(text, "longitude", out lon))
                     {
                         Words = "Open-Meteo knows no city called \"" + asked + "\". Try its name in English, or a nearby larger town.";

@@ -38,6 +38,7 @@ namespace NaturalWeather
         private bool nextAny;
         private bool nextSettled;
         private double nextFor;
+        private CelestialBody nextBody;
         private bool settled = true;
         private int nextStride = 1;
         /// <summary>
@@ -109,6 +110,8 @@ namespace NaturalWeather
                     LowestBase = nextBase;
                     HighCloud = nextHigh;
                     AnyCloud = nextAny;
+                    // The pictures are of the body the map was made for, which may be the one before.
+                    Body = nextBody;
                     MadeFor = nextFor;
                     Took = nextTook;
                     settled = nextSettled;
@@ -121,7 +124,7 @@ namespace NaturalWeather
                 working = null;
             }
             bool replaced = body != Body;
-            if (replaced) { Body = body; MadeFor = Double.NaN; }
+            if (replaced) MadeFor = Double.NaN;
             float frame = Time.realtimeSinceStartup - askedAt;
             // Only one make at a time. A map that was made before the cloud source settled is
             // remade once it has, at most once a second.
@@ -248,7 +251,7 @@ namespace NaturalWeather
             // The cover-weighted mean of the high layers' middle heights. Covers 0.5 and 1 at
             // 7500–8500 give 8000; with none, 8000.
             nextHigh = highN > 0.01f ? highW / highN : 8000f;
-            nextSettled = settled; nextFor = ut;
+            nextSettled = settled; nextFor = ut; nextBody = body;
             nextTook = (float)timer.Elapsed.TotalSeconds;
             nextStride = stride;
         }

@@ -163,8 +163,8 @@ namespace NaturalWeather
         {
             if (holder != null) Destroy(holder);
 
-            // The material was made here, so it is not freed along with the holder.
-            if (mat != null) Destroy(mat);
+            // The material and its grain were made here, so they are not freed along with the holder.
+            if (mat != null) { Destroy(mat.mainTexture); Destroy(mat); }
         }
 
         void LateUpdate()

@@ -951,7 +951,7 @@ namespace NaturalWeather
                 Drop d = drops[n];
                 snows = snows || d.Snow > 0.01f || d.Ice > 0.01f;
 
-                float radius = FootOf(in d) * 1.04f * (1f + 0.25f * d.Flat);
+                float radius = FootOf(in d) * 1.04f;
 
                 // a running drop is stretched along its motion and by what the shutter sweeps
                 float speed = Mathf.Sqrt(d.Vx * d.Vx + d.Vy * d.Vy);

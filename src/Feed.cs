@@ -22,7 +22,7 @@ namespace NaturalWeather
             // Dampness is handed over only when the installed version exposes a Damp field beside
             // Wind.
             if (!tried) { tried = true; there = Installed(); damp = there && Has("Damp"); }
-            if (!there) { Report = ""; return; }
+            if (!there) return;
             bool want = Weather.On && Weather.Smoke;
             // Start can be called repeatedly; it only acts when the wanted state differs from the
             // current one.
@@ -30,8 +30,9 @@ namespace NaturalWeather
             try
             {
                 if (want) Hook.Set(); else Hook.Clear();
-                if (damp) { if (want) Hook.SetDamp(); else Hook.ClearDamp(); }
+                // Kept before the dampness is handed over, so Stop takes the wind back even if that fails.
                 hooked = want;
+                if (damp) { if (want) Hook.SetDamp(); else Hook.ClearDamp(); }
                 Report = want ? "Smoke drifts in the weather's wind." : "";
             }
             catch (Exception e)

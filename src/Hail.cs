@@ -236,8 +236,8 @@ namespace NaturalWeather {
 
             ParticleSystem.LimitVelocityOverLifetimeModule limit = ps.limitVelocityOverLifetime;
             // The pull speeds each stone up, and the limit with full dampening holds its speed
-            // near 1.05 times its fall.
-            limit.limit = fall * 1.05f;
+            // near 1.05 times its speed in the wind.
+            limit.limit = world.magnitude * 1.05f;
 
             // Emitted by hand at a rate that grows with the amount and keeps
             // the box filled whatever the lifetime, at most 400 a frame.

@@ -87,15 +87,17 @@ namespace NaturalWeather {
             if (alt > deck.Top + 5000d) return;
 
             // A 1100 m cell on a 600 km radius is about 0.105° of latitude; longitude cells widen
-            // by 1/cos(lat) to stay near 1100 m, with the cosine floored at 0.2 so near the poles
-            // they stop widening.
-            double db = Square / body.Radius * (180 / Math.PI), dl = db / Math.Max(0.2, Math.Cos(lat * Math.PI / 180));
-            long i = (long)Math.Floor(lat / db), j = (long)Math.Floor(lon / dl);
+            // by 1/cos(lat) of their own row to stay near 1100 m, with the cosine floored at 0.2 so
+            // near the poles they stop widening.
+            double db = Square / body.Radius * (180 / Math.PI);
+            long i = (long)Math.Floor(lat / db);
             // Cover 0.25 keeps a cell whose hash is under 0.4; the share is clamped to 0.08 to
             // 0.85.
             float keep = Mathf.Clamp(deck.Cover * 1.6f, 0.08f, 0.85f);
             // A 7 × 7 block of 49 cells around the camera's own.
             for (long a = i - 3; a <= i + 3; a++) {
+                double dl = db / Math.Max(0.2, Math.Cos((a + 0.5) * db * Math.PI / 180));
+                long j = (long)Math.Floor(lon / dl);
                 for (long b = j - 3; b <= j + 3; b++) {
                     uint h = Mixed(a, b, 77);
                     if (((h & 0xffffu) / 65535f) > keep) continue;

@@ -60,6 +60,7 @@ namespace NaturalWeather
         /// Below zero until the first flash within camera reach has been measured.
         /// </summary>
         float nearestKm = -1f;
+        float nearestAt;                  // when the nearest was seen, real time
         float strikeCheck;
         bool sasWas;
         Vessel sasOf;
@@ -301,9 +302,10 @@ namespace NaturalWeather
             if (cam == null || f.Body == null) return;
             Vector3d foot = f.Body.GetWorldSurfacePosition(f.Latitude, f.Longitude, f.Bottom);
             float dist = (float)((Vector3d)cam.transform.position - foot).magnitude;
-            // The new distance replaces the nearest if it is nearer or if this is the only flash
-            // counted, so a stale near value does not outlive its minute.
-            nearestKm = nearestKm < 0 || dist / 1000f < nearestKm || lately.Count <= 1 ? dist / 1000f : nearestKm;
+            // The new distance replaces the nearest if it is nearer or if the nearest was seen over
+            // a minute ago, so a stale near value does not outlive its minute.
+            if (nearestKm < 0 || dist / 1000f < nearestKm || Time.realtimeSinceStartup - nearestAt > 60f)
+            { nearestKm = dist / 1000f; nearestAt = Time.realtimeSinceStartup; }
             // Beyond 80 km nothing is drawn, lit or heard.
             if (dist > 80000f) return;
 
@@ -346,7 +348,8 @@ namespace NaturalWeather
                 b.Mesh.MarkDynamic();
                 b.Go.AddComponent<MeshFilter>().sharedMesh = b.Mesh;
                 MeshRenderer r = b.Go.AddComponent<MeshRenderer>();
-                r.sharedMaterials = new Material[] { glow, core };
+                b.Glow = new Material(glow); b.Core = new Material(core);
+                r.sharedMaterials = new Material[] { b.Glow, b.Core };
                 r.shadowCastingMode = ShadowCastingMode.Off;
                 r.receiveShadows = false;
                 b.Renderer = r;
@@ -439,6 +442,8 @@ namespace NaturalWeather
             public GameObject Go;
             public Mesh Mesh;
             public MeshRenderer Renderer;
+            // Its own copies of the glow and core, tinted to its own brightness.
+            public Material Glow, Core;
             public bool Drawn;
             public float Distance;
             public bool Front;

@@ -166,7 +166,7 @@ namespace NaturalWeather
             float light = Weather.Times(Weather.BoltBright) * lightGain * (raw ? day : Mathf.Pow(day, 1 / 2.2f));
             bool can = !lightDark && Weather.Flashes;
             litNow = can && lightFor > 0.01f ? env2 * lite : 0;
-            litFrom = lightDir; litRound = lightRound; SayLight();
+            litFrom = lightDir; litRound = lightRound;
             // Mode 4: the even light comes from the strongest stroke all round, and one chosen
             // bolt gets the real lamp.
             if (lightAs == 4)
@@ -177,6 +177,8 @@ namespace NaturalWeather
                 Lamped(can ? under : null, lampFrom * light, cam);
             }
             else { if (lightAs != 3) litNow = 0; Lamped(null, 0, cam); }
+            // Keystone is told the light as the mode leaves it.
+            SayLight();
 
             if (flashLight != null)
             {
@@ -344,10 +346,10 @@ namespace NaturalWeather
             b.Mesh.SetTriangles(tris1, 1);
             b.Mesh.RecalculateBounds();
 
-            // Brightness set on the shared materials.
+            // Brightness set on the bolt's own materials.
             float br = Mathf.Clamp(env, 0, 4) * Weather.Times(Weather.BoltBright);
-            core.SetColor("_TintColor", new Color(0.475f * br * coreBright, 0.495f * br * coreBright, 0.535f * br * coreBright, 0.5f));
-            glow.SetColor("_TintColor", new Color(0.33f * br * glowBright, 0.37f * br * glowBright, 0.54f * br * glowBright, 0.5f));
+            b.Core.SetColor("_TintColor", new Color(0.475f * br * coreBright, 0.495f * br * coreBright, 0.535f * br * coreBright, 0.5f));
+            b.Glow.SetColor("_TintColor", new Color(0.33f * br * glowBright, 0.37f * br * glowBright, 0.54f * br * glowBright, 0.5f));
         }
 
         // The side vector at a bend: along the bisector, lengthened to keep the width, unless the bend is too sharp.
@@ -372,8 +374,8 @@ namespace NaturalWeather
                 if (!b.Drawn || !b.Front || b.Mesh == null) continue;
                 // Translation only, as the mesh already carries the orientation.
                 Matrix4x4 m = Matrix4x4.Translate(b.Origin);
-                draw.DrawMesh(b.Mesh, m, glow, 0);
-                draw.DrawMesh(b.Mesh, m, core, 1);
+                draw.DrawMesh(b.Mesh, m, b.Glow, 0);
+                draw.DrawMesh(b.Mesh, m, b.Core, 1);
             }
         }
 
@@ -408,6 +410,8 @@ namespace NaturalWeather
         {
             if (b.Go != null) Destroy(b.Go);
             if (b.Mesh != null) Destroy(b.Mesh);
+            if (b.Glow != null) Destroy(b.Glow);
+            if (b.Core != null) Destroy(b.Core);
         }
 
         private static Texture2D Soft()

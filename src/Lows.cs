@@ -53,7 +53,7 @@ namespace NaturalWeather
                         return kept[i].List;
             // Built outside the lock so a slow Make does not hold up other lookups; two callers
             // missing at once may each build and store an entry.
-            Kept k = new Kept { W = w, T = t, Often = often, Pace = pace, List = Make(w, t * 5.0) };
+            Kept k = new Kept { W = w, T = t, Often = often, Pace = pace, List = Make(w, t * 5.0, often, pace) };
             lock (locker)
             {
                 // Four slots reused in turn, so the oldest entry is overwritten; keptNext is only
@@ -81,16 +81,16 @@ namespace NaturalWeather
             return c.Wester > 0.5f && c.Wet >= 0.5f && c.Water > 0 && c.Bands <= 0 && c.Deck <= 0.5f && w.Spin > 0;
         }
 
-        static List<Low> Make(World w, double ut)
+        static List<Low> Make(World w, double ut, float often, float pace)
         {
             Climate c = w.Climate;
             if (!Has(w)) return none;
             List<Low> L = new List<Low> { };
             // The pace stretches every life; two sides times four tracks.
-            double pace = Model.Pace <= 0.05f ? 0.05f : Model.Pace;
+            double paced = pace <= 0.05f ? 0.05f : pace;
             // Pace is floored at 0.05, so the period is at most 50400 / 0.05 = 1,008,000; at pace
             // 1 it is 50400.
-            double period = Life / pace;
+            double period = Life / paced;
             double reach = Reach(w);
             for (int side = 0; side < 2; side++) for (int track = 0; track < Tracks; track++)
             {
@@ -108,7 +108,7 @@ namespace NaturalWeather
                     // bits matter as a hash key.
                     uint h = Noise.Hash(tr ^ (uint)(i * -1640531527));
                     // Only some start, more of them the higher Often is.
-                    if (Noise.Unit(Noise.Hash(h ^ 3u)) > 0.5f + 0.9f * Model.Often) continue;
+                    if (Noise.Unit(Noise.Hash(h ^ 3u)) > 0.5f + 0.9f * often) continue;
                     double t0 = off + i * every;
                     // Its life, 0.8-1.25 of the period.
                     double len = period * (0.8 + 0.45 * Noise.Unit(Noise.Hash(h ^ 4u)));

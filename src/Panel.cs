@@ -139,11 +139,14 @@ namespace NaturalWeather
                 // The button is drawn before enter is tested, so it is laid out on every event;
                 // with enter tested first, a key or click event would skip it and the controls
                 // would not match between layout and draw passes.
-                if (GUILayout.Button((typing != null && typing.Trim() != City.Typed) ? "Use" : "Again", GUILayout.Width(56)) || enter)
+                bool again = GUILayout.Button((typing != null && typing.Trim() != City.Typed) ? "Use" : "Again", GUILayout.Width(56));
+                if (again || enter)
                 {
                     // Focus is dropped, so next frame the box reads from City again.
                     GUIUtility.keyboardControl = 0;
                     if (typing != null && typing.Trim() != City.Typed) City.Set(typing);
+                    // Again, with the name unchanged, fetches its weather once more.
+                    else if (again) City.Set(City.Typed);
                     typing = null;
                 }
                 if (City.Typed.Length > 0 && GUILayout.Button("Forget", GUILayout.Width(60)))

@@ -157,7 +157,7 @@ namespace NaturalWeather
             double alt = body.GetAltitude(world);
             Axes(body, world, out Vector3d east, out Vector3d north, out Vector3d up);
             Keystone.WeatherShade target = ShadeAt(World.Of(body), lat, lon, alt,
-                (float)Vector3d.Dot(toSun, east), (float)Vector3d.Dot(toSun, north), (float)Vector3d.Dot(toSun, up), ut);
+                (float)Vector3d.Dot(way, east), (float)Vector3d.Dot(way, north), (float)Vector3d.Dot(way, up), ut);
             // Where a recent answer is near, ease from it to the new one;
             // elsewhere take the new one at once.
             Keystone.WeatherShade now2 = free >= 0 && !TestSteps ? Eased(shades[free], now) : target;

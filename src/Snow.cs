@@ -24,6 +24,8 @@ namespace NaturalWeather
             Camera.onPreCull -= BeforeCamera;
             Off(near);
             Off(far);
+            if (near.Mat != null) Destroy(near.Mat);
+            if (far.Mat != null) Destroy(far.Mat);
         }
 
         // What the ground under the camera has: the depth of snow lying there, centimetres,

@@ -428,7 +428,7 @@ internal static class Sounding
 		s.Append("; <b>freezing level</b> ").Append(m.Freeze > 0f ? (m.Freeze / 1000f).ToString("F1") + " km" : "at the ground").Append(".");
 		float icelo = -1f, icehi = -1f;
 		foreach (var l in m.Levels) { if (l.Ice) { if (icelo < 0f) { icelo = l.Z; } icehi = l.Z; } }
-		if (icelo > 0f) { s.Append("\n<color=#a8d8ff><b>Icing</b> in cloud from ").Append((icelo / 1000f).ToString("F1")).Append(" to ").Append((icehi / 1000f).ToString("F1")).Append(" km (between 0 and -20 °C).</color>"); }
+		if (icelo >= 0f) { s.Append("\n<color=#a8d8ff><b>Icing</b> in cloud from ").Append((icelo / 1000f).ToString("F1")).Append(" to ").Append((icehi / 1000f).ToString("F1")).Append(" km (between 0 and -20 °C).</color>"); }
 		if (m.JetSpeed > 1f)
 		{
 			s.Append("\n<b>Jet stream</b> at ").Append((m.JetH / 1000f).ToString("F0")).Append(" km, ").Append(Mathf.RoundToInt(m.JetSpeed)).Append(" m/s from ").Append(Mathf.RoundToInt(m.JetFrom).ToString("000")).Append("°.");

@@ -183,7 +183,7 @@ namespace NaturalWeather
                 {
                     // The cold pushing the warm up off the surface.
                     float o = Mathf.Clamp01((s.Wound - 0.45f) / 0.4f);
-                    var front = new Front { Kind = FrontKind.Occluded, Low = s.Id, Strength = s.Now, Side = 1 };
+                    var front = new Front { Kind = FrontKind.Occluded, Low = s.Id, Strength = s.Now, Side = s.Pole };
                     int n = 8;
                     for (int i = 0; i <= n; i++)
                         front.Points.Add(Place(w, s, Vector2.Lerp(Vector2.zero, tip, i / (float)n) * (0.4f + 0.6f * o)));

@@ -275,6 +275,7 @@ namespace NaturalWeather
                 for (int back = 10; back >= 1; back--)
                     Carry(ref Ground, ref Puddles, RainAt(w, camLat, camLon, ut - back * 120d), 120d);
                 body = b.bodyName;
+                at = double.NaN;
             }
             Keystone.WeatherHere here = Model.Here(w, camLat, camLon, ut);
             float rain = here.Rain * Mathf.Clamp01(1f - here.Snow - here.Pellets);

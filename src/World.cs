@@ -294,6 +294,8 @@ namespace NaturalWeather {
     /// <summary>The height at which the air freezes along a latitude.
     /// Zero where the ground is frozen already.</summary>
     public float Freezing(double lat) {
+      // Airless worlds, and worlds not yet kept, freeze where the same lapse rate reaches 273.15 K.
+      if (temps == null) return (float)((288 - 273.15) / 0.0065);
       float warm = Temperature(lat, 0);
       if (warm <= 273.15f) return 0;
       for (int x = 1; x < TempHeights; x++) {
