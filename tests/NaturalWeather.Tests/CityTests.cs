@@ -56,6 +56,13 @@ namespace NaturalWeather.Tests
                 h = AtCentre();
                 Assert.NotEqual(1 - Math.Exp(-2.6 / 8), h.Rain, 3);
                 Assert.True(Math.Abs(h.Temperature - (273.15 + 11.4)) > 0.1, "still London's temperature");
+
+                // Issue 22: the button reads Again with the name unchanged, and fetches its weather once more.
+                var asked = new StringWriter();
+                server.Log = asked;
+                Player.Click("Again");
+                Player.Run(2);
+                Assert.Contains("/v1/forecast?", asked.ToString());
                 Assert.Empty(Player.Errors);
             });
         }

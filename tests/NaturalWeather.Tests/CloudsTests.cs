@@ -57,6 +57,18 @@ namespace NaturalWeather.Tests
             Assert.Equal(1f, Clouds.SunThrough);
             Assert.Empty(cam.GetCommandBuffers(CameraEvent.AfterForwardOpaque).Where(b => b.name == "Natural Weather: clouds"));
             Assert.False(his.forceRenderingOff);
+
+            // Issue 22: a map asked for another world while the last world's is still being made.
+            var map = new CloudMap();
+            double ut = Planetarium.GetUniversalTime();
+            map.Update(kerbin, ut, 0, 0, 3, true);
+            // Kerbin's pictures, once taken up, are not said to be Duna's...
+            for (int i = 0; i < 3000 && map.Made == 0; i++) { Assert.False(map.Update(Worlds.Duna, ut, 0, 0, 3, false)); Thread.Sleep(10); }
+            Assert.Same(kerbin, map.Body);
+            // ...and Duna's are made next.
+            for (int i = 0; i < 3000 && !map.Update(Worlds.Duna, ut, 0, 0, 3, false); i++) Thread.Sleep(10);
+            Assert.Same(Worlds.Duna, map.Body);
+            Assert.Equal(2, map.Made);
             Assert.Empty(Player.Errors);
         }
     }

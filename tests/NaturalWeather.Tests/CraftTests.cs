@@ -90,6 +90,16 @@ namespace NaturalWeather.Tests
             Assert.True((bool)report["wind_moves_craft"]);
             foreach (string key in "sky temperature_c clouds wind_10m wind_at_craft wind_on_craft_now airspeed_ms wind_aloft".Split(' '))
                 Assert.True(report.ContainsKey(key), "no " + key);
+            // Issue 22: the light toward the sun as it stands, its distance and all, is the light toward its way
+            // (1 km up where the sun is high).
+            Vector3d at = b.position + (Worlds.Sun.position - b.position).normalized * (b.Radius + 1000), toSun = Worlds.Sun.position - at;
+            Provider.Axes(b, at, out Vector3d east, out Vector3d north, out Vector3d up);
+            Vector3d way = toSun.normalized;
+            Keystone.WeatherShade shade = Keystone.Weather.Shade(b, at, toSun, ut), meant = Provider.ShadeAt(World.Of(b),
+                b.GetLatitude(at, false), b.GetLongitude(at, false), b.GetAltitude(at),
+                (float)Vector3d.Dot(way, east), (float)Vector3d.Dot(way, north), (float)Vector3d.Dot(way, up), ut);
+            Assert.Equal((meant.Sun, meant.Sky, meant.Grey), (shade.Sun, shade.Sky, shade.Grey));
+            Provider.Last = Keystone.WeatherShade.Clear;   // as no one had asked: the rainbow reads the last shade
 
             Player.Set("on", "false");
             Frames.Step();
@@ -147,6 +157,15 @@ namespace NaturalWeather.Tests
         public void LargeHailBreaksExtendedPanels()
         {
             Player.BootForTests();
+            // Issue 22: ice pellets in a wind stronger than their fall keep most of the drift they start with.
+            Player.Scene("flight", "weather=12", "wind=2");
+            Player.Run(2);
+            var pellets = Frames.Objects.Last(g => g != null && g.name == "pellets").GetComponent<ParticleSystem>();
+            var all = new ParticleSystem.Particle[pellets.particleCount];
+            Vector3 up = (Vector3)(Player.Craft.CoMD - Player.Craft.mainBody.position).normalized;
+            float[] drift = all.Take(pellets.GetParticles(all)).Select(p => (p.velocity - up * Vector3.Dot(p.velocity, up)).magnitude).ToArray();
+            Assert.True(drift.Max() > 12f && drift.Average() > 0.5f * drift.Max(), drift.Average() + " of " + drift.Max() + " m/s");
+
             Player.Scene("flight", "weather=13");
             // Where the hailstorm's stones are 20 mm or more now: the hail core of a storm cell within
             // 200 km of the pad, the strongest first.

@@ -129,6 +129,19 @@ namespace NaturalWeather.Tests
             Assert.True(played.Any(d => d > 5000f && d < 6600f), "thunder from " + string.Join(", ", played) + " m");
             Player.Run(2);
             Assert.True(craft.ActionGroups[KSPActionGroup.SAS]);
+
+            // Issue 22: other mods are told the light as the even light of mode 4 gives it; two strikes
+            // a few frames apart are drawn in one frame, each at its own brightness.
+            Assert.Equal(0.5f, Keystone.Weather.FlashLightRound);
+            Lightning lightning = WeatherDriver.Instance.GetComponent<Lightning>();
+            lightning.StrikeNow();
+            Frames.Step(); Frames.Step();
+            lightning.StrikeNow();
+            Frames.Step();
+            Color[] tints = Frames.Objects.Where(g => g != null && g.name == "NaturalWeather bolt" && g.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0)
+                .Select(g => g.GetComponent<MeshRenderer>().sharedMaterials[1].GetColor("_TintColor")).ToArray();
+            Assert.Equal(2, tints.Length);
+            Assert.NotEqual(tints[0], tints[1]);
             Assert.Empty(Player.Errors);
         }
 
@@ -191,10 +204,19 @@ namespace NaturalWeather.Tests
             Assert.Contains(VolumetricExplosions.Sources.Burned, e => e.kind == (int)VolumetricExplosions.ExhaustKind.Streamer);
 
             Fly(2, "cloudheaps=true");   // fair weather held, to find where its heaps stand
-            Fly(2, Heaped().Concat(new[] { "cloudheaps=true" }).ToArray());
+            string[] at = Heaped();
+            Fly(2, at.Concat(new[] { "cloudheaps=true" }).ToArray());
             Player.Run(1);
             Assert.Matches(@"^\d heaps? near you", Heaps.Report);
             Assert.Contains(VolumetricExplosions.Sources.Burned, e => e.kind == (int)VolumetricExplosions.ExhaustKind.Thermal);
+
+            // Issue 22: the heaps stand where they stood when the camera is 200 m further north.
+            var stood = Heaps.Now.ToDictionary(h => h.key, h => (h.lat, h.lon));
+            double north = double.Parse(at[0].Substring(4), CultureInfo.InvariantCulture) + 0.02;
+            Fly(2, "lat=" + north.ToString(CultureInfo.InvariantCulture), at[1], "cloudheaps=true");
+            Player.Run(1);
+            Assert.Contains(Heaps.Now, h => stood.ContainsKey(h.key));
+            foreach (var h in Heaps.Now.Where(h => stood.ContainsKey(h.key))) Assert.Equal(stood[h.key], (h.lat, h.lon));
             Assert.Empty(Player.Errors);
         }
     }
