@@ -160,9 +160,9 @@ namespace NaturalWeather.Tests
             // Issue 22: ice pellets in a wind stronger than their fall keep most of the drift they start with.
             Player.Scene("flight", "weather=12", "wind=2");
             Player.Run(2);
-            var pellets = Frames.Objects.Last(g => g != null && g.name == "pellets").GetComponent<ParticleSystem>();
+            var pellets = SightSoundTests.Named<ParticleSystem>("pellets");
             var all = new ParticleSystem.Particle[pellets.particleCount];
-            Vector3 up = (Vector3)(Player.Craft.CoMD - Player.Craft.mainBody.position).normalized;
+            Vector3 up = SightSoundTests.Up;
             float[] drift = all.Take(pellets.GetParticles(all)).Select(p => (p.velocity - up * Vector3.Dot(p.velocity, up)).magnitude).ToArray();
             Assert.True(drift.Max() > 12f && drift.Average() > 0.5f * drift.Max(), drift.Average() + " of " + drift.Max() + " m/s");
 

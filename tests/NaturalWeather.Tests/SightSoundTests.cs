@@ -23,10 +23,10 @@ namespace NaturalWeather.Tests
         static string Lon(CelestialBody body, double hour) =>
             "lon=" + (body.GetLongitude(Worlds.Sun.position) + hour).ToString(CultureInfo.InvariantCulture);
 
-        static T Named<T>(string name) where T : Component =>
+        internal static T Named<T>(string name) where T : Component =>
             Frames.Objects.LastOrDefault(g => g != null && g.name == name)?.GetComponent<T>();
 
-        static Vector3 Up => (Vector3)(Player.Craft.CoMD - Player.Craft.mainBody.position).normalized;
+        internal static Vector3 Up => (Vector3)(Player.Craft.CoMD - Player.Craft.mainBody.position).normalized;
 
         [Fact]
         public void RainAndSnowFallWithTheWeatherAndTheirSoundsHushInPause()
