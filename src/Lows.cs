@@ -85,7 +85,7 @@ namespace NaturalWeather
         {
             Climate c = w.Climate;
             if (!Has(w)) return none;
-            List<Low> L = new List<Low> { };
+            List<Low> lows = new List<Low>();
             // The pace stretches every life; two sides times four tracks.
             double paced = pace <= 0.05f ? 0.05f : pace;
             // Pace is floored at 0.05, so the period is at most 50400 / 0.05 = 1,008,000; at pace
@@ -116,22 +116,22 @@ namespace NaturalWeather
                     if (age < 0 || age > len) continue;
                     float phase = (float)(age / len);
                     // Born at 36-50 degrees, anywhere in longitude.
-                    double trk = 36 + 14 * Noise.Unit(Noise.Hash(h ^ 5u));
-                    double lng = 360.0 * Noise.Unit(Noise.Hash(h ^ 6u)) - 180;
+                    double bornLat = 36 + 14 * Noise.Unit(Noise.Hash(h ^ 5u));
+                    double bornLon = 360.0 * Noise.Unit(Noise.Hash(h ^ 6u)) - 180;
                     // Drifting nine degrees poleward over its life.
-                    double dlat = trk + 9 * phase;
+                    double lat = bornLat + 9 * phase;
                     // Carried at 1.5-2.2 times the westerlies.
                     float speed = (float)((1.5 + 0.7 * Noise.Unit(Noise.Hash(h ^ 7u))) * c.Wester);
                     // East along its latitude for its age.
-                    double dlon = lng + speed * age / (w.Radius * Math.Max(0.25, Math.Cos((trk + 4.5 * phase) * Deg))) / Deg;
+                    double lon = bornLon + speed * age / (w.Radius * Math.Max(0.25, Math.Cos((bornLat + 4.5 * phase) * Deg))) / Deg;
                     // Wraps into -180..180; % keeps the dividend's sign, hence the second +360.
                     // -190 becomes -10, then 350, then 170.
-                    dlon = ((dlon + 180) % 360 + 360) % 360 - 180;
-                    L.Add(new Low
+                    lon = ((lon + 180) % 360 + 360) % 360 - 180;
+                    lows.Add(new Low
                     {
                         Id = (int)(h & 0x7fffffff),
-                        Lat = side == 0 ? dlat : -dlat,
-                        Lon = dlon,
+                        Lat = side == 0 ? lat : -lat,
+                        Lon = lon,
                         Pole = side == 0 ? 1f : -1f,
                         Size = (float)(reach * (0.6 + 0.25 * Noise.Unit(Noise.Hash(h ^ 8u)))
                                        * (0.7 + 0.4 * Noise.Smooth(0, 0.45f, phase))),
@@ -142,7 +142,7 @@ namespace NaturalWeather
                     });
                 }
             }
-            return L;
+            return lows;
         }
 
         // One low as the climate of one point gives.
@@ -201,20 +201,20 @@ namespace NaturalWeather
                 // Half-turns along the spiral. At f = 1 the ring sits at 0.7 sizes, 0.32 wide, at
                 // 0.875 strength.
                 float f = (tg - -0.35f) / (float)Math.PI;
-                float hx = 1.2f - 0.5f * f, by = Math.Max(0.45f - 0.13f * f, 0.08f);
-                float bz = (d - hx) / by;
-                moat = Math.Max(moat, (float)Math.Exp(-bz * bz) * (1 - 0.125f * f));
+                float ring = 1.2f - 0.5f * f, width = Math.Max(0.45f - 0.13f * f, 0.08f);
+                float off = (d - ring) / width;
+                moat = Math.Max(moat, (float)Math.Exp(-off * off) * (1 - 0.125f * f));
             }
             float bridge = Ellipse(east, north, 1.2f, 0.3f, 1.1f, 0.95f, 0.55f);
             // The two arms: a short one to the east, and the front bending back to the south-west.
-            float a1 = Line(east, north, 0.55f, -0.15f, 1.1f, 0, 1.7f, 0.2f, 1.7f, 0.2f, out float along1);
+            float dist1 = Line(east, north, 0.55f, -0.15f, 1.1f, 0, 1.7f, 0.2f, 1.7f, 0.2f, out float along1);
             float bend = storm.Bend;
-            float a2 = Line(east, north, 0.55f, -0.15f, 0.3f - 0.2f * bend, -0.85f, -0.05f - 0.6f * bend, -1.6f,
+            float dist2 = Line(east, north, 0.55f, -0.15f, 0.3f - 0.2f * bend, -0.85f, -0.05f - 0.6f * bend, -1.6f,
                 -0.4f - 1.2f * bend, -2.35f, out float along);
-            float arm1 = (float)Math.Exp(-(a1 / 0.24f) * (a1 / 0.24f)) * (1 - 0.3f * along1);
+            float arm1 = (float)Math.Exp(-(dist1 / 0.24f) * (dist1 / 0.24f)) * (1 - 0.3f * along1);
             // The front thickens from 0.2 to 0.3 sizes along its length.
             float th = 0.2f + 0.1f * along;
-            float arm2 = (float)Math.Exp(-(a2 / th) * (a2 / th)) * (1 - 0.35f * along);
+            float arm2 = (float)Math.Exp(-(dist2 / th) * (dist2 / th)) * (1 - 0.35f * along);
             // The outer parts and the dry slot are cut where the front and wet parts lie, so they
             // do not overlap them.
             float east2 = Ellipse(east, north, 1, -1, 0.95f, 0.9f, 0.6f) * (1 - arm2);

@@ -13,7 +13,7 @@ namespace NaturalWeather
         /// cirrus add.
         /// </summary>
         public static volatile float TestUsual;
-        // test: which class of storm rides on top
+        // which class of storm rides on top
         public static volatile int Chosen;
         public static volatile float ChosenWeight;
 
@@ -739,13 +739,13 @@ namespace NaturalWeather
         // Keys of the answers being computed ahead on worker threads.
         private static readonly HashSet<string> makingAhead = new HashSet<string>();
 
-        private static Region MakeRegion(World w, int a, int bb, long t, double box, double ut)
+        private static Region MakeRegion(World w, int a, int o, long t, double box, double ut)
         {
-            Region r = new Region { W = w, A = a, B = bb, T = t };
+            Region r = new Region { W = w, A = a, B = o, T = t };
             // The scan radius is 0.75 box in metres plus 25 km. This covers the box's
             // half-diagonal (0.707 box) plus the 25 km a column asks for.
             double half = box * 0.75 * System.Math.PI / 180.0 * w.Radius + 25e3;
-            Cells(w, (a + 0.5) * box, (bb + 0.5) * box, half, ut, r.Cells);
+            Cells(w, (a + 0.5) * box, (o + 0.5) * box, half, ut, r.Cells);
             // New regions overwrite the ring's oldest slot, so only the last sixteen are kept.
             lock (cacheLock) { regions[regionNext] = r; regionNext = (regionNext + 1) % regions.Length; }
             return r;
@@ -763,19 +763,19 @@ namespace NaturalWeather
             }
         }
 
-        private static void RegionAhead(World w, int a, int bb, long t, double box)
+        private static void RegionAhead(World w, int a, int o, long t, double box)
         {
             lock (cacheLock)
                 foreach (Region g in regions)
-                    if (g != null && ReferenceEquals(g.W, w) && g.A == a && g.B == bb && g.T == t) return;
-            string key = "r " + w.Name + " " + a + " " + bb + " " + t;
+                    if (g != null && ReferenceEquals(g.W, w) && g.A == a && g.B == o && g.T == t) return;
+            string key = "r " + w.Name + " " + a + " " + o + " " + t;
             if (!StartAhead(key)) return;
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 try
                 {
                     // The forecast region is built at the start of its slot, ut = T·10.
-                    MakeRegion(w, a, bb, t, box, t * 10.0);
+                    MakeRegion(w, a, o, t, box, t * 10.0);
                 }
                 catch (System.Exception) { }
                 finally { lock (cacheLock) makingAhead.Remove(key); }
@@ -1336,21 +1336,21 @@ namespace NaturalWeather
             float cycPeak = 0f;
             foreach (Cyclone cyc in Violent.Cyclones(w, ut))
             {
-                float werE, werN;
-                float wer = Violent.CycloneWind(w, cyc, lat, lon, out werE, out werN);
-                if (wer <= 0f) continue;
-                uE += werE; uN += werN;
-                cycPeak = System.Math.Max(cycPeak, wer);
+                float cycE, cycN;
+                float cycWind = Violent.CycloneWind(w, cyc, lat, lon, out cycE, out cycN);
+                if (cycWind <= 0f) continue;
+                uE += cycE; uN += cycN;
+                cycPeak = System.Math.Max(cycPeak, cycWind);
             }
 
             // The squall lines' wind, on top.
             List<Squall> lines = Violent.Squalls(w, ut);
             // The squall lines' share is taken as the difference before and after, and added to
             // the gust part.
-            float uEa = uE, uNa = uN;
+            float beforeE = uE, beforeN = uN;
             foreach (Squall line in lines) Violent.SquallWind(w, line, lat, lon, ref uE, ref uN, ref squallPeak);
-            gustE += uE - uEa;
-            gustN += uN - uNa;
+            gustE += uE - beforeE;
+            gustN += uN - beforeN;
             // The steady wind without the cells' and squalls' gusts.
             float steadyE = uE - gustE, steadyN = uN - gustN;
             if (b.Dust > 0.05f)
@@ -1365,12 +1365,12 @@ namespace NaturalWeather
             float scale = b.WindScale;
             col.UE = uE * scale;
             col.UN = uN * scale;
-            float oE, oN, oSig, seat;
-            bool hot = Overrides.Wind(w, lat, lon, out oE, out oN, out oSig, out seat);
+            float oE, oN, oSig, weight;
+            bool hot = Overrides.Wind(w, lat, lon, out oE, out oN, out oSig, out weight);
             if (hot)
             {
-                col.UE += (oE * WindStrength - col.UE) * seat;
-                col.UN += (oN * WindStrength - col.UN) * seat;
+                col.UE += (oE * WindStrength - col.UE) * weight;
+                col.UN += (oN * WindStrength - col.UN) * weight;
             }
 
             // The boundary layer: power-law profile, height and Ekman veer.
@@ -1412,7 +1412,7 @@ namespace NaturalWeather
             float rough = (0.75f + 0.45f * b.Land) * cl.Rough;
             col.SigGround = (0.1f * speed * rough + 0.9f * b.Inst * b.Land * night + 0.1f) * GustStrength;
             if (hot)
-                col.SigGround += (oSig * GustStrength - col.SigGround) * seat;
+                col.SigGround += (oSig * GustStrength - col.SigGround) * weight;
             col.SigStorm = squallPeak * GustStrength;
 
             col.Here = Build(w, lat, lon, ut, ref b, col.Cells);
@@ -1506,9 +1506,9 @@ namespace NaturalWeather
             // goes to.
             float lu = System.Math.Min(hf / (float)System.Math.Pow(ratio, 1.2) / 3.28084f, 533f);
             float lift = Noise.Smooth(300f, 700f, z);
-            float j = (float)altitude;
+            float alt = (float)altitude;
             // "In cloud" spans from 100 m under the low base to 200 m over its top.
-            float found = j > col.LowBase - 100f && j < col.LowTop + 200f ? 1f : 0f;
+            float found = alt > col.LowBase - 100f && alt < col.LowTop + 200f ? 1f : 0f;
             float aloft = col.SigAloft + col.SigCloud * found;
             sigU += (aloft - sigU) * lift;
             sw += (aloft - sw) * lift;
@@ -1687,17 +1687,17 @@ namespace NaturalWeather
                     // The neighbouring rows, and as many columns as the latitude's shrinking
                     // squares need, walked in the cells' original order.
                     double ceiling = System.Math.Min(90.0, System.Math.Abs(lat) + square);
-                    double runs = System.Math.Cos(ceiling * Deg);
+                    double cosEdge = System.Math.Cos(ceiling * Deg);
                     int center = Row(lat), v = Column(lon);
                     // A square spans fewer metres as the latitude rises. Walking 1/cos of the
                     // higher edge's latitude in columns each way keeps the same ground reach. Near
                     // a pole (cos ≤ 0.05) every column is walked.
-                    int star = runs <= 0.05 ? columns : (int)System.Math.Ceiling(1.0 / runs);
+                    int spread = cosEdge <= 0.05 ? columns : (int)System.Math.Ceiling(1.0 / cosEdge);
                     // When the window would cover the whole ring, each column is walked once
                     // instead, so no cell is seen twice.
-                    bool around = 2 * star + 1 >= columns;
-                    int west = around ? 0 : v - star, east = around ? columns - 1 : v + star;
-                    double mile = w.Radius * Deg;   // metres per degree
+                    bool around = 2 * spread + 1 >= columns;
+                    int west = around ? 0 : v - spread, east = around ? columns - 1 : v + spread;
+                    double perDegree = w.Radius * Deg;   // metres per degree
                     found.Clear();
                     // A square is at least 36 km tall, so one row on each side covers the 34 km
                     // reach.
@@ -1715,11 +1715,11 @@ namespace NaturalWeather
                                 // The reach of 25 km plus up to 9 km matches the 25 km radius and
                                 // 9 km margin the column scan uses, so both paths find the same
                                 // neighbours.
-                                double apothem = 25e3 + System.Math.Min(9e3, (double)cell.Radius);
+                                double reach = 25e3 + System.Math.Min(9e3, cell.Radius);
                                 // Latitude first, then the great-circle distance.
-                                if ((cell.Latitude - lat) * mile > apothem + 100) continue;
-                                if ((cell.Latitude - lat) * mile < -apothem - 100) continue;
-                                if (Distance(w, lat, lon, cell.Latitude, cell.Longitude) > apothem) continue;
+                                if ((cell.Latitude - lat) * perDegree > reach + 100) continue;
+                                if ((cell.Latitude - lat) * perDegree < -reach - 100) continue;
+                                if (Distance(w, lat, lon, cell.Latitude, cell.Longitude) > reach) continue;
                                 // Insert by the cell's order so the result keeps the scan's order.
                                 int place = found.Count;
                                 while (place > 0 && found[place - 1].Order > box[k].Order) place--;

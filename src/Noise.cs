@@ -9,9 +9,9 @@ namespace NaturalWeather
     // same inputs always give the same clouds. No UnityEngine.Random and no System.Random.
     internal static class Noise
     {
-        private const int SinSize = 4096;
+        private const int TableSize = 4096;
 
-        private static readonly float[] sines = MakeSines();
+        private static readonly float[] cosines = MakeCosines();
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static uint Hash(uint x)
@@ -234,13 +234,13 @@ namespace NaturalWeather
             [FieldOffset(0)] public int i;
         }
 
-        private static float[] MakeSines()
+        private static float[] MakeCosines()
         {
             // One more than the circle, so the interpolation reads off the end instead of
             // wrapping by hand.
-            var table = new float[SinSize + 1];
-            for (int k = 0; k <= SinSize; k++)
-                table[k] = (float)Math.Cos(2 * Math.PI * k / SinSize);
+            var table = new float[TableSize + 1];
+            for (int k = 0; k <= TableSize; k++)
+                table[k] = (float)Math.Cos(2 * Math.PI * k / TableSize);
             return table;
         }
 
@@ -252,13 +252,13 @@ namespace NaturalWeather
             // For example, -0.25 first truncates to 0, then steps to -1, leaving a fraction of
             // 0.75.
             if (turns < q) q--;                      // floor, negatives included
-            float t = (float)(turns - q) * SinSize;
+            float t = (float)(turns - q) * TableSize;
             int i = (int)t;
             // A fraction just under 1 can round to exactly 4096 in float. The clamp keeps i + 1
             // inside the table.
-            if (i >= SinSize) i = SinSize - 1;
+            if (i >= TableSize) i = TableSize - 1;
             float f = t - i;
-            return sines[i] + (sines[i + 1] - sines[i]) * f;
+            return cosines[i] + (cosines[i + 1] - cosines[i]) * f;
         }
     }
 }

@@ -86,7 +86,7 @@ namespace NaturalWeather
         {
             int n = (int)(180.0 / ZonalStep) + 1;
             var col = new float[n];
-            float edge = Density(w);
+            float rho = Density(w);
             for (int i = 1; i < n; i++)
             {
                 // The midpoint latitude of each step, and h, the step's arc length in metres.
@@ -94,7 +94,7 @@ namespace NaturalWeather
                 // Balance of the pressure gradient against the turning: dp = -ρ·f·u·dy, in Pa,
                 // divided by 100 for hPa. col[0], the south pole, is the zero the integration
                 // starts from.
-                col[i] = col[i - 1] - (float)(edge * Turning(w, lat) * Model.PrevailingEast(w, lat) * h) / 100f;
+                col[i] = col[i - 1] - (float)(rho * Turning(w, lat) * Model.PrevailingEast(w, lat) * h) / 100f;
             }
             // The area-weighted mean is removed, so the planet averages back to
             // its pressure at sea level.
@@ -363,7 +363,7 @@ namespace NaturalWeather
 
             // Visibility, present weather and sky.
             float vis = Mathf.Max(0f, h.Seeing);
-            string wx = Weather(h, out string measla);
+            string wx = Weather(h, out string wxWords);
             // 1524 m is 5,000 ft. Lowest returns float.MaxValue when no layer covers half the sky,
             // so a sky without a ceiling passes.
             bool ok = vis >= 10000f && wx.Length == 0 && Lowest(h, ground, out _) > 1524f && !Towering(h);
@@ -382,10 +382,10 @@ namespace NaturalWeather
                     .Append(vis >= 9999f ? "10 km or more" : vis >= 5000f ? (vis / 1000f).ToString("F0") + " km"
                         : vis >= 1000f ? (vis / 1000f).ToString("F1") + " km" : vis.ToString("F0") + " m")
                     .Append(". ");
-                if (wx.Length > 0) { codes.Append(wx).Append(' '); text.Append(measla).Append(". "); }
-                string cloud = Layers(h, ground, out string layersay);
+                if (wx.Length > 0) { codes.Append(wx).Append(' '); text.Append(wxWords).Append(". "); }
+                string cloud = Layers(h, ground, out string cloudWords);
                 codes.Append(cloud.Length > 0 ? cloud : "NCD").Append(' ');
-                text.Append(layersay.Length > 0 ? layersay : "No cloud detected").Append(". ");
+                text.Append(cloudWords.Length > 0 ? cloudWords : "No cloud detected").Append(". ");
             }
 
             // Temperature and dew point, as whole numbers — how they are reported.
@@ -445,10 +445,10 @@ namespace NaturalWeather
             double year = KSPUtil.dateTimeFormatter != null ? KSPUtil.dateTimeFormatter.Year : 9203545;
             // Floor keeps the year's remainder non-negative for a negative ut. Days count from 1.
             double yearT = ut - Math.Floor(ut / year) * year;
-            int day0 = (int)Math.Floor(yearT / day) + 1;
-            double within = yearT - (day0 - 1) * day;
+            int dayOfYear = (int)Math.Floor(yearT / day) + 1;
+            double within = yearT - (dayOfYear - 1) * day;
             int hour = (int)Math.Floor(within / 3600), min = (int)Math.Floor((within - hour * 3600) / 60);
-            return day0.ToString("00") + hour.ToString("00") + min.ToString("00");
+            return dayOfYear.ToString("00") + hour.ToString("00") + min.ToString("00");
         }
 
         static string Temp(float c)
