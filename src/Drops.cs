@@ -108,8 +108,8 @@ namespace NaturalWeather
         /// <summary>
         /// Sized to Most: each drop index is a slot in the bucket chains.
         /// </summary>
-        int[] next = new int[900];
-        readonly bool[] gone = new bool[900];
+        int[] next = new int[Most];
+        readonly bool[] gone = new bool[Most];
 
         Vector3[] corners = new Vector3[Most * 4];
         Vector3[] marks = new Vector3[Most * 4];
@@ -153,8 +153,8 @@ namespace NaturalWeather
                     // The 30 by 18 anchors sit 4 cells apart. The last cell, 111 / 4 = 27.75,
                     // reads anchors 27 and 28, and the last row 15 and 16, so every lookup stays
                     // inside.
-                    float fx = x / (float)Bucket;
-                    float fy = y / (float)Bucket;
+                    float fx = x / Bucket;
+                    float fy = y / Bucket;
                     int x0 = (int)fx, y0 = (int)fy;
                     float tx = fx - x0, ty = fy - y0;
                     int stride = 30;
@@ -202,7 +202,7 @@ namespace NaturalWeather
 
             float halfX = 0.5f * wide * Drops.Tall;
             float halfY = Drops.Tall * 0.5f;
-            float through = 2.538f * Mathf.Pow((0.001f * Mathf.Clamp(speed, 0.05f, 20f)) / 0.072f, 0.6666667f);
+            float through = 2.538f * Mathf.Pow((0.001f * Mathf.Clamp(speed, 0.05f, 20f)) / 0.072f, 2f / 3f);
             float water = 0.15f * through * 2f * halfX * 2f * halfY;
 
             // Stops once the water budget is spent or the pane holds Most drops.
@@ -232,7 +232,7 @@ namespace NaturalWeather
         {
             // A sphere of diameter D has volume 0.524 D³, so this footprint is about 0.91 D: D = 2
             // gives 1.83. The floor keeps Pow away from the negative volume of a flung drop.
-            return Mathf.Pow(Mathf.Max(volume, 1e-6f) / 0.688f, 0.33333334f);
+            return Mathf.Pow(Mathf.Max(volume, 1e-6f) / 0.688f, 1f / 3f);
         }
 
         int Cell(float x, float y, float wide)
@@ -313,7 +313,6 @@ namespace NaturalWeather
             float halfX = 0.5f * wide * Drops.Tall, halfY = Drops.Tall * 0.5f, scale = Weather.Times(Weather.GlassSize);
             float area = 4f * halfX * halfY;
             float water = 0f;
-            float covered;
 
             for (int i = 0; i < landing.Length && i < NaturalWeather.Thrown.Sizes.Length; i++)
             {
@@ -334,11 +333,11 @@ namespace NaturalWeather
                     if (MistOn && !(MistHeld >= 0f))
                     {
                         float across = Foot(volume);
-                        float flakes = Mathf.Min((fell * Mathf.PI * across * across) / area, 1f);
+                        float misted = Mathf.Min((fell * Mathf.PI * across * across) / area, 1f);
 
                         for (int j = 0; j < mist.Length; j++)
                         {
-                            mist[j] = Mathf.Clamp01(mist[j] + flakes * hold[j] * (1f - mist[j]));
+                            mist[j] = Mathf.Clamp01(mist[j] + misted * hold[j] * (1f - mist[j]));
                         }
                     }
 
@@ -376,7 +375,7 @@ namespace NaturalWeather
             }
 
             // the pane wets with as much as the fall brought
-            covered = Mathf.Min((20f * water) / area, 1f);
+            float covered = Mathf.Min((20f * water) / area, 1f);
 
             if (covered > 0.001f)
             {
@@ -469,19 +468,19 @@ namespace NaturalWeather
                 float speed = Mathf.Sqrt(windX * windX + windY * windY);
 
                 // the wind pushes on the drop's cross-section, its weight on its mass
-                float heading = Foot(d.Volume);
-                float gravity = 2f * heading * 0.001f * (heading * 0.414f * 0.001f) * 0.7f;
+                float waterFoot = Foot(d.Volume);
+                float section = 2f * waterFoot * 0.001f * (waterFoot * 0.414f * 0.001f) * 0.7f;
                 // Drag goes with wind speed times the wind itself, so it grows with its square.
-                float drag = 0.5f * across * gravity * speed;
-                float accel = mass * (down.x - shaken.x) + drag * windX;
-                float accelY = mass * (down.y - shaken.y) + drag * windY;
+                float drag = 0.5f * across * section * speed;
+                float pullX = mass * (down.x - shaken.x) + drag * windX;
+                float pullY = mass * (down.y - shaken.y) + drag * windY;
 
                 // hold is what tries to keep it, more on a spot and less where wetter
                 int at = Cell(d.X, d.Y, wide);
                 // Hold scales with the footprint. A full spot adds 80%, and a fully wet cell
                 // leaves 35% of it.
                 float force = 3.528e-05f * footprint * hold[at] * (1f + 0.8f * spots[at]) * d.Grip * (1f - 0.65f * wet[at]);
-                float accelling = Mathf.Sqrt(accel * accel + accelY * accelY);
+                float pull = Mathf.Sqrt(pullX * pullX + pullY * pullY);
 
                 // flung off the pane outright when the pull is well past what holds it
                 if (Flung > 0f && d.Ice < 0.5f && mass * Flung > 2.5f * force)
@@ -494,7 +493,7 @@ namespace NaturalWeather
                 // snow and ice do not run; a running drop needs less to keep going
                 float capacity = Solid(in d) ? float.MaxValue : d.Moving ? 0.55f * force : force;
 
-                if (accelling <= capacity)
+                if (pull <= capacity)
                 {
                     d.Moving = false;
                     d.Vx = d.Vy = 0f;
@@ -505,25 +504,25 @@ namespace NaturalWeather
                     rolling++;
 
                     // Only the pull beyond the hold drives the drop.
-                    float share = (accelling - capacity) / accelling;
-                    float boundX = accel * share, boundY = accelY * share;
+                    float share = (pull - capacity) / pull;
+                    float boundX = pullX * share, boundY = pullY * share;
 
                     // what it is already in motion along says which way is sideways
                     float alongX = d.Vx, alongY = d.Vy;
                     float alongSpeed = Mathf.Sqrt(alongX * alongX + alongY * alongY);
-                    float alongUnit = alongSpeed > 1e-3f ? alongX / alongSpeed : boundX / accelling;
-                    float alongUnitY = alongSpeed > 1e-3f ? alongY / alongSpeed : boundY / accelling;
-                    float sideways = -alongUnitY, pointing = alongUnit;
+                    float alongUnitX = alongSpeed > 1e-3f ? alongX / alongSpeed : boundX / pull;
+                    float alongUnitY = alongSpeed > 1e-3f ? alongY / alongSpeed : boundY / pull;
+                    float sideX = -alongUnitY, sideY = alongUnitX;
 
                     // the hold read to either side sets the drop turning toward the side that holds less
-                    int passingSide = Cell(d.X + (alongUnit + sideways) * footprint, d.Y + (alongUnitY + pointing) * footprint, wide);
-                    int passDipped = Cell(d.X + (alongUnit - sideways) * footprint, d.Y + (alongUnitY - pointing) * footprint, wide);
+                    int passingSide = Cell(d.X + (alongUnitX + sideX) * footprint, d.Y + (alongUnitY + sideY) * footprint, wide);
+                    int passDipped = Cell(d.X + (alongUnitX - sideX) * footprint, d.Y + (alongUnitY - sideY) * footprint, wide);
                     float sideWet = hold[passingSide] * (1f - 0.65f * wet[passingSide]);
                     float dipWet = hold[passDipped] * (1f - 0.65f * wet[passDipped]);
-                    float skewed = Mathf.Clamp((dipWet - sideWet) * 0.8f, -0.6f, 0.6f) * accelling;
+                    float skewed = Mathf.Clamp((dipWet - sideWet) * 0.8f, -0.6f, 0.6f) * pull;
 
-                    boundX += sideways * skewed;
-                    boundY += pointing * skewed;
+                    boundX += sideX * skewed;
+                    boundY += sideY * skewed;
 
                     float stiction = 0.25f * footprint * 0.001f;
                     float vx = d.Vx * 0.001f, vy = d.Vy * 0.001f;
@@ -557,9 +556,9 @@ namespace NaturalWeather
 
                     for (int k = 1; k <= leaving; k++)
                     {
-                        int at2 = Cell(d.X + runX * k / leaving, d.Y + runY * k / leaving, wide);
-                        wet[at2] = 1f;
-                        mist[at2] = 0f;
+                        int stamp = Cell(d.X + runX * k / leaving, d.Y + runY * k / leaving, wide);
+                        wet[stamp] = 1f;
+                        mist[stamp] = 0f;
                     }
 
                     d.X += runX;
@@ -576,13 +575,13 @@ namespace NaturalWeather
                         float shed = d.Volume * fraction;
                         d.Volume -= shed;
 
-                        float runLength = Mathf.Max(Mathf.Sqrt(d.Vx * d.Vx + d.Vy * d.Vy), 1e-3f);
+                        float storedSpeed = Mathf.Max(Mathf.Sqrt(d.Vx * d.Vx + d.Vy * d.Vy), 1e-3f);
                         float behind = footprint * 0.8f;
 
                         drops[count] = new Drop
                         {
-                            X = d.X - d.Vx / runLength * behind,
-                            Y = d.Y - d.Vy / runLength * behind,
+                            X = d.X - d.Vx / storedSpeed * behind,
+                            Y = d.Y - d.Vy / storedSpeed * behind,
                             Volume = shed,
                             Grip = 1.3f,
                             Seed = random.Next(128),
@@ -602,7 +601,7 @@ namespace NaturalWeather
                 else if (GlassC > 0f)
                 {
                     // a warm pane thaws it, the smaller the faster
-                    float thaw = dt * GlassC / (20f * Mathf.Pow(Mathf.Max(d.Volume, 0.05f), 0.33333334f));
+                    float thaw = dt * GlassC / (20f * Mathf.Pow(Mathf.Max(d.Volume, 0.05f), 1f / 3f));
                     d.Snow = Mathf.Max(0f, d.Snow - thaw);
                     d.Ice = Mathf.Max(0f, d.Ice - thaw);
                 }
@@ -610,7 +609,7 @@ namespace NaturalWeather
                 {
                     // GlassC is negative here, so Ice rises. Drops that are mostly snow are left
                     // as they are.
-                    d.Ice = Mathf.Min(1f, d.Ice - dt * GlassC / (8f * Mathf.Pow(Mathf.Max(d.Volume / 4f, 0.01f), 0.33333334f)));
+                    d.Ice = Mathf.Min(1f, d.Ice - dt * GlassC / (8f * Mathf.Pow(Mathf.Max(d.Volume / 4f, 0.01f), 1f / 3f)));
                 }
 
                 // Merge squash fades with a 35 ms time constant. Landing flatness fades over 0.3
@@ -782,14 +781,14 @@ namespace NaturalWeather
                     continue;
                 }
 
-                float along = FootOf(in drops[n]);
+                float footN = FootOf(in drops[n]);
 
                 // the bucket the drop is in and every bucket its footprint can reach from there
                 int bucketX = Mathf.Clamp((int)((drops[n].X + halfX) / Bucket) + 1, 0, bucketsX - 1);
                 int bucketY = Mathf.Clamp((int)((drops[n].Y + halfY) / Bucket) + 1, 0, bucketsY - 1);
                 // The search covers this drop's footprint plus 3.5 for the other's. A footprint of
                 // 2 gives ceil(5.5 / 4) = 2 buckets each way, a 5 by 5 block.
-                int reach = Mathf.CeilToInt((along + 3.5f) / Bucket);
+                int reach = Mathf.CeilToInt((footN + 3.5f) / Bucket);
 
                 for (int by = Mathf.Max(0, bucketY - reach); by <= Mathf.Min(bucketsY - 1, bucketY + reach); by++)
                 {
@@ -812,12 +811,12 @@ namespace NaturalWeather
                                     continue;
                                 }
 
-                                float far = FootOf(in drops[o]);
+                                float footO = FootOf(in drops[o]);
                                 float dx = drops[o].X - drops[n].X, dy = drops[o].Y - drops[n].Y;
 
                                 // Drops join a little before their footprints meet, at 96% of the
                                 // summed footprints.
-                                float touching = (along + far) * 0.96f;
+                                float touching = (footN + footO) * 0.96f;
 
                                 if (dx * dx + dy * dy > touching * touching)
                                 {
@@ -828,15 +827,15 @@ namespace NaturalWeather
                                 if (freezes)
                                 {
                                     // the frozen drop takes the other in by volume, where it stands
-                                    ref Drop o2 = ref drops[o];
-                                    ref Drop n2 = ref drops[n];
-                                    float a = o2.Volume, b = n2.Volume, r = a + b;
+                                    ref Drop dropO = ref drops[o];
+                                    ref Drop dropN = ref drops[n];
+                                    float a = dropO.Volume, b = dropN.Volume, r = a + b;
 
                                     // The ice share stays at least 0.55, so the merged drop still
                                     // counts as solid. The ice drop keeps its place and n goes.
-                                    o2.Ice = Mathf.Max((o2.Ice * a + n2.Ice * b) / r, 0.55f);
-                                    o2.Flat = (o2.Flat * a + n2.Flat * b) / r;
-                                    o2.Volume = r;
+                                    dropO.Ice = Mathf.Max((dropO.Ice * a + dropN.Ice * b) / r, 0.55f);
+                                    dropO.Flat = (dropO.Flat * a + dropN.Flat * b) / r;
+                                    dropO.Volume = r;
                                     gone[n] = true;
                                     any = true;
                                 }
@@ -844,40 +843,40 @@ namespace NaturalWeather
                                 {
                                     // n takes o in, everything weighed by volume, and is stretched
                                     // along the line between them
-                                    ref Drop n2 = ref drops[n];
-                                    ref Drop o2 = ref drops[o];
-                                    float vn = n2.Volume, vo = o2.Volume, v = vn + vo;
+                                    ref Drop dropN = ref drops[n];
+                                    ref Drop dropO = ref drops[o];
+                                    float vn = dropN.Volume, vo = dropO.Volume, v = vn + vo;
                                     float distance = Mathf.Sqrt(dx * dx + dy * dy);
 
-                                    n2.X = (n2.X * vn + o2.X * vo) / v;
-                                    n2.Y = (n2.Y * vn + o2.Y * vo) / v;
-                                    n2.Vx = (n2.Vx * vn + o2.Vx * vo) / v;
-                                    n2.Vy = (n2.Vy * vn + o2.Vy * vo) / v;
-                                    n2.Moving = n2.Moving || o2.Moving;
-                                    n2.Grip = (n2.Grip * vn + o2.Grip * vo) / v;
-                                    n2.Flat = (n2.Flat * vn + o2.Flat * vo) / v;
-                                    n2.Snow = (n2.Snow * vn + o2.Snow * vo) / v;
-                                    n2.Ice = (n2.Ice * vn + o2.Ice * vo) / v;
-                                    n2.Volume = v;
+                                    dropN.X = (dropN.X * vn + dropO.X * vo) / v;
+                                    dropN.Y = (dropN.Y * vn + dropO.Y * vo) / v;
+                                    dropN.Vx = (dropN.Vx * vn + dropO.Vx * vo) / v;
+                                    dropN.Vy = (dropN.Vy * vn + dropO.Vy * vo) / v;
+                                    dropN.Moving = dropN.Moving || dropO.Moving;
+                                    dropN.Grip = (dropN.Grip * vn + dropO.Grip * vo) / v;
+                                    dropN.Flat = (dropN.Flat * vn + dropO.Flat * vo) / v;
+                                    dropN.Snow = (dropN.Snow * vn + dropO.Snow * vo) / v;
+                                    dropN.Ice = (dropN.Ice * vn + dropO.Ice * vo) / v;
+                                    dropN.Volume = v;
 
                                     if (distance > 1e-4f)
                                     {
-                                        n2.AxisX = dx / distance;
-                                        n2.AxisY = dy / distance;
-                                        n2.Squash = Mathf.Min(0.6f, distance / Mathf.Max(Foot(v), 0.05f) * 0.45f);
+                                        dropN.AxisX = dx / distance;
+                                        dropN.AxisY = dy / distance;
+                                        dropN.Squash = Mathf.Min(0.6f, distance / Mathf.Max(Foot(v), 0.05f) * 0.45f);
                                     }
 
                                     // the bigger of the two keeps its own shape
                                     if (vo > vn)
                                     {
-                                        n2.Seed = o2.Seed;
+                                        dropN.Seed = dropO.Seed;
                                     }
 
                                     gone[o] = true;
                                     any = true;
                                     // The grown footprint is used for the rest of this scan, but
                                     // the buckets still hold positions from before the merge.
-                                    along = FootOf(in n2);
+                                    footN = FootOf(in dropN);
                                 }
                             }
 
@@ -942,7 +941,7 @@ namespace NaturalWeather
                 mesh.MarkDynamic();
             }
 
-            float fitsVertically = Drops.Tall * 0.5f;
+            float halfY = Drops.Tall * 0.5f;
             int quads = 0;
             bool snows = false;
 
@@ -988,7 +987,7 @@ namespace NaturalWeather
                 }
 
                 float acrossX = -alongY, acrossY = alongX;
-                float scale = 1f / fitsVertically;
+                float scale = 1f / halfY;
 
                 // footprint, flatness and shape seed packed into the corner's third coordinate
                 int packed = (Mathf.Clamp(Mathf.RoundToInt(FootOf(in d) / 0.02f), 1, 1023) * 8 + Mathf.Clamp(Mathf.RoundToInt(d.Flat * 7f), 0, 7)) * 128 + (d.Seed & 127);

@@ -156,7 +156,7 @@ namespace NaturalWeather {
                 stoneSize = h.HailSize;
                 pelletsHere = h.Rain * h.Pellets * (h.Low.Cover > 0.05f ? Noise.Smooth(h.Low.Top, h.Low.Base, (float)alt) : 1f);
 
-                Provider.Axes(body, camera, out Vector3d north, out Vector3d east, out Vector3d up);
+                Provider.Axes(body, camera, out Vector3d east, out Vector3d north, out Vector3d up);
                 down = -(Vector3)up;
 
                 Column column = Model.ColumnAt(world, lat, lon, now);
@@ -164,12 +164,12 @@ namespace NaturalWeather {
                 // Over sea the ground is taken as sea level, and Max(1, ...) keeps the height
                 // above it at least 1 m.
                 if (body.ocean && ground < 0) ground = 0;
-                Vector3 at = Model.Mean(column, alt, (float)Math.Max(1, alt - ground));
-                // The mean wind's x is taken as northward and its y as eastward.
-                wind = (Vector3)(north * at.x + east * at.y);
+                Vector3 mean = Model.Mean(column, alt, (float)Math.Max(1, alt - ground));
+                // The mean wind's x is eastward and its y northward.
+                wind = (Vector3)(east * mean.x + north * mean.y);
             }
 
-            float speed = Noise.Smooth(80f, 55f, mover.magnitude);
+            float still = Noise.Smooth(80f, 55f, mover.magnitude);
             follower.transform.position = camera;
             // An identity rotation keeps the slab offsets in world axes, matching the world
             // velocities.
@@ -179,8 +179,8 @@ namespace NaturalWeather {
             float fall = 4.4f * Mathf.Sqrt(Mathf.Max(stoneSize, 4f));
             // Width goes with size: 20 mm gives 0.03 and the 6 mm floor gives 0.009, under the
             // renderer's 0.02 screen cap.
-            Feed(stones, ref owedStones, stonesHere * speed, fall, Mathf.Max(stoneSize, 6f) * 0.0015f, 420, wind, down, mover);
-            Feed(grains, ref owedGrains, pelletsHere * speed, 9f, 0.007f, 2600, wind, down, mover);
+            Feed(stones, ref owedStones, stonesHere * still, fall, Mathf.Max(stoneSize, 6f) * 0.0015f, 420, wind, down, mover);
+            Feed(grains, ref owedGrains, pelletsHere * still, 9f, 0.007f, 2600, wind, down, mover);
 
             // Tinted with the light the snow gets.
             Color c = Rain.SnowLit;
@@ -354,7 +354,7 @@ namespace NaturalWeather {
                 // Above the cloud top there is no hail.
                 if (other.altitude > here.Low.Top) continue;
                 // Hail 1 at 40 mm gives 0.2 a panel each check; at 20 mm about 0.018.
-                float chancePerStone = here.Hail * Mathf.Clamp01((here.HailSize - 18f) / 22f) * 0.2f;
+                float chancePerPanel = here.Hail * Mathf.Clamp01((here.HailSize - 18f) / 22f) * 0.2f;
                 for (int p = 0; p < other.parts.Count; p++) {
                     Part part = other.parts[p];
                     if (part == null) continue;
@@ -362,7 +362,7 @@ namespace NaturalWeather {
                     ModuleDeployablePart panel = part.FindModuleImplementing<ModuleDeployablePart>();
                     if (panel == null || !panel.isBreakable) continue;
                     if (panel.deployState != ModuleDeployablePart.DeployState.EXTENDED) continue;
-                    if (UnityEngine.Random.value > chancePerStone) continue;
+                    if (UnityEngine.Random.value > chancePerPanel) continue;
                     // A panel that throws is skipped and the rest are still checked; the message
                     // and log follow only a break that returned.
                     try {

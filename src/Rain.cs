@@ -269,10 +269,10 @@ namespace NaturalWeather
                 double now = Planetarium.GetUniversalTime();
                 WeatherHere here = Model.Here(world, lat, lon, now);
                 // Only the part of the cloud's rain that falls at this altitude is seen.
-                float seen = here.Low.Cover > 0.05f
+                float falling = here.Low.Cover > 0.05f
                     ? Noise.Smooth(here.Low.Top, here.Low.Base, (float)alt)
                     : 1f;
-                rain = here.Rain * seen;
+                rain = here.Rain * falling;
                 snow = here.Snow;
                 pellets = here.Pellets;
                 freezing = here.Freezing;
@@ -295,13 +295,13 @@ namespace NaturalWeather
                 // At least 1 m, so the height never reaches zero or goes negative.
                 float above = (float)Math.Max(1d, alt - ground);
                 Vector3 windData = Provider.Local(world, lat, lon, alt, above, now, false);
-                wind = (Vector3)(east * (double)windData.x
-                     + north * (double)windData.y
-                     + up * (double)windData.z);
-                Vector3 wspd = Gusts.At(column, lat, lon, alt, above, now);
+                wind = (Vector3)(east * windData.x
+                     + north * windData.y
+                     + up * windData.z);
+                Vector3 gust = Gusts.At(column, lat, lon, alt, above, now);
                 // Packs the horizontal gust speed into x and y and the height above ground into z.
                 // Roar reads z as that height.
-                gustNow = new Vector3(windData.x + wspd.x, windData.y + wspd.y, above);
+                gustNow = new Vector3(windData.x + gust.x, windData.y + gust.y, above);
             }
             // The follower stays on the camera with identity rotation. Local particle motion then
             // matches the world-space velocities Feed sets.
@@ -469,8 +469,7 @@ namespace NaturalWeather
                     var mat = new Material(additive) { mainTexture = streak, renderQueue = 3100 };
                     mat.name = "NaturalWeather lamp drops";
                     each.Mat = mat;
-                    ParticleSystemRenderer drawn;
-                    each.Drops = Make("lamp drops", each.Mat, true, out drawn);
+                    each.Drops = Make("lamp drops", each.Mat, true, out _);
                     // Detached from the follower, keeping its world position, so it can be placed
                     // at its lamp rather than at the camera.
                     each.Drops.transform.SetParent(null, true);
@@ -610,19 +609,19 @@ namespace NaturalWeather
             if (cam == null)
                 return;
             Vector3 forward = cam.transform.forward;
-            Vector3 falling = -down;
+            Vector3 up = -down;
             // Flattened view direction. Looking straight up or down makes it vanish, so the
             // camera's up stands in.
-            Vector3 east = Vector3.ProjectOnPlane(forward, falling);
-            if (east.sqrMagnitude < 1e-4f)
-                east = Vector3.ProjectOnPlane(cam.transform.up, falling);
-            east = east.normalized;
-            Vector3 south = Vector3.Cross(falling, east);
+            Vector3 ahead = Vector3.ProjectOnPlane(forward, up);
+            if (ahead.sqrMagnitude < 1e-4f)
+                ahead = Vector3.ProjectOnPlane(cam.transform.up, up);
+            ahead = ahead.normalized;
+            Vector3 side = Vector3.Cross(up, ahead);
             // Order matters. Index 1 is local up and index 2 is behind the camera, and lowFlat
             // averages every look except forward.
             looks[0] = forward;
-            looks[1] = falling; looks[2] = -forward; looks[3] = south; looks[4] = -south;
-            looks[5] = east;
+            looks[1] = up; looks[2] = -forward; looks[3] = side; looks[4] = -side;
+            looks[5] = ahead;
             Lightning.EvenNow(RenderSettings.ambientMode).Evaluate(looks, seen);
             Color below = Positive(seen[1]), behind = Positive(seen[2]);
             Color lowFlat = Positive((seen[1] + seen[3] + seen[4] + seen[5] + seen[2]) * 0.2f);
@@ -633,7 +632,7 @@ namespace NaturalWeather
             {
                 Vector3 toward = -sun.transform.forward;
                 li = sun.color * sun.intensity;
-                float above = Vector3.Dot(toward, falling);
+                float above = Vector3.Dot(toward, up);
                 // Full sunlight from about 3.3 degrees above the horizon, 0.3 at the horizon, and
                 // none from about 1.4 degrees below.
                 li *= Mathf.Clamp01(above * 12f + 0.3f);
@@ -692,11 +691,11 @@ namespace NaturalWeather
             mat.SetColor("_TintColor", new Color(shown.r * 0.5f, shown.g * 0.5f, shown.b * 0.5f, alpha * 0.5f));
         }
 
-        private static Texture2D MakeStreak(bool steps)
+        private static Texture2D MakeStreak(bool mips)
         {
-            var tex = new Texture2D(8, 64, TextureFormat.RGBA32, steps);
+            var tex = new Texture2D(8, 64, TextureFormat.RGBA32, mips);
             tex.wrapMode = TextureWrapMode.Clamp;
-            tex.filterMode = steps ? FilterMode.Trilinear : FilterMode.Bilinear;
+            tex.filterMode = mips ? FilterMode.Trilinear : FilterMode.Bilinear;
             tex.name = "NaturalWeather streak";
             for (int y = 0; y < 64; y++)
             {
@@ -710,8 +709,8 @@ namespace NaturalWeather
                     tex.SetPixel(x, y, new Color(1f, 1f, 1f, alpha));
                 }
             }
-            // Mipmaps exist only when steps is set. The CPU copy is freed once uploaded.
-            tex.Apply(steps, true);
+            // Mipmaps exist only when mips is set. The CPU copy is freed once uploaded.
+            tex.Apply(mips, true);
             return tex;
         }
 
@@ -769,25 +768,25 @@ namespace NaturalWeather
                     if (hiss.volume <= 0)
                         hiss.Stop();
                 }
-                float rainHigh = Mathf.Clamp01(rain * splashing);
-                float poured = Noise.Smooth(0.55f, 0.85f, rainHigh);
-                float blowing = 1 - Noise.Smooth(0.2f, 0.5f, rainHigh);
-                float middle = Mathf.Max(0, 1 - poured - blowing);
-                bool falling = inside && Loops.Can("rain-cockpit");
+                float level = Mathf.Clamp01(rain * splashing);
+                float poured = Noise.Smooth(0.55f, 0.85f, level);
+                float light = 1 - Noise.Smooth(0.2f, 0.5f, level);
+                float middle = Mathf.Max(0, 1 - poured - light);
+                bool cockpitLoop = inside && Loops.Can("rain-cockpit");
                 if (loud >= 0.005f)
                 {
-                    if (falling)
+                    if (cockpitLoop)
                         rainLoops.Want("rain-cockpit", loud);
                     else
                     {
                         // Equal-power curves, so the total stays even between the levels.
-                        rainLoops.Want("rain-light", loud * Mathf.Sqrt(blowing));
+                        rainLoops.Want("rain-light", loud * Mathf.Sqrt(light));
                         rainLoops.Want("rain-medium", loud * Mathf.Sqrt(middle));
                         rainLoops.Want("rain-hard", loud * Mathf.Sqrt(poured));
                     }
                 }
                 // Muffled inside unless the cockpit loop plays.
-                rainLoops.Step(0.4f, inside && !falling ? 1800f : 22000f, 1);
+                rainLoops.Step(0.4f, inside && !cockpitLoop ? 1800f : 22000f, 1);
                 return;
             }
             if (loud < 0.005f)
@@ -905,11 +904,11 @@ namespace NaturalWeather
         {
             if (Hush.Paused)
                 return;
-            float grows = new Vector2(gust.x, gust.y).magnitude;
+            float windSpeed = new Vector2(gust.x, gust.y).magnitude;
             // Height above ground, packed by LateUpdate into z.
-            float loads = gust.z;
+            float height = gust.z;
             float loud = (float)Weather.Whoosh * GameSettings.AMBIENCE_VOLUME
-                * Noise.Smooth(4f, 22f, grows) * Noise.Smooth(400f, 80f, loads)
+                * Noise.Smooth(4f, 22f, windSpeed) * Noise.Smooth(400f, 80f, height)
                 * (TimeWarp.CurrentRate > 4.1f ? 0f : 1f);
             if (Loops.Can("wind-gusty") && Loops.Can("wind-strong") && Loops.Can("wind-hurricane"))
             {
@@ -919,8 +918,8 @@ namespace NaturalWeather
                     if (roar.volume <= 0)
                         roar.Stop();
                 }
-                float gale = Noise.Smooth(22f, 32f, grows);
-                float breeze = 1 - Noise.Smooth(9f, 17f, grows);
+                float gale = Noise.Smooth(22f, 32f, windSpeed);
+                float breeze = 1 - Noise.Smooth(9f, 17f, windSpeed);
                 float mild = Mathf.Max(0, 1 - breeze - gale);
                 // An inside loop replaces the level blend when the camera is in the cockpit.
                 bool slipstream = Inside && Loops.Can("wind-inside");
@@ -964,7 +963,7 @@ namespace NaturalWeather
             if (!roar.isPlaying)
                 roar.Play();
             roar.volume = Mathf.MoveTowards(roar.volume, loud, Time.unscaledDeltaTime * 0.8f);
-            roar.pitch = 0.85f + 0.3f * Noise.Smooth(4f, 25f, grows);
+            roar.pitch = 0.85f + 0.3f * Noise.Smooth(4f, 25f, windSpeed);
         }
 
         // The rush of air past the active ship while it flies in atmosphere near the
@@ -973,13 +972,13 @@ namespace NaturalWeather
         {
             if (Hush.Paused)
                 return;
-            float loud = 0, grows = 0;
+            float loud = 0, speed = 0;
             if (ship != null && cam != null && ship.mainBody != null && ship.mainBody.atmosphere
                 && !ship.LandedOrSplashed && Weather.On && !MapView.MapIsEnabled
                 && (ship.CoMD - (Vector3d)cam.transform.position).sqrMagnitude < 300.0 * 300.0)
             {
                 float pressure = (float)ship.dynamicPressurekPa;
-                grows = (float)ship.srfSpeed;
+                speed = (float)ship.srfSpeed;
                 loud = (float)Weather.Whoosh * GameSettings.AMBIENCE_VOLUME
                     * Mathf.Pow(Noise.Smooth(0.5f, 30f, pressure), 0.8f)
                     * (Inside ? 0.8f : 1f)
@@ -1014,7 +1013,7 @@ namespace NaturalWeather
                 rush.Play();
             rush.volume = Mathf.MoveTowards(rush.volume, loud, Time.unscaledDeltaTime * 1.2f);
             // Pitch runs from 0.75 at rest to 1.25 at 600 m/s or more.
-            rush.pitch = 0.75f + 0.5f * Mathf.Clamp01(grows / 600f);
+            rush.pitch = 0.75f + 0.5f * Mathf.Clamp01(speed / 600f);
         }
 
         private static AudioClip MakeHiss()
@@ -1022,15 +1021,15 @@ namespace NaturalWeather
             int rate = 22050, span = rate * 4;
             float[] buffer = new float[span];
             var random = new System.Random(12345);
-            float hi = 0, smooth = 0, previous = 0;
+            float lowPassed = 0, highPassed = 0, previous = 0;
             for (int i = 0; i < span; i++)
             {
                 float n = (float)(random.NextDouble() * 2 - 1);
-                hi = 0.55f * hi + 0.45f * n;
+                lowPassed = 0.55f * lowPassed + 0.45f * n;
                 // A leaky high-pass that keeps the hiss and drops the rumble.
-                smooth = 0.985f * (smooth + hi - previous);
-                previous = hi;
-                buffer[i] = smooth * 0.5f;
+                highPassed = 0.985f * (highPassed + lowPassed - previous);
+                previous = lowPassed;
+                buffer[i] = highPassed * 0.5f;
             }
             // 3600 ticks that alternate in sign and die out over about 9 samples. They wrap past
             // the end with the modulo.

@@ -59,7 +59,7 @@ namespace NaturalWeather
         // ---- strikes on the water ----
         private readonly List<Blow> blows = new List<Blow>();
         private readonly Dictionary<uint, double> blewAt = new Dictionary<uint, double>();
-        private CelestialBody of;
+        private CelestialBody lastBody;
         private float clock;
         private int scans;
 
@@ -119,14 +119,14 @@ namespace NaturalWeather
         public void Struck(CelestialBody body, Part p, Vector3 moving, double now)
         {
             // Strikes are taken only on the body Step last ran on.
-            if (!On || body == null || p == null || body != of) return;
+            if (!On || body == null || p == null || body != lastBody) return;
             // A part strikes at most once in two seconds. A clock that ran backwards lets it
             // strike again.
             if (blewAt.TryGetValue(p.flightID, out double was) && now - was < 2.0 && now >= was) return;
             blewAt[p.flightID] = now;
-            float kg = p.mass + p.GetResourceMass();
+            float tonnes = p.mass + p.GetResourceMass();
             // Part mass is in tonnes, hence the 1000. A 2 t part at 10 m/s carries 100 kJ.
-            float energy = 0.5f * kg * 1000.0f * moving.sqrMagnitude;
+            float energy = 0.5f * tonnes * 1000.0f * moving.sqrMagnitude;
             if (energy < 1e2f) return;
             Vector3 at = p.transform.position;
             float up = Wet.AboveWater(body, at);
@@ -165,7 +165,7 @@ namespace NaturalWeather
         {
             if (body == null) return;
             // A new body empties the puffs and the waiting blows before this one is queued.
-            if (body != of) { Clear(); of = body; }
+            if (body != lastBody) { Clear(); lastBody = body; }
             Vector3d W = world - body.position;
             // Born a second back, so the next Step finds it past its 0.06 s delay and crowns it at
             // once.
@@ -193,9 +193,9 @@ namespace NaturalWeather
             side.Normalize();
             Vector3 lie = Vector3.Cross(r, side);
             Vector3 heading = Vector3.ProjectOnPlane(b.Going, r);
-            float lateral = b.Going.magnitude;
+            float speed = b.Going.magnitude;
             // How grazing the strike was: zero straight down, one along the surface.
-            float grazing = Mathf.Cos(Mathf.Clamp(lateral > 1.0f ? Mathf.Atan2(-Vector3.Dot(b.Going, r), heading.magnitude) : 1.5708f, 0f, 1.5708f));
+            float grazing = Mathf.Cos(Mathf.Clamp(speed > 1.0f ? Mathf.Atan2(-Vector3.Dot(b.Going, r), heading.magnitude) : 1.5708f, 0f, 1.5708f));
             Vector3 way = heading.sqrMagnitude > 1e-4f ? heading.normalized : side;
             // At least 12 directions, and 32 from c = 10 m up.
             int many = Mathf.Clamp(12 + (int)(2f * c), 12, 32);
@@ -204,11 +204,11 @@ namespace NaturalWeather
             float back = Mathf.Sqrt(2f * geeasl * cover);
             // The first pass sums the weights so the second can normalise them. Each weight lies
             // between 0.2 and 1.8, never negative.
-            float all2 = 0f;
+            float weightSum = 0f;
             for (int k = 0; k < many; k++)
             {
                 float angle = (k + 0.5f) * 6.2832f / many;
-                all2 += 1f + 0.8f * grazing * Vector3.Dot(side * Mathf.Cos(angle) + lie * Mathf.Sin(angle), way);
+                weightSum += 1f + 0.8f * grazing * Vector3.Dot(side * Mathf.Cos(angle) + lie * Mathf.Sin(angle), way);
             }
             for (int k = 0; k < many; k++)
             {
@@ -216,7 +216,7 @@ namespace NaturalWeather
                 Vector3 around = side * Mathf.Cos(angle) + lie * Mathf.Sin(angle);
                 float aim = Vector3.Dot(around, way);
                 // Sums to one over the circle, so the kilograms are wherever the ratio put them.
-                float kgs = (1f + 0.8f * grazing * aim) / all2;
+                float share = (1f + 0.8f * grazing * aim) / weightSum;
                 // Launched 62° above the surface, falling to 37° on the downrange side of a full
                 // graze.
                 float theta = (62f - 25f * grazing * Mathf.Max(aim, 0f)) * Mathf.Deg2Rad;
@@ -230,19 +230,19 @@ namespace NaturalWeather
                     Vector3 leave = r * sheet + around * tangent + way * (0.35f * grazing * sheet / Mathf.Sin(theta));
                     // sheet over gee is the time to the top of the arc. Drag stays off until then,
                     // and the puff lives that much longer.
-                    Throw(spot + (Vector3d)(around * (0.9f * c) + r * 0.2f), leave, Vector3.zero, 0.5f * kgs * all, 2.2f, 0.9f, 0.25f * c + 0.2f, 0.1f * sheet + 0.2f, b.Floor, sheet / geeasl);
+                    Throw(spot + (Vector3d)(around * (0.9f * c) + r * 0.2f), leave, Vector3.zero, 0.5f * share * all, 2.2f, 0.9f, 0.25f * c + 0.2f, 0.1f * sheet + 0.2f, b.Floor, sheet / geeasl);
                 }
             }
             // A fast strike also throws a spout straight up.
-            if (lateral > 20f)
+            if (speed > 20f)
                 for (int k = 0; k < 8; k++)
                 {
                     float angle = (k + 0.5f) * 6.2832f / 8f;
                     Vector3 around = side * Mathf.Cos(angle) + lie * Mathf.Sin(angle);
-                    float kgs = 0.2f * lateral * (k % 2 == 0 ? 0.6f : 1.0f);
-                    Throw(spot + (Vector3d)(r * 0.5f), r * kgs + around * (0.04f * lateral), Vector3.zero, 0.03f * all / 8f, 0.5f, 0.9f, 0.3f * c + 0.3f, 0.3f + 0.03f * lateral, b.Floor, 0.5f * kgs / geeasl);
+                    float rise = 0.2f * speed * (k % 2 == 0 ? 0.6f : 1.0f);
+                    Throw(spot + (Vector3d)(r * 0.5f), r * rise + around * (0.04f * speed), Vector3.zero, 0.03f * all / 8f, 0.5f, 0.9f, 0.3f * c + 0.3f, 0.3f + 0.03f * speed, b.Floor, 0.5f * rise / geeasl);
                 }
-            LastBlow = "crater " + c.ToString("F1") + " m, crown " + cover.ToString("F1") + " m, " + (all / 1e3f).ToString("F1") + " t of water thrown, from " + (b.Energy / 1e6f).ToString("F2") + " MJ at " + lateral.ToString("F0") + " m/s";
+            LastBlow = "crater " + c.ToString("F1") + " m, crown " + cover.ToString("F1") + " m, " + (all / 1e3f).ToString("F1") + " t of water thrown, from " + (b.Energy / 1e6f).ToString("F2") + " MJ at " + speed.ToString("F0") + " m/s";
         }
 
         // Splits the kilograms of one ejection over the five sizes by a log-normal of the given median and spread.
@@ -322,8 +322,8 @@ namespace NaturalWeather
                 // 0.12 mm drops at 1 m/s keep about 0.22 of their count, while 3.2 mm drops keep
                 // nearly all.
                 float jump = 31f * size * size * speed;
-                float kgf = jump / (jump + 0.5f);
-                float n = dens * area * speed * kgf * kgf * through * dt;
+                float caught = jump / (jump + 0.5f);
+                float n = dens * area * speed * caught * caught * through * dt;
                 Landing[p.Size] += n;
                 // Summed weighted by count, then divided below into a mean closing speed.
                 Hit[p.Size] += n * close;
@@ -351,7 +351,7 @@ namespace NaturalWeather
         public void Step(float dt, CelestialBody body, Vector3 camPos, Vector3 wind, float film)
         {
             // A new body drops everything tied to the old one, including part ids and wheel lists.
-            if (body != of) { Clear(); of = body; wetAt.Clear(); blewAt.Clear(); dry.Clear(); wheelsOf.Clear(); wheelsCounted.Clear(); }
+            if (body != lastBody) { Clear(); lastBody = body; wetAt.Clear(); blewAt.Clear(); dry.Clear(); wheelsOf.Clear(); wheelsCounted.Clear(); }
             if (!On || body == null) { count = 0; blows.Clear(); WheelsKgs = HullKgs = 0; Wheels = Hulls = 0; return; }
             dt = Mathf.Min(dt, 0.1f); // a pause is not a frame of rain
             if (dt <= 0f) return;
@@ -424,8 +424,8 @@ namespace NaturalWeather
             // of all the time since the last throw.
             clock += dt;
             float dtScan = clock;
-            bool had = clock >= 0.12f;
-            if (had) clock = 0f;
+            bool throwing = clock >= 0.12f;
+            if (throwing) clock = 0f;
             WheelsKgs = HullKgs = 0f; Wheels = Hulls = 0;
             dryNow.Clear();
 
@@ -447,7 +447,7 @@ namespace NaturalWeather
                     if (wheel == null || wheel.part == null || !wheel.isGrounded) continue;
                     Rigidbody rb = wheel.part.rb;
                     if (rb == null) continue;
-                    Vector3 shove = rb.velocity + krak;
+                    Vector3 velocity = rb.velocity + krak;
                     float r = wheel.radius;
                     float spinning = 0.0f;
                     Vector3 at = wheel.part.transform.position;
@@ -468,9 +468,9 @@ namespace NaturalWeather
                     catch (Exception) { } // the wheel controller is not always there: the rigidbody and the part remain
                     Vector3 up = FlightGlobals.getUpAxis(body, at);
                     // Only the speed along the surface throws water.
-                    Vector3 speed = shove - up * Vector3.Dot(shove, up);
-                    float doing = speed.magnitude;
-                    if (doing < 2f) continue; // a creeping wheel throws nothing
+                    Vector3 speed = velocity - up * Vector3.Dot(velocity, up);
+                    float going = speed.magnitude;
+                    if (going < 2f) continue; // a creeping wheel throws nothing
                     // The water under the tire: the film of rain, or the depth it rolls through.
                     float wet = film;
                     float above = Wet.AboveWater(body, at);
@@ -479,30 +479,30 @@ namespace NaturalWeather
                     if (above < 0.0f) wet = Mathf.Max(wet, Mathf.Min(-above, r) * 1000.0f);
                     if (wet < 0.01f) continue;
                     // The width of the contact patch.
-                    float wheelbase = Mathf.Clamp(0.6f * r, 0.08f, 1.2f);
+                    float patch = Mathf.Clamp(0.6f * r, 0.08f, 1.2f);
                     // Half the water in the swept strip. A 1 kg/m² film under a 0.5 m wheel at 10
                     // m/s gives 1.5 kg a second.
-                    float wheelKgs = 0.5f * wet * wheelbase * doing;
+                    float wheelKgs = 0.5f * wet * patch * going;
                     WheelsKgs += wheelKgs; Wheels++;
-                    if (had)
+                    if (throwing)
                     {
-                        float sweep = Mathf.Max(spinning, doing);
-                        Vector3 fall = speed.normalized;
-                        float vstep = wheelKgs * dtScan;
-                        // temper is the median drop diameter in millimetres, so 10 m/s gives 1.5
+                        float sweep = Mathf.Max(spinning, going);
+                        Vector3 ahead = speed.normalized;
+                        float thrownKg = wheelKgs * dtScan;
+                        // median is the median drop diameter in millimetres, so 10 m/s gives 1.5
                         // mm.
-                        float temper = Mathf.Clamp(15f / sweep, 0.15f, 3f); // faster tires throw finer drops
-                        Vector3 sideways = Vector3.Cross(up, fall);
-                        float depth = (float)(((Vector3d)at - body.position).magnitude - body.Radius);
+                        float median = Mathf.Clamp(15f / sweep, 0.15f, 3f); // faster tires throw finer drops
+                        Vector3 sideways = Vector3.Cross(up, ahead);
+                        float floor = (float)(((Vector3d)at - body.position).magnitude - body.Radius);
                         Vector3d atV = (Vector3d)at - body.position;
                         // A rooster tail behind the tire and a spray to either side.
-                        Throw(atV - (Vector3d)(fall * (0.5f * r)) + (Vector3d)(up * (0.6f * r)),
-                              speed - fall * (0.82f * sweep) + up * (0.57f * sweep), speed * 0.4f, 0.6f * vstep, temper, 0.9f, 0.5f * r + 0.10f, 0.25f + 0.012f * doing, depth);
+                        Throw(atV - (Vector3d)(ahead * (0.5f * r)) + (Vector3d)(up * (0.6f * r)),
+                              speed - ahead * (0.82f * sweep) + up * (0.57f * sweep), speed * 0.4f, 0.6f * thrownKg, median, 0.9f, 0.5f * r + 0.10f, 0.25f + 0.012f * going, floor);
                         // The rooster tail takes 60 percent, leaving about 35° up and backwards.
                         // Each side takes 20.
                         for (int side = -1; side <= 1; side += 2)
-                            Throw(atV + (Vector3d)(sideways * (side * 0.6f * wheelbase)),
-                                  speed * 0.3f + sideways * (side * 0.5f * doing) + up * (0.2f * doing), speed * 0.2f, 0.2f * vstep, 1.6f * temper, 0.8f, 0.3f * r + 0.10f, 0.20f + 0.01f * doing, depth, 0.05f);
+                            Throw(atV + (Vector3d)(sideways * (side * 0.6f * patch)),
+                                  speed * 0.3f + sideways * (side * 0.5f * going) + up * (0.2f * going), speed * 0.2f, 0.2f * thrownKg, 1.6f * median, 0.8f, 0.3f * r + 0.10f, 0.20f + 0.01f * going, floor, 0.05f);
                     }
                 }
 
@@ -516,48 +516,48 @@ namespace NaturalWeather
                     if (!p.WaterContact) { dryNow.Add(id); continue; }
                     Rigidbody rb = p.rb;
                     // Without a rigidbody the vessel's surface velocity stands in.
-                    Vector3 shove = rb != null ? rb.velocity + krak : (Vector3)vessel.srf_velocity;
+                    Vector3 velocity = rb != null ? rb.velocity + krak : (Vector3)vessel.srf_velocity;
                     // A strike: a part that was dry at the last scan and has not been wet in the last two seconds.
                     bool struck = dry.Contains(id) && (!wetAt.TryGetValue(id, out double last) || now - last >= 2.0);
                     wetAt[id] = now;
-                    if (struck && shove.magnitude > 2f) Struck(body, p, shove, now);
+                    if (struck && velocity.magnitude > 2f) Struck(body, p, velocity, now);
                     double portion = p.submergedPortion;
                     if (portion <= 0.02 || portion >= 0.98) continue; // clear of either surface
                     Vector3 at = p.transform.position;
                     Vector3 up = FlightGlobals.getUpAxis(body, at);
-                    Vector3 speed = shove - up * Vector3.Dot(shove, up);
-                    float doing = speed.magnitude;
+                    Vector3 speed = velocity - up * Vector3.Dot(velocity, up);
+                    float going = speed.magnitude;
                     // Below 3.5 m/s there is no spray, and the rate rises from zero above it.
-                    if (doing < 3.5f) continue;
+                    if (going < 3.5f) continue;
                     // The bow spray of a hull cutting the surface.
                     float d = Mathf.Sqrt(Mathf.Max((float)p.radiativeArea, 0.2f) / 12.566f);
                     float submerged = (float)portion * 2.0f * d;
                     // Full at 0.4 m of draught. With d = 1 m, half under, at 13.5 m/s this gives
                     // 12 kg a second.
-                    float kgs = 1.2f * d * Mathf.Clamp01(submerged / 0.4f) * (doing - 3.5f);
+                    float kgs = 1.2f * d * Mathf.Clamp01(submerged / 0.4f) * (going - 3.5f);
                     HullKgs += kgs; Hulls++;
-                    if (had)
+                    if (throwing)
                     {
                         float above = Wet.AboveWater(body, at);
                         // A throw skipped here still counts in HullKgs.
                         if (float.IsInfinity(above)) continue;
-                        Vector3 fall = speed / doing;
-                        Vector3 sideways = Vector3.Cross(up, fall);
+                        Vector3 ahead = speed / going;
+                        Vector3 sideways = Vector3.Cross(up, ahead);
                         Vector3d surface = (Vector3d)(at - up * above) - body.position;
-                        float depth = (float)(surface.magnitude - body.Radius);
+                        float floor = (float)(surface.magnitude - body.Radius);
                         // 10 m/s gives 1.6 mm, within 0.3 to 2.5.
-                        float temper = Mathf.Clamp(1.6f * Mathf.Sqrt(10f / doing), 0.3f, 2.5f);
+                        float median = Mathf.Clamp(1.6f * Mathf.Sqrt(10f / going), 0.3f, 2.5f);
                         // Each side takes half, thrown out at most 14 m/s and rising at most 6.
                         for (int side = -1; side <= 1; side += 2)
-                            Throw(surface + (Vector3d)(sideways * (side * d) + fall * (0.5f * d)),
-                                  shove * 0.15f + sideways * (side * Mathf.Min(0.32f * doing, 14f)) + up * Mathf.Min(0.15f * doing, 6f),
-                                  shove * 0.2f, 0.5f * kgs * dtScan, temper, 0.8f, 0.4f * d + 0.20f, 0.30f + 0.03f * doing, depth, 0.1f);
+                            Throw(surface + (Vector3d)(sideways * (side * d) + ahead * (0.5f * d)),
+                                  velocity * 0.15f + sideways * (side * Mathf.Min(0.32f * going, 14f)) + up * Mathf.Min(0.15f * going, 6f),
+                                  velocity * 0.2f, 0.5f * kgs * dtScan, median, 0.8f, 0.4f * d + 0.20f, 0.30f + 0.03f * going, floor, 0.1f);
                     }
                 }
             }
 
             // The parts that were dry at this scan.
-            HashSet<uint> sign = dry; dry = dryNow; dryNow = sign;
+            HashSet<uint> swap = dry; dry = dryNow; dryNow = swap;
             // Every 600 scans, entries older than 60 s or from the future are dropped. Keys are
             // collected first because a Dictionary cannot change during foreach.
             if (++scans % 600 == 0)
