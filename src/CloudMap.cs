@@ -125,13 +125,13 @@ namespace NaturalWeather
             }
             bool replaced = body != Body;
             if (replaced) MadeFor = Double.NaN;
-            float frame = Time.realtimeSinceStartup - askedAt;
+            float sinceAsked = Time.realtimeSinceStartup - askedAt;
             // Only one make at a time. A map that was made before the cloud source settled is
             // remade once it has, at most once a second.
             if (working == null && (replaced || now || Double.IsNaN(MadeFor)
-                || (frame > 2f && Math.Abs(ut - MadeFor) > 30.0)
-                || (frame > 20f && Math.Abs(ut - MadeFor) > 0.5)
-                || (!settled && A != null && frame > 1f && CloudSource.Settled(body))))
+                || (sinceAsked > 2f && Math.Abs(ut - MadeFor) > 30.0)
+                || (sinceAsked > 20f && Math.Abs(ut - MadeFor) > 0.5)
+                || (!settled && A != null && sinceAsked > 1f && CloudSource.Settled(body))))
             {
                 askedAt = Time.realtimeSinceStartup;
                 CelestialBody b = body;

@@ -146,7 +146,7 @@ namespace NaturalWeather
                 // ground stroke sits 1500 m under the top but not below the base, and any other
                 // flash sits mid-cloud.
                 double deck = tornado > 0f ? f.Bottom + tornado : f.Ground ? Math.Max(f.Bottom, f.Top - 1500d) : (f.Bottom + f.Top) * 0.5;
-                Vector3d at_ = body.GetWorldSurfacePosition(f.Latitude, f.Longitude, deck) - body.position;
+                Vector3d place = body.GetWorldSurfacePosition(f.Latitude, f.Longitude, deck) - body.position;
                 int slot = -1;
                 // Slots fill in order until every slot of the array is used; n never passes its
                 // length.
@@ -159,7 +159,7 @@ namespace NaturalWeather
                     // A flash no brighter than the dimmest lit one is not shown.
                     if (b > brightness[worst]) slot = worst;
                 }
-                if (slot >= 0) { at[slot] = at_; brightness[slot] = b; down[slot] = tornado; }
+                if (slot >= 0) { at[slot] = place; brightness[slot] = b; down[slot] = tornado; }
             }
             // Only the first n slots hold flashes.
             return n;
@@ -211,9 +211,8 @@ namespace NaturalWeather
             {
                 CelestialBody b = Body;
                 if (b == null) return;
-                foreach (Devil dv in Now)
+                foreach (Devil d in Now)
                 {
-                    Devil d = dv;
                     double alt = b.TerrainAltitude(d.lat, d.lon, true);
                     // Where the ground is below sea level on a body with an ocean, the devil is
                     // skipped.
@@ -328,40 +327,40 @@ namespace NaturalWeather
             float hotness = body.bodyName == "Duna" ? .2f : .1f;
             // This is the chance of a devil per cell and time slot; Duna's is double Kerbin's
             // before the other factors.
-            float k0 = hotness * lateSun * sunUp * calm * sky * Mathf.Clamp01(.35f + .9f * B.Inst) * Mathf.Clamp01(1.3f - B.M);
-            if (k0 < .002f) return;
+            float chance = hotness * lateSun * sunUp * calm * sky * Mathf.Clamp01(.35f + .9f * B.Inst) * Mathf.Clamp01(1.3f - B.M);
+            if (chance < .002f) return;
             // patches a few hundred metres across, each seeded per slot of time
             double slot = duna ? 700d : 900d, padLat = slot / body.Radius * 57.29577951308232,
                 padLon = padLat / Math.Max(0.2, Math.Cos(lat * Math.PI / 180d));
-            long i0 = (long)Math.Floor(lat / padLat), j0 = (long)Math.Floor(lon / padLon), k0l = (long)Math.Floor(t / Slot);
+            long i0 = (long)Math.Floor(lat / padLat), j0 = (long)Math.Floor(lon / padLon), k0 = (long)Math.Floor(t / Slot);
             Vector2 move = new Vector2(column.UE, column.UN) * 0.8f;
             chosen.Clear();
             // The previous time slot is searched too, because a devil can start late in one slot
             // and live into the next.
-            for (long i = i0 - 5; i <= i0 + 5; i++) for (long j = j0 - 5; j <= j0 + 5; j++) for (long k = k0l - 1; k <= k0l; k++)
+            for (long i = i0 - 5; i <= i0 + 5; i++) for (long j = j0 - 5; j <= j0 + 5; j++) for (long k = k0 - 1; k <= k0; k++)
             {
                 uint got = Mixed(i, j, k, 1301u);
                 // The low 16 bits, read as a fraction, decide whether the cell raises one in this
                 // slot.
-                if ((got & 65535u) / 65535f > k0) continue;
+                if ((got & 65535u) / 65535f > chance) continue;
                 uint h = Mixed(i, j, k, 7919u);
                 // A devil starts within the first 60% of its slot and lasts 120 to 210 s.
                 double slotT = k * Slot + Slot * 0.6 * ((h & 255u) / 255d);
-                double age = 120d + 90d * ((h >> 8 & 255u) / 255d);
-                double life = t - slotT;
-                if (life < 0d || life > age) continue;
+                double lifespan = 120d + 90d * ((h >> 8 & 255u) / 255d);
+                double elapsed = t - slotT;
+                if (elapsed < 0d || elapsed > lifespan) continue;
                 // The place lies within the middle 70% of its cell, so neighbouring devils never
                 // sit on one cell edge.
                 double lt = (i + 0.15 + 0.7 * (got >> 16 & 255u) / 255d) * padLat, lo = (j + 0.15 + 0.7 * (got >> 24 & 255u) / 255d) * padLon;
                 float place = Ground(body, lt, lo);
                 if (place <= 0f) continue;   // no ground to raise one
 
-                float bearing = (float)(life / 70d * 6.2832) + (h >> 16 & 255u) / 40f;
+                float bearing = (float)(elapsed / 70d * 6.2832) + (h >> 16 & 255u) / 40f;
                 // It drifts at 0.8 of the wind with a 25 m wobble, and the northward part is put
                 // in degrees here.
-                double mE = move.x * life + 25d * Math.Sin(bearing), mN = (move.y * life + 25d * Math.Cos(bearing * 0.8d)) / body.Radius * 57.29577951308232;
-                double lt2 = lt + mN, lo2 = lo + mE / (body.Radius * Math.Max(0.2, Math.Cos(lt * Math.PI / 180d))) * 57.29577951308232;
-                Devil dv = new Devil { key = (i * 1000003L + j) * 31L + (k & 0xFFFFL), lat = lt2, lon = lo2, move = move };
+                double mE = move.x * elapsed + 25d * Math.Sin(bearing), mN = (move.y * elapsed + 25d * Math.Cos(bearing * 0.8d)) / body.Radius * 57.29577951308232;
+                double latNow = lt + mN, lonNow = lo + mE / (body.Radius * Math.Max(0.2, Math.Cos(lt * Math.PI / 180d))) * 57.29577951308232;
+                Devil dv = new Devil { key = (i * 1000003L + j) * 31L + (k & 0xFFFFL), lat = latNow, lon = lonNow, move = move };
                 // Distance in metres, from the cell size, along the ground only.
                 double dx = (dv.lon - lon) / padLon * slot, dz = (dv.lat - lat) / padLat * slot;
                 dv.distance = (float)Math.Sqrt(dx * dx + dz * dz);
@@ -372,7 +371,7 @@ namespace NaturalWeather
                 dv.height = (duna ? Mathf.Lerp(250f, 700f, size) : Mathf.Lerp(80f, 220f, size)) * (0.7f + 0.3f * place);
                 // Example: a 150 s devil 10 s old runs at a third of its strength. It rises over
                 // its first 30 s and fades over its last 30 s.
-                dv.running = Mathf.Clamp01((float)life / 30f) * Mathf.Clamp01((float)(age - life) / 30f) * (0.55f + 0.45f * place);
+                dv.running = Mathf.Clamp01((float)elapsed / 30f) * Mathf.Clamp01((float)(lifespan - elapsed) / 30f) * (0.55f + 0.45f * place);
                 chosen.Add(dv);
             }
             // Only the nearest two are kept, whatever the order they were found in.

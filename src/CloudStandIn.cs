@@ -138,10 +138,10 @@ namespace NaturalWeather
         {
             if (body == null) return 0;
             // Metres per degree along a great circle.
-            double st = body.Radius * Math.PI / 180;
+            double metresPerDegree = body.Radius * Math.PI / 180;
             int n = 0;
             // The radius in degrees, plus one square's width of margin.
-            double deg = radius / st + 2.5;
+            double deg = radius / metresPerDegree + 2.5;
             bool held = Held == "storm";
             // Any other held weather has no cells.
             if (!held && Held != null && Held != "own") return 0;
@@ -176,7 +176,7 @@ namespace NaturalWeather
                     if (!held && strength < 0.45f) continue;
                     // seed >> 26 runs 0..63, so 41 of 64 squares keep a cell.
                     if (held && (seed >> 26) > 40) continue;                 // of 64
-                    double dla = (jla - latitude) * st, dlo = (jlo - longitude) * st
+                    double dla = (jla - latitude) * metresPerDegree, dlo = (jlo - longitude) * metresPerDegree
                         * Math.Cos(latitude * Math.PI / 180);
                     if (dla * dla + dlo * dlo > radius * radius) continue;
                     // A sine hump over the cell's life, ramped in from strength 0.45 to 0.55. Held

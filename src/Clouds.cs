@@ -184,20 +184,20 @@ namespace NaturalWeather
 					// ground every mu below zero gives black, while mu of zero stays lit.
 					if (mu < 0 && fromEdge >= 0) { made[u + v * Across] = new Color(0, 0, 0, 1); continue; }
 					// the path to the top of the atmosphere, in 40 steps
-					double far = (-rr * mu + Math.Sqrt(Math.Max(0, rr * rr * (mu * mu - 1.0) + r * r))) / 40.0;
+					double stepLength = (-rr * mu + Math.Sqrt(Math.Max(0, rr * rr * (mu * mu - 1.0) + r * r))) / 40.0;
 					double dR = 0, dM = 0;
 					for (int i = 0; i < 40; i++)
 					{
 						// Each step samples its midpoint, and d is that point's distance from the
 						// centre.
-						double s = (i + 0.5) * far;
+						double s = (i + 0.5) * stepLength;
 						double d = Math.Sqrt(rr * rr + s * s + 2 * rr * mu * s);
 						if (rayH > 0)
 						{
 							// the config's exponentials, up to the top of the atmosphere
 							if (d - R >= top) continue;
-							dR += Math.Exp(-Math.Max(0, d - R) / rayH) * far;
-							dM += Math.Exp(-Math.Max(0, d - R) / hazeH) * far;
+							dR += Math.Exp(-Math.Max(0, d - R) / rayH) * stepLength;
+							dM += Math.Exp(-Math.Max(0, d - R) / hazeH) * stepLength;
 						}
 						else
 						{
@@ -207,7 +207,7 @@ namespace NaturalWeather
 							if (f >= last) continue;
 							if (f < 0) f = 0;
 							int lo = (int)f; double step = f - lo;
-							dR += (dense[lo] * (1 - step) + dense[Math.Min(last, lo + 1)] * step) * far;
+							dR += (dense[lo] * (1 - step) + dense[Math.Min(last, lo + 1)] * step) * stepLength;
 						}
 					}
 					// without a config the haze follows the same density profile
@@ -444,9 +444,9 @@ namespace NaturalWeather
 					PropertyInfo on = pqs.GetProperty("enabled", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
 					if (v == null || b == null || on == null || on.PropertyType != typeof(bool) || !on.CanRead || !on.CanWrite) continue;
 					hisPqs = pqs; hisVolume = v; hisBody = b; hisOn = on; hisVolumes = vol;
-					System.Type recorder = a.assembly.GetType("Atmosphere.DeferredRaymarchedVolumetricCloudsRenderer", false);
+					System.Type rendererType = a.assembly.GetType("Atmosphere.DeferredRaymarchedVolumetricCloudsRenderer", false);
 					// The reinit method is optional; layers are still hidden and shown without it.
-					hisAfresh = recorder != null ? recorder.GetMethod("ReinitAll", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null) : null;
+					hisAfresh = rendererType != null ? rendererType.GetMethod("ReinitAll", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null) : null;
 				}
 				catch (Exception) { }
 			}

@@ -48,7 +48,7 @@ namespace NaturalWeather
             int count = wanted ? Math.Min(places.Count, Most) : 0;
             // 900 is 30 m squared: a wake whose newest and oldest places lie within 30 m of each
             // other is handed as none.
-            if (count >= 2 && Apart2(places[0].At, places[count - 1].At, wrap) < 900d) count = 0;
+            if (count >= 2 && ApartSquared(places[0].At, places[count - 1].At, wrap) < 900d) count = 0;
             Vector3d mid = Vector3d.zero;
             double oldest = 0d;
             // All eight slots are written each call, so slots past the count are zeroed.
@@ -83,7 +83,7 @@ namespace NaturalWeather
             Said = count >= 2 ? "a wake of " + count + " places, " + wide.ToString("F0") + " m wide at first, the oldest " + oldest.ToString("F0") + " s old" : "";
         }
 
-        private static double Apart2(Vector3d a, Vector3d b, double wrap)
+        private static double ApartSquared(Vector3d a, Vector3d b, double wrap)
         {
             Vector3d d = a - b;
             d.x -= wrap * Math.Round(d.x / wrap); d.y -= wrap * Math.Round(d.y / wrap); d.z -= wrap * Math.Round(d.z / wrap);
@@ -107,12 +107,12 @@ namespace NaturalWeather
             if (!(alt > lowest - 400d && alt < highest + 700d && v.srfSpeed > 12d)) return;
             Vector3d rel = v.GetWorldPos3D() - body.position;
             // On the deck's axes and less its drift, a place stays put in the drifting deck.
-            Vector3d col = new Vector3d(Vector3d.Dot(rel, fx), Vector3d.Dot(rel, fy), Vector3d.Dot(rel, fz)) - drift;
-            Place p = new Place { At = col, When = ut };
+            Vector3d inDeck = new Vector3d(Vector3d.Dot(rel, fx), Vector3d.Dot(rel, fy), Vector3d.Dot(rel, fz)) - drift;
+            Place p = new Place { At = inDeck, When = ut };
             // Index 0 follows the craft and index 1 is the anchor it is measured from. Inserting
             // at 1 keeps newest first, so the cap drops the oldest.
             if (places.Count == 0) { places.Add(p); places.Add(p); }
-            else { places[0] = p; if (Apart2(places[0].At, places[1].At, wrap) > Apart * Apart) { places.Insert(1, p); if (places.Count > Most) places.RemoveAt(places.Count - 1); } }
+            else { places[0] = p; if (ApartSquared(places[0].At, places[1].At, wrap) > Apart * Apart) { places.Insert(1, p); if (places.Count > Most) places.RemoveAt(places.Count - 1); } }
             float thr = 0f;
             foreach (Part part in v.parts) foreach (PartModule m in part.Modules) { ModuleEngines e = m as ModuleEngines; if (e != null && e.EngineIgnited) thr += e.finalThrust; }
             Vector3 sz = v.vesselSize;

@@ -143,9 +143,7 @@ namespace NaturalWeather
             // One triangle bigger than the screen, with bounds that never cull it.
             if (sheet == null)
             {
-                Mesh m = new Mesh();
-                m.name = "Natural Weather: over the picture";
-                sheet = m;
+                sheet = new Mesh { name = "Natural Weather: over the picture" };
                 sheet.vertices = new Vector3[] {
                     new Vector3(-1, -1, 0), new Vector3(3, -1, 0), new Vector3(-1, 3, 0) };
                 sheet.triangles = new[] { 0, 1, 2 };
@@ -481,7 +479,7 @@ namespace NaturalWeather
             {
                 // Under the sea the glass holds no drops.
                 drops.Clear();
-                if (!under) under = true;
+                under = true;
                 lastAbove = above;
                 Glass = 0f;
                 arriving = 0f;
@@ -509,13 +507,13 @@ namespace NaturalWeather
                 // The vessel's velocity plus how the camera moved relative to the
                 // pivot or the vessel, unless it jumped.
                 Transform p = FlightCamera.fetch != null ? FlightCamera.fetch.GetPivot() : null;
-                bool way = p != null && CamWay == 1;
-                Vector3d rel = (Vector3d)camPos - (way ? (Vector3d)p.position : vessel.CoMD);
+                bool byPivot = p != null && CamWay == 1;
+                Vector3d rel = (Vector3d)camPos - (byPivot ? (Vector3d)p.position : vessel.CoMD);
                 double d = (rel - lastRel).sqrMagnitude;
                 // On the pivot way the allowed jump is 100 m/s × dt, so 2 m at 0.02 s and never
                 // more than 10 m. On the centre-of-mass way it is always 10 m. A bigger move
                 // counts as a cut, and the vessel's velocity is used alone.
-                double window = way ? Math.Min(100, 10000 * Time.deltaTime * Time.deltaTime) : 100;
+                double window = byPivot ? Math.Min(100, 10000 * Time.deltaTime * Time.deltaTime) : 100;
                 if (followed && d < window)
                     camV = (Vector3)vessel.srf_velocity + (Vector3)((rel - lastRel) / Time.deltaTime);
                 else
@@ -535,11 +533,11 @@ namespace NaturalWeather
             // Wind, the air relative to the camera, gravity and the view's shake.
             Vector3 wind = stepWind;
             Vector3 relWind = wind - camMoving;
-            Vector3 geePick = (Vector3)FlightGlobals.getGeeForceAtPosition((Vector3d)camPos);
+            Vector3 gee = (Vector3)FlightGlobals.getGeeForceAtPosition((Vector3d)camPos);
             Vector3 sh = Vector3.ClampMagnitude(camShaken, 30f);
 
             // How thick the air is, against sea level.
-            float sheds = vessel != null ? (float)(vessel.atmDensity / 1.225) : 1f;
+            float dense = vessel != null ? (float)(vessel.atmDensity / 1.225) : 1f;
 
             // The rain reaching the glass, by how much of it falls onto its face
             // and how much across it.
@@ -547,30 +545,30 @@ namespace NaturalWeather
             // No rain force below a rate of 0.25. At a rate of 5 the force is 1200.
             float force = rate > 0.25f ? 1200f * Mathf.Pow(rate / 5f, 0.7f) : 0f;
 
-            Vector3 fallThrough = wind + geePick.normalized * 6.5f - camMoving;
+            Vector3 fallThrough = wind + gee.normalized * 6.5f - camMoving;
             // Looking straight up into rain in still air gives a facing of 1. Looking down gives
             // 0. Rain across the glass counts only 2% as much.
             float facing = Mathf.Max(0f, -Vector3.Dot(fallThrough, t.forward)) / 6.5f;
             float angle = 0.0036000004f * cam.aspect;
             Vector3 edge = fallThrough - t.forward * Vector3.Dot(fallThrough, t.forward);
-            float shear = force * angle * (facing + 0.02f * edge.magnitude / 6.5f)
+            float arrive = force * angle * (facing + 0.02f * edge.magnitude / 6.5f)
                 * Weather.Times(Weather.GlassGather);
-            arriving = shear;
+            arriving = arrive;
             facingSaid = facing;
 
-            float shedsWet = 4.1f * Mathf.Pow(Mathf.Max(rate, 0.5f), -0.21f);
+            float lambda = 4.1f * Mathf.Pow(Mathf.Max(rate, 0.5f), -0.21f);
 
             // The snow's flakes, which stick better the colder the glass and air.
             float snow = stepSnow;
-            float flakes = 0f, flaking = 1f;
+            float flakes = 0f, flakeLambda = 1f;
             if (snow > 0.02f && Drops.SnowOn)
             {
-                Vector3 ahead = wind + geePick.normalized * 1.0f - camMoving;
+                Vector3 ahead = wind + gee.normalized * 1.0f - camMoving;
                 float facingS = Mathf.Max(0f, -Vector3.Dot(ahead, t.forward));
                 Vector3 edgeS = ahead - t.forward * Vector3.Dot(ahead, t.forward);
-                flaking = 2.29f * Mathf.Pow(snow, -0.45f);
+                flakeLambda = 2.29f * Mathf.Pow(snow, -0.45f);
                 float A = 0.2f;
-                float fit = flaking;
+                float fit = flakeLambda;
                 float ck = Mathf.Min( 0.5235988f * ( A*A*A + 3*A*A/fit + 6*A/(fit*fit) + 6/(fit*fit*fit) ), 22 );
                 float gathers = snow * 278f / Mathf.Max(ck, 0.05f);
                 float cold = (float.IsNaN(glassT) ? airTSaid : Mathf.Max(airTSaid, glassT)) - 273.15f;
@@ -585,10 +583,10 @@ namespace NaturalWeather
             // The air past the glass, in the glass's own plane, less where the
             // glass is in the camera's lee.
             float airSpeed = relWind.magnitude;
-            float axes = airSpeed > 0.1f ? Vector3.Dot(relWind, t.forward) / airSpeed : 0f;
+            float alongView = airSpeed > 0.1f ? Vector3.Dot(relWind, t.forward) / airSpeed : 0f;
             // The lee starts where the air comes along the view's axis at a cosine of 0.1 and is
             // full at 0.7. Full lee leaves 15% of the air across the glass.
-            float lee = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((axes - 0.1f) / 0.6f));
+            float lee = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((alongView - 0.1f) / 0.6f));
             Vector2 air = new Vector2(Vector3.Dot(relWind, t.right), Vector3.Dot(relWind, t.up));
             air *= (1f - lee * 0.85f) * Weather.Times(Weather.GlassBlow);
 
@@ -604,11 +602,11 @@ namespace NaturalWeather
             // for the shake passed to the drops.
             drops.Flung = Mathf.Max(0f, -Vector3.Dot(Vector3.ClampMagnitude(camShaken, 300f), t.forward));
             bool raining = stepRain > 0.01f;
-            drops.Step(dt, new Vector2(Vector3.Dot(geePick, t.right), Vector3.Dot(geePick, t.up))
+            drops.Step(dt, new Vector2(Vector3.Dot(gee, t.right), Vector3.Dot(gee, t.up))
                     * Weather.Times(Weather.GlassRun),
                 air, Mathf.Max(0f, -Vector3.Dot(relWind, t.forward)),
                 new Vector2(Vector3.Dot(sh, t.right), Vector3.Dot(sh, t.up)),
-                sheds, shear, shedsWet, flakes, flaking, raining ? 0f : 1f, cam.aspect);
+                dense, arrive, lambda, flakes, flakeLambda, raining ? 0f : 1f, cam.aspect);
 
             airSaid = air.magnitude;
             leeSaid = lee;
@@ -807,8 +805,8 @@ namespace NaturalWeather
                 lastRight = right; lastUp = up; lastAhead = ahead;
             }
             else ForgetLast();
-            bool more = drops.Count > 0 && dropShader != null;
-            if (more)
+            bool drawDrops = drops.Count > 0 && dropShader != null;
+            if (drawDrops)
             {
                 if (dropMaterial == null)
                 {
@@ -819,7 +817,7 @@ namespace NaturalWeather
                 drops.Draw(pass, dropMaterial, cam.aspect, DropsFull
                         ? Mathf.Clamp(cam.pixelHeight, 180, 2160)
                         : Mathf.Clamp(cam.pixelHeight / 2, 180, 600),
-                    0.016666668f);
+                    1f / 60f);
                 material.SetTexture(idDrops, drops.Picture);
                 material.SetVector(idDropsSize, new Vector4(1 / (float)drops.Picture.width,
                     1 / (float)drops.Picture.height, 60f / drops.Picture.height, 1f));
@@ -830,8 +828,8 @@ namespace NaturalWeather
             }
             material.SetTexture(idMist, drops.MistPicture());
             if (ground > 0.01f) Lay(groundPass, glassLeftOut, null, null);
-            if (glass > 0.5f) Lay(pass, groundLeftOut, copy ? last : null, more ? cam : null);
-            else if (more)
+            if (glass > 0.5f) Lay(pass, groundLeftOut, copy ? last : null, drawDrops ? cam : null);
+            else if (drawDrops)
                 // The drops were drawn elsewhere: back to the camera's own target.
                 pass.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
         }
@@ -900,10 +898,10 @@ namespace NaturalWeather
         // the shader's floats.
         private static float Cell(double at, double perMetre, double plus)
         {
-            double at2 = at * perMetre + plus;
+            double scaled = at * perMetre + plus;
             // The wrap uses Floor, so negatives land in 0 to 10000 too: -3 gives 9997. At 0.12 a
             // metre the pattern repeats every 83,333 m; 123456 m gives 14814.72, then 4814.72.
-            return (float)(at2 - Math.Floor(at2 / 10000.0) * 10000.0);
+            return (float)(scaled - Math.Floor(scaled / 10000.0) * 10000.0);
         }
 
         // One pass over the picture: the scene read from a copy, a softened
