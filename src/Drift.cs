@@ -188,7 +188,7 @@ namespace NaturalWeather
             var gust = UnityEngine.Vector3.zero;
 
             // the local up, for laying the streamers across the wind.
-            var lid = UnityEngine.Vector3.up;
+            var localUp = UnityEngine.Vector3.up;
             var terrain = 0d;
 
             var alive = Weather.On != null && Weather.On.Value && Weather.LyingSnow != null && Weather.LyingSnow.Value
@@ -205,16 +205,16 @@ namespace NaturalWeather
                 // over the sea the ground is the water's surface.
                 if (body.ocean && terrain < 0d) terrain = 0d;
 
-                var depth = (float)(alt - terrain);
+                var height = (float)(alt - terrain);
                 var world = World.Of(body);
 
                 // only close to the ground.
-                if (world != null && depth < 60f)
+                if (world != null && height < 60f)
                 {
                     var now = Planetarium.GetUniversalTime();
                     Vector3d east, north, up;
                     Provider.Axes(body, at, out east, out north, out up);
-                    lid = (UnityEngine.Vector3)up;
+                    localUp = (UnityEngine.Vector3)up;
 
                     // the wind 10 m above the ground.
                     var wind10 = Provider.Local(world, lat, lon, terrain + 10d, 10f, now, true);
@@ -222,12 +222,12 @@ namespace NaturalWeather
                     gust = (UnityEngine.Vector3)(east * wind10.x + north * wind10.y) * 0.5f;
 
                     // the threshold: lower for fresh snow, higher near melting, never when warm.
-                    var soft = Snow.TemperatureHere > 0f ? Snow.TemperatureHere : 300f;
+                    var air = Snow.TemperatureHere > 0f ? Snow.TemperatureHere : 300f;
                     // Below 272.15 K the threshold runs from 7.7 m/s for old snow to 4.5 m/s for
                     // fresh. Up to 273.65 K it is 9.9 m/s, and above that it is 1e6, which no wind
                     // reaches and the report reads as too warm. No temperature (0 or below) counts
                     // as 300 K.
-                    lift = soft < 272.15f ? Mathf.Lerp(7.7f, 4.5f, Snow.FreshHere) : soft < 273.65f ? 9.9f : 1e6f;
+                    lift = air < 272.15f ? Mathf.Lerp(7.7f, 4.5f, Snow.FreshHere) : air < 273.65f ? 9.9f : 1e6f;
 
                     // full with 4 cm of snow lying and a wind 6 m/s above the threshold.
                     want = Mathf.Clamp01((Snow.DeepHere - 1f) / 3f) * Noise.Smooth(lift, lift + 6f, speed);
@@ -250,7 +250,7 @@ namespace NaturalWeather
 
             // along the wind, and across it for the streamers' stations.
             var along = gust.normalized;
-            var facing = UnityEngine.Vector3.Cross(lid, along);
+            var facing = UnityEngine.Vector3.Cross(localUp, along);
             var lit = Rain.SnowLit;
             // The fraction carries to the next frame. At full strength and 50 frames a second this
             // owes 220 tufts a frame; with dt at most 0.1 s it never owes more than 1100, under
@@ -272,32 +272,32 @@ namespace NaturalWeather
                 // where: along the wind anywhere in the square, across it at the streamer's station, with its
                 // slow wander and a little spread; then the ground under it, if it is level enough and not a vessel.
                 var where = ((float)luck.NextDouble() * 2f - 1f) * Area;
-                var spin = 0.8f * Gauss();
-                var across = streamWay[s] + 3f * Mathf.Sin(clock * 0.13f + streamPhase[s] + where * 0.05f) + spin;
+                var spread = 0.8f * Gauss();
+                var across = streamWay[s] + 3f * Mathf.Sin(clock * 0.13f + streamPhase[s] + where * 0.05f) + spread;
                 var point = at + along * where + facing * across;
                 // Cast from 80 m above the camera's ground height and 200 m down. A tuft whose
                 // cast misses, meets a slope steeper than about 53° or meets a vessel is dropped
                 // and not owed again.
-                if (Physics.Raycast(point + lid * (float)(terrain + 80d - body.GetAltitude(point)),
-                    -lid, out var ground, 200f, 32769, UnityEngine.QueryTriggerInteraction.Ignore)
-                    && UnityEngine.Vector3.Dot(ground.normal, lid) >= 0.6f
+                if (Physics.Raycast(point + localUp * (float)(terrain + 80d - body.GetAltitude(point)),
+                    -localUp, out var ground, 200f, 32769, UnityEngine.QueryTriggerInteraction.Ignore)
+                    && UnityEngine.Vector3.Dot(ground.normal, localUp) >= 0.6f
                     && ground.collider.GetComponentInParent<Part>() == null)
                 {
                     // how high above the ground it starts: exponential, higher with a stronger drift.
                     var up = -Mathf.Log(1f - 0.999f * (float)luck.NextDouble()) * (0.06f + 0.25f * strength * strength);
-                    each.position = ground.point + lid * (0.02f + up);
+                    each.position = ground.point + localUp * (0.02f + up);
 
                     // its start: a share of the wind, a little faster the higher it starts, and a small lift.
-                    var mile = 0.55f + 0.5f * (float)luck.NextDouble();
+                    var share = 0.55f + 0.5f * (float)luck.NextDouble();
                     // The gust is already half the wind. Tufts starting 0.5 m or higher leave 1.4
                     // times faster.
-                    each.velocity = gust * mile * (1f + 0.4f * Mathf.Clamp01(up / 0.5f)) + lid * (0.25f * Gauss());
+                    each.velocity = gust * share * (1f + 0.4f * Mathf.Clamp01(up / 0.5f)) + localUp * (0.25f * Gauss());
 
                     each.startSize = sizeLo + (sizeHi - sizeLo) * (float)luck.NextDouble();
                     each.startLifetime = 1.2f + 1.8f * (float)luck.NextDouble();
 
                     // more opaque near the streamer's centre than at its edge.
-                    var centre = 0.45f + 0.55f * Mathf.Exp(-spin * spin / 0.5f);
+                    var centre = 0.45f + 0.55f * Mathf.Exp(-spread * spread / 0.5f);
                     var alpha = (alphaLo + (alphaHi - alphaLo) * (float)luck.NextDouble())
                         * centre * Mathf.Clamp01(strength * 1.5f);
 

@@ -169,10 +169,8 @@ namespace NaturalWeather
             // Only the east and north parts of the mean are handed over; the wind has no vertical
             // part.
             var grounded = east * mean.x + north * mean.y;
-            float sx, sy, sz;
-            var gusts = Model.Sigmas(col, alt, above, out sx, out sy, out sz);
-            var breeze = new Sources.Breeze { wind = grounded, gusts = gusts };
-            return breeze;
+            var gusts = Model.Sigmas(col, alt, above, out _, out _, out _);
+            return new Sources.Breeze { wind = grounded, gusts = gusts };
         }
     }
 }

@@ -76,42 +76,41 @@ namespace NaturalWeather
         // the first metres above the ground.
         public static Vector3 At(Column col, double lat, double lon, double altitude, float aboveGround, double ut)
         {
-            float ux, uy, wx, wy;
-            ux = Model.Sigmas(col, altitude, aboveGround, out uy, out wx, out wy);
-            // With both horizontal sigmas near zero the whole result, vertical included, is zero.
-            if (ux < 0.001f && uy < 0.001f) return Vector3.zero;
-            double gu = lat * (Math.PI / 180), e = lon * (Math.PI / 180);
+            float sigU, sigW, lengthU, lengthW;
+            sigU = Model.Sigmas(col, altitude, aboveGround, out sigW, out lengthU, out lengthW);
+            // With both sigmas near zero the whole result is zero.
+            if (sigU < 0.001f && sigW < 0.001f) return Vector3.zero;
+            double latRad = lat * (Math.PI / 180), lonRad = lon * (Math.PI / 180);
             double r = col.W.Radius + altitude;
-            double g = Math.Sin(gu), h = Math.Cos(gu), i = Math.Sin(e), j = Math.Cos(e);
-            double k = r * h * j, l = r * h * i, m = r * g;
-            double n = -i, p = j, q = -g * j, rr = -g * i, s = h;                   // east is (n, p, 0), north is (q, rr, s)
-            double gv = col.RefE, gw = col.RefN;
-            double gx = gv * n + gw * q, gy = gv * p + gw * rr, gz = gw * s;            // the reference wind in world axes
-            Fill(ux, wx, ref uA); Fill(uy, wy, ref wA);
+            double sinLat = Math.Sin(latRad), cosLat = Math.Cos(latRad), sinLon = Math.Sin(lonRad), cosLon = Math.Cos(lonRad);
+            double px = r * cosLat * cosLon, py = r * cosLat * sinLon, pz = r * sinLat;
+            double eastX = -sinLon, eastY = cosLon, northX = -sinLat * cosLon, northY = -sinLat * sinLon, northZ = cosLat;                   // east is (eastX, eastY, 0), north is (northX, northY, northZ)
+            double refE = col.RefE, refN = col.RefN;
+            double refX = refE * eastX + refN * northX, refY = refE * eastY + refN * northY, refZ = refN * northZ;            // the reference wind in world axes
+            Fill(sigU, lengthU, ref uA); Fill(sigW, lengthW, ref wA);
             // Two renewals of the field, blended so it never jumps.
-            double gt = ut / Renew;
-            int win = Noise.Floor(gt);
-            float blend = (float)(gt - win);
+            double renewals = ut / Renew;
+            int win = Noise.Floor(renewals);
+            float blend = (float)(renewals - win);
             float bf = blend * blend * (3 - 2 * blend);
             // Two independent fields blended linearly lose variance; this restores it. At bf =
             // 0.5, a is about 1.41.
             float a = 1f / Noise.Sqrt((1 - bf) * (1 - bf) + bf * bf);
             float sx = 0, sy = 0, sz = 0;
-            for (int m2 = 0; m2 < Modes; m2++)
+            for (int field = 0; field < Modes; field++)
             {
-                int w = win + m2;
-                float weight = m2 == 0 ? 1 - bf : bf;
+                int w = win + field;
+                float weight = field == 0 ? 1 - bf : bf;
                 if (weight < 0.0001f) continue;
                 // Time runs from the start of each renewal, so each field starts fresh.
                 double t = ut - w * Renew;
                 // The point is moved back along the reference wind, which carries the pattern with
                 // it.
-                double qx = k - gx * t, qy = l - gy * t, qz = m - gz * t;
+                double qx = px - refX * t, qy = py - refY * t, qz = pz - refZ * t;
                 // Each renewal and each world gets its own phases.
                 uint seed = Noise.Hash(((uint)w * 668265261u) ^ col.W.Seed);
-                float ax = 0, ay = 0, bz = 0;
-                const int nn = Octaves, nm = PerComponent;
-                for (int octave = 0; octave < nn; octave++)
+                float ax = 0, ay = 0, az = 0;
+                for (int octave = 0; octave < Octaves; octave++)
                 {
                     double invWave = 1.0 / waves[octave];
                     float uScale = uA[octave], wScale = wA[octave];
@@ -119,19 +118,19 @@ namespace NaturalWeather
                     {
                         int index = octave * Modes + o;
                         // Each component uses its own twenty directions: 0–19, 20–39 and 40–59.
-                        int a2 = index, b = nm + index, y = 40 + index;
+                        int ix = index, iy = PerComponent + index, iz = 40 + index;
                         if (uScale > 0)
                         {
-                            ax += uScale * Noise.CosTurns((dx[a2] * qx + dy[a2] * qy + dz[a2] * qz) * invWave + Noise.Unit(Noise.Hash((uint)a2 ^ seed)));
-                            ay += uScale * Noise.CosTurns((dx[b] * qx + dy[b] * qy + dz[b] * qz) * invWave + Noise.Unit(Noise.Hash((uint)b ^ seed)));
+                            ax += uScale * Noise.CosTurns((dx[ix] * qx + dy[ix] * qy + dz[ix] * qz) * invWave + Noise.Unit(Noise.Hash((uint)ix ^ seed)));
+                            ay += uScale * Noise.CosTurns((dx[iy] * qx + dy[iy] * qy + dz[iy] * qz) * invWave + Noise.Unit(Noise.Hash((uint)iy ^ seed)));
                         }
                         if (wScale > 0)
                         {
-                            bz += wScale * Noise.CosTurns((dx[y] * qx + dy[y] * qy + dz[y] * qz) * invWave + Noise.Unit(Noise.Hash((uint)y ^ seed)));
+                            az += wScale * Noise.CosTurns((dx[iz] * qx + dy[iz] * qy + dz[iz] * qz) * invWave + Noise.Unit(Noise.Hash((uint)iz ^ seed)));
                         }
                     }
                 }
-                sx += ax * weight; sy += ay * weight; sz += bz * weight;
+                sx += ax * weight; sy += ay * weight; sz += az * weight;
             }
             // Fades the vertical gusts in between 0 and 3 m above the ground.
             float blendToward = Noise.Smooth(0, 3, aboveGround);
@@ -154,7 +153,7 @@ namespace NaturalWeather
             float total = 0;
             // Each octave is scaled so that the squares of the scales add up to sigma squared.
             for (int i = 0; i < Octaves; i++) { into[i] = Share(waves[i], length); total += into[i]; }
-            float weight = total > 1e-6f ? (float)Modes / (total * Modes) : 0;
+            float weight = total > 1e-6f ? Modes / (total * Modes) : 0;
             for (int i = 0; i < Octaves; i++) into[i] = sigma * Noise.Sqrt(into[i] * weight);
         }
     }

@@ -196,7 +196,5 @@ namespace NaturalWeather {
             public double lat, lon;
             public float baseAt, deep, wide, phase, distance;
         }
-
-        public Heaps() { }
     }
 }

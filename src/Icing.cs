@@ -131,8 +131,8 @@ namespace NaturalWeather
         private void Look(Vessel v, Iced ice, double ut)
         {
             CelestialBody body = v.mainBody;
-            World earth = World.Of(body);
-            WeatherHere here = Model.Here(earth, v.latitude, v.longitude, ut);
+            World world = World.Of(body);
+            WeatherHere here = Model.Here(world, v.latitude, v.longitude, ut);
             double alt = v.altitude;
             // Over an ocean the sea surface is the floor, even where the terrain altitude is below
             // it. On other bodies MinValue lets the terrain altitude stand.
@@ -162,14 +162,14 @@ namespace NaturalWeather
                 liquid = w;
                 sort = "middle cloud";
             }
-            List<WeatherCell> cells = Model.RegionCells(earth, v.latitude, v.longitude, ut);
+            List<WeatherCell> cells = Model.RegionCells(world, v.latitude, v.longitude, ut);
             // While HisSky.On is set the loop runs no times and storm cells add no water.
             for (int i = 0; i < (HisSky.On ? 0 : cells.Count); i++)
             {
                 WeatherCell c = cells[i];
                 if (alt < c.Base || alt > c.Top)
                     continue;
-                float d = (float)Model.Distance(earth, v.latitude, v.longitude, c.Latitude, c.Longitude);
+                float d = (float)Model.Distance(world, v.latitude, v.longitude, c.Latitude, c.Longitude);
                 // 1 at the centre and 0 at the edge. The 100 m floor keeps a tiny radius from
                 // dividing by near zero. For example, 2 km from the centre of a 4 km cell gives
                 // 0.5.
@@ -229,11 +229,11 @@ namespace NaturalWeather
 
             // The air past the skin: the craft's speed or the wind, whichever is more, and never
             // below 1 m/s, so a craft at rest in freezing fog still ices.
-            float airfield = Mathf.Max(speed, (float)new Vector2((float)here.Wind.x, (float)here.Wind.y).magnitude, 1f);
+            float airflow = Mathf.Max(speed, new Vector2((float)here.Wind.x, (float)here.Wind.y).magnitude, 1f);
             // For example, water 0.5 at 100 m/s, fully supercooled and frozen: 0.00029975 × 0.5 ×
             // 100 ≈ 0.015 mm a second, 0.9 mm a minute. If either cold or frozen is zero, nothing
             // grows.
-            float grows = (0.00029975f * liquid * airfield + rainRate) * cold * frozen;
+            float grows = (0.00029975f * liquid * airflow + rainRate) * cold * frozen;
 
             // Melting: above freezing the skin sheds it, faster the warmer and faster it goes; out
             // of cloud and rain it slowly goes.
@@ -325,9 +325,9 @@ namespace NaturalWeather
                 // Ice depth in metres × a quarter of the exposed area × 0.917, ice's density in
                 // tonnes per cubic metre, gives tonnes. For example, 10 mm on 4 m² gives about
                 // 0.009 t, pulled by the local gravity.
-                float delta = (float)(mm * 0.001 * 0.25 * p.skinExposedArea * 0.917);
-                if (delta > 0f)
-                    p.AddForce(FlightGlobals.getGeeForceAtPosition(p.transform.position) * delta);
+                float tonnes = (float)(mm * 0.001 * 0.25 * p.skinExposedArea * 0.917);
+                if (tonnes > 0f)
+                    p.AddForce(FlightGlobals.getGeeForceAtPosition(p.transform.position) * tonnes);
             }
         }
 

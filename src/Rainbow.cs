@@ -154,8 +154,8 @@ namespace NaturalWeather
 
             // Inner radius is about 1875 m and outer about 3303 m. At Far these subtend 38 and 54
             // degrees.
-            float far = Rainbow.Far * Mathf.Tan(38f * Mathf.Deg2Rad);
-            float fat = Rainbow.Far * Mathf.Tan(54f * Mathf.Deg2Rad);
+            float inner = Rainbow.Far * Mathf.Tan(38f * Mathf.Deg2Rad);
+            float outer = Rainbow.Far * Mathf.Tan(54f * Mathf.Deg2Rad);
 
             // i runs to n inclusive, repeating the first vertex pair at 2π, so the last quad
             // closes the ring.
@@ -163,8 +163,8 @@ namespace NaturalWeather
             {
                 float a = i * 2f * Mathf.PI / n;
                 Vector3 d = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
-                v[i * 2] = d * far;
-                v[i * 2 + 1] = d * fat;
+                v[i * 2] = d * inner;
+                v[i * 2 + 1] = d * outer;
                 // u is 0 at the inner edge and 1 at the outer. v = 0.5 samples the texture's
                 // single row.
                 uv[i * 2] = new Vector2(0f, 0.5f);
@@ -202,14 +202,14 @@ namespace NaturalWeather
                 name = "NaturalWeather rainbow"
             };
 
-            float far = Mathf.Tan(38f * Mathf.Deg2Rad);
-            float fat = Mathf.Tan(54f * Mathf.Deg2Rad);
+            float inner = Mathf.Tan(38f * Mathf.Deg2Rad);
+            float outer = Mathf.Tan(54f * Mathf.Deg2Rad);
             for (int i = 0; i < 256; i++)
             {
                 float u = (i + 0.5f) / 256f;
                 // u is linear in radius across the ring, so a texel's angle is atan of its radius
                 // over Far. u = 0 gives 38 deg and u = 1 gives 54.
-                float angle = Mathf.Atan(far + (fat - far) * u) * Mathf.Rad2Deg;
+                float angle = Mathf.Atan(inner + (outer - inner) * u) * Mathf.Rad2Deg;
                 Color c = Hue(angle, 40.6f, 42.3f) * 1f
                     + Hue(angle, 53.4f, 50.4f) * 0.42f;
                 t.SetPixel(i, 0, new Color(c.r, c.g, c.b, 1f));
@@ -229,12 +229,12 @@ namespace NaturalWeather
             if (u < -0.25f || u > 1.25f) return Color.black;
             // Weight is 1 over u 0.25..0.75, 0.5 at u = 0 or 1, and 0 at -0.25 or 1.25.
             float a = Mathf.Clamp01(1f - Mathf.Abs(u - 0.5f) * 2f + 0.5f);
-            return bandColour(u, a);
+            return BandColour(u, a);
         }
 
         // The colour at `t` along the band, violet (0) to red (1), greyed a
         // little and scaled by the square of the weight.
-        static Color bandColour(float t, float weight)
+        static Color BandColour(float t, float weight)
         {
             float a = t;
             // At a = 0 this gives r = 0.21; at a = 1, r = 1.

@@ -102,27 +102,27 @@ namespace NaturalWeather
             // The gap between the air's reading here and the world's own ground temperature is
             // laid on every band, so the bands follow the present weather. A reading of zero or
             // less is taken as none, and no gap is laid.
-            float pressed = layers.Temperature > 0 ? layers.Temperature - w.Temperature(la, ground) : 0f;
+            float gap = layers.Temperature > 0 ? layers.Temperature - w.Temperature(la, ground) : 0f;
             for (int b = 0; b < Bands; b++)
             {
-                float warmth = w.Temperature(la, low + b * Step) + pressed;
+                float warmth = w.Temperature(la, low + b * Step) + gap;
                 float chill = Noise.Smooth(275.6f, 272.4f, warmth);
-                float freezeM = make * 0.33f * chill * hours;      // the layer the air's chill froze
-                float lies = make * (1f - chill) * hours;          // what falls as rain instead
+                float frozen = make * 0.33f * chill * hours;      // the layer the air's chill froze
+                float rained = make * (1f - chill) * hours;          // what falls as rain instead
                 float warmer = Mathf.Max(0f, warmth - 273.15f);
                 // The temperatures are in kelvin. Five degrees of warmth for an hour melts 1 mm of
                 // water, and rain falling on the band melts more in step with the same warmth.
-                float drain = MeltPerDegree * warmer * hours + lies * warmer / 80f; // the warmth's melt, plus the rain's
+                float drain = MeltPerDegree * warmer * hours + rained * warmer / 80f; // the warmth's melt, plus the rain's
                 float water = wa[b];
-                wa[b] = Mathf.Max(0f, water + freezeM - drain);
+                wa[b] = Mathf.Max(0f, water + frozen - drain);
                 // Only what survived this step's melt keeps its freshness, and that freshness
                 // decays by exp(−hours/52). One hour keeps about 98%, and 52 hours keeps about
                 // 37%.
-                float renewed = water > 0f ? Mathf.Min(water, wa[b]) * fr[b] * Mathf.Exp(-hours / 52f) : 0f;
+                float keptFresh = water > 0f ? Mathf.Min(water, wa[b]) * fr[b] * Mathf.Exp(-hours / 52f) : 0f;
                 // Freshness is the kept fresh part plus the new frozen layer, over the whole
                 // store. The 0.0001 floor keeps a near-empty band from dividing by almost nothing,
                 // and the clamp holds the result in 0 to 1.
-                fr[b] = wa[b] > 0.0001f ? Mathf.Clamp01((renewed + Mathf.Min(freezeM, wa[b])) / wa[b]) : 0f;
+                fr[b] = wa[b] > 0.0001f ? Mathf.Clamp01((keptFresh + Mathf.Min(frozen, wa[b])) / wa[b]) : 0f;
             }
             // Written as a negation so that a NaN amount also counts as no snow falling.
             if (!(make > 0.01f)) return 0f;
@@ -219,10 +219,10 @@ namespace NaturalWeather
                 if (now < reckonedTo) reckonedTo = now;       // the clock went back
                 // Two steps a frame under warp, otherwise four; each at most an hour, once
                 // ten minutes have gathered.
-                int typeOfWarp = TimeWarp.CurrentRate > 1.01f ? 2 : AskedAFrame;
+                int steps = TimeWarp.CurrentRate > 1.01f ? 2 : AskedAFrame;
                 // Steps wait until ten minutes have gathered. Under warp this is at most two hours
                 // a frame, so the store can fall behind and catch up once warp ends.
-                for (int k = 0; k < typeOfWarp && now - reckonedTo >= 600; k++)
+                for (int k = 0; k < steps && now - reckonedTo >= 600; k++)
                 {
                     double segment = Math.Min(3600, now - reckonedTo);
                     snowingNow = StepPlace(world, this.lat, this.lon, groundAlt, lowest, reckonedTo, segment, water, fresh);
@@ -334,17 +334,17 @@ namespace NaturalWeather
         void LookForCraft(Vector3 camPos)
         {
             boxes.Clear();
-            var near = new List<Vessel>();
+            var nearby = new List<Vessel>();
             foreach (Vessel v in FlightGlobals.VesselsLoaded)
                 if (v != null && v.loaded && (v.transform.position - camPos).sqrMagnitude < 3000f * 3000f)
-                    near.Add(v);
-            near.Sort((a, b) => (a.transform.position - camPos).sqrMagnitude
+                    nearby.Add(v);
+            nearby.Sort((a, b) => (a.transform.position - camPos).sqrMagnitude
                 .CompareTo((b.transform.position - camPos).sqrMagnitude));
-            foreach (Vessel v in near)
+            foreach (Vessel v in nearby)
             {
                 // The passes are sorted nearest first, so when there are more than four craft, the
                 // nearest four are kept.
-                if (boxes.Count >= craftIds.Length) break;   // the shader has rows for four
+                if (boxes.Count >= craftIdsX.Length) break;   // the shader has rows for four
                 Transform t = v.transform;
                 Vector3 min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), max = -min;
                 bool any = false;
@@ -420,7 +420,7 @@ namespace NaturalWeather
         }
 
         // The shader's names for the craft boxes' rows, four craft.
-        private static readonly int[] craftIds =
+        private static readonly int[] craftIdsX =
         {
             Shader.PropertyToID("_SnowBox0X"), Shader.PropertyToID("_SnowBox1X"),
             Shader.PropertyToID("_SnowBox2X"), Shader.PropertyToID("_SnowBox3X"),
@@ -461,7 +461,7 @@ namespace NaturalWeather
             Vector3d origin = body.GetWorldSurfacePosition(lat, lon, 0);
             Provider.Axes(body, origin, out Vector3d east, out Vector3d along, out Vector3d outward);
             Vector3d from = (Vector3d)viewPos - origin;
-            Provider.Axes(body, (Vector3d)viewPos, out Vector3d right0, out Vector3d up0, out Vector3d out0);
+            Provider.Axes(body, (Vector3d)viewPos, out _, out _, out Vector3d out0);
             // The w component tells the shader whether the camera has a depth texture.
             mat.SetVector("_SnowRight", new Vector4(right.x, right.y, right.z, wantDepth ? 1 : 0));
             mat.SetVector("_SnowUp", new Vector4(up.x, up.y, up.z, 0));
@@ -486,7 +486,7 @@ namespace NaturalWeather
             // Whichever craft stand near, the block's boxes (ship space), only on the near pass.
             int n = 0;
             if (isNear)
-                for (int i = 0; i < boxes.Count && i < craftIds.Length; i++)
+                for (int i = 0; i < boxes.Count && i < craftIdsX.Length; i++)
                 {
                     Box box = boxes[i];
                     if (box.Ship == null || box.Ship.transform == null) continue;
@@ -495,7 +495,7 @@ namespace NaturalWeather
                     Matrix4x4 m = Matrix4x4.Scale(new Vector3(1f / box.Half.x, 1f / box.Half.y, 1f / box.Half.z))
                         * Matrix4x4.Translate(-box.Middle) * box.Ship.transform.worldToLocalMatrix
                         * Matrix4x4.Translate(viewPos);
-                    mat.SetVector(craftIds[n], m.GetRow(0));
+                    mat.SetVector(craftIdsX[n], m.GetRow(0));
                     mat.SetVector(craftIdsY[n], m.GetRow(1));
                     mat.SetVector(craftIdsZ[n], m.GetRow(2));
                     n++;
@@ -504,9 +504,9 @@ namespace NaturalWeather
             // The sun's light, or straight up with none where there is no sun.
             Light sunLight = Sun.Instance != null ? Sun.Instance.sunLight : null;
             Vector3 goesTowards = sunLight != null ? -sunLight.transform.forward : (Vector3)out0;
-            float when = Vector3.Dot(goesTowards, (Vector3)out0);
+            float sunHeight = Vector3.Dot(goesTowards, (Vector3)out0);
             Color sunLook = sunLight != null && sunLight.isActiveAndEnabled
-                ? sunLight.color * sunLight.intensity * Mathf.Clamp01(when * 12 + 0.3f) : Color.black;
+                ? sunLight.color * sunLight.intensity * Mathf.Clamp01(sunHeight * 12 + 0.3f) : Color.black;
             looks[0] = (Vector3)out0;             // straight up at the camera
             Lightning.EvenNow(RenderSettings.ambientMode).Evaluate(looks, seen);
             // The sky light can come out below zero, and it is cut to zero before the change to
@@ -514,7 +514,7 @@ namespace NaturalWeather
             Color lookSky = Shown(Positive(seen[0]));
             Color sunGamma = Shown(sunLook);
             mat.SetVector("_SnowSun", new Vector4(goesTowards.x, goesTowards.y, goesTowards.z,
-                Mathf.Clamp01(when * 12 + 0.3f) * Mathf.Clamp01(Clouds.SunThrough)));
+                Mathf.Clamp01(sunHeight * 12 + 0.3f) * Mathf.Clamp01(Clouds.SunThrough)));
             mat.SetVector("_SnowSunLight", new Vector4(sunGamma.r, sunGamma.g, sunGamma.b, 0));
             mat.SetVector("_SnowSkyLight", new Vector4(lookSky.r, lookSky.g, lookSky.b, 0));
             // The buffer is emptied and refilled every time, so it never holds more than one copy

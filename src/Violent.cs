@@ -17,7 +17,7 @@ namespace NaturalWeather
         const double CycloneSlot = 86400, CycloneLife = 140400;
 
         // Up to three squall lines may start in each twelve-hour slot; their storm cells are 9 km apart.
-        const double SquallSlot = 43200, SquallLife = 15119.999999999998, SquallSpacing = 9000;
+        const double SquallSlot = 43200, SquallLife = SquallSlot * 0.35, SquallSpacing = 9000;
 
         static int keptNext;
 
@@ -64,7 +64,7 @@ namespace NaturalWeather
                 }
             }
             // Showcase 14 keeps a downburst near the centre, so gusts can be felt without finding a storm.
-            if (Model.Chosen == 14)
+            if (Model.Chosen == Model.HeldBurst)
             {
                 // The showcase repeats every 360 s: it grows from 20 to 100 s, fades from 200 to
                 // 340 s and is absent otherwise.
@@ -158,14 +158,14 @@ namespace NaturalWeather
                 double b = 6.2831853 * (Noise.Unit(Noise.Hash(h ^ 0x73)) + 0.08 * Math.Sin(t * 4));
                 double r = c.Radius * (0.32 + 0.10 * Math.Sin(t * 2.3 + 6.2831853 * Noise.Unit(Noise.Hash(h ^ 0x74))));
                 float ix = Noise.Unit(Noise.Hash(h ^ 0x75)) * (0.6f + 0.4f * c.Strength);
-                bool back = c.Thunder; // thunderstorm funnels turn with the hemisphere, one in twenty-five
-                                       // the other way; the rest turn either way
-                float spin = back ? (c.Latitude >= 0 ? 1 : -1) * (Noise.Unit(Noise.Hash(h ^ 0x77)) < 0.04f ? -1 : 1)
-                                  : (Noise.Unit(Noise.Hash(h ^ 0x77)) < 0.5f ? 1 : -1);
+                bool thunder = c.Thunder; // thunderstorm funnels turn with the hemisphere, one in twenty-five
+                                          // the other way; the rest turn either way
+                float spin = thunder ? (c.Latitude >= 0 ? 1 : -1) * (Noise.Unit(Noise.Hash(h ^ 0x77)) < 0.04f ? -1 : 1)
+                                     : (Noise.Unit(Noise.Hash(h ^ 0x77)) < 0.5f ? 1 : -1);
                 // Peak speed (m/s) and core radius (m), weaker for the sea and non-thunder funnels.
-                float diam = !back ? 18 + 16 * ix
-                                   : sea ? 22 + 28 * ix * ix
-                                         : 30 + 62 * ix * ix * ix;
+                float peakSpeed = !thunder ? 18 + 16 * ix
+                                           : sea ? 22 + 28 * ix * ix
+                                                 : 30 + 62 * ix * ix * ix;
                 float core = sea ? 8 + 22 * ix : 30 + 170 * ix * ix;
                 into.Add(new Twister
                 {
@@ -173,7 +173,7 @@ namespace NaturalWeather
                     Lat = c.Latitude + (r * Math.Cos(b)) / w.Radius / Deg,
                     Lon = c.Longitude + (r * Math.Sin(b)) / (w.Radius * Math.Max(0.2, Math.Cos(c.Latitude * Deg))) / Deg,
                     Core = core,
-                    Speed = diam * life,
+                    Speed = peakSpeed * life,
                     Base = c.Base,
                     Reach = Noise.Clamp01(life * (0.45f + 0.75f * ix)),
                     Spin = spin,
@@ -182,32 +182,29 @@ namespace NaturalWeather
                     MoveN = (float)c.Drift.y
                 });
             }
+            // Showcases 15 and 16: a land tornado circling the centre, or a waterspout out to sea.
+            if (Model.Chosen == Model.HeldTornado || Model.Chosen == Model.HeldSpout)
             {
-                // Showcases 15 and 16: a land tornado circling the centre, or a waterspout out to sea.
-                if (Model.Chosen == 15 || Model.Chosen == 16)
+                bool spout = Model.Chosen == Model.HeldSpout;
+                // One turn every 420 s. For showcase 15 the 1.5 km circle is covered at 1500 ×
+                // 2π / 420 ≈ 22.4 m/s, close to the 22 m/s motion given.
+                double arc = (ut / 420) * 6.2831853;
+                double oe = spout ? 5200 + 500 * Math.Cos(arc) : 1500 * Math.Cos(arc);
+                double on = spout ? 800 * Math.Sin(arc) : 1500 * Math.Sin(arc);
+                into.Add(new Twister
                 {
-                    bool two = Model.Chosen == 16;
-                    // One turn every 420 s. For showcase 15 the 1.5 km circle is covered at 1500 ×
-                    // 2π / 420 ≈ 22.4 m/s, close to the 22 m/s motion given.
-                    double arc = (ut / 420) * 6.2831853;
-                    double oe = two ? 5200 + 500 * Math.Cos(arc) : 1500 * Math.Cos(arc);
-                    double on = two ? 800 * Math.Sin(arc) : 1500 * Math.Sin(arc);
-                    // The fixed cosine argument is CentreLat in radians (−0.0972 × Deg).
-                    into.Add(new Twister
-                    {
-                        Id = two ? 2 : 1,
-                        Lat = CentreLat + on / w.Radius / Deg,
-                        Lon = CentreLon + oe / (w.Radius * Math.Cos(-0.0016964600329384882)) / Deg,
-                        Core = two ? 16 : 110,
-                        Speed = (two ? 30 : 68) * Model.ChosenWeight,
-                        Base = 1100,
-                        Reach = Model.ChosenWeight,
-                        Spin = 1,
-                        Water = two,
-                        MoveE = (float)(-Math.Sin(arc) * 22 * (two ? 0.3 : 1)),
-                        MoveN = (float)(Math.Cos(arc) * 22 * (two ? 0.3 : 1))
-                    });
-                }
+                    Id = spout ? 2 : 1,
+                    Lat = CentreLat + on / w.Radius / Deg,
+                    Lon = CentreLon + oe / (w.Radius * Math.Cos(CentreLat * Deg)) / Deg,
+                    Core = spout ? 16 : 110,
+                    Speed = (spout ? 30 : 68) * Model.ChosenWeight,
+                    Base = 1100,
+                    Reach = Model.ChosenWeight,
+                    Spin = 1,
+                    Water = spout,
+                    MoveE = (float)(-Math.Sin(arc) * 22 * (spout ? 0.3 : 1)),
+                    MoveN = (float)(Math.Cos(arc) * 22 * (spout ? 0.3 : 1))
+                });
             }
         }
 
@@ -414,7 +411,7 @@ namespace NaturalWeather
         static List<Cyclone> MakeCyclones(World w, double ut)
         {
             Climate c = w.Climate;
-            bool pressed = Model.Chosen == 17 && w.Name == "Kerbin";
+            bool pressed = Model.Chosen == Model.HeldCyclone && w.Name == "Kerbin";
             if (!pressed && (!w.Body.ocean || c.Storms <= 0.2f || c.Water <= 0 || !w.Mapped))
                 return noCyclones;
             var list = new List<Cyclone>();
@@ -440,36 +437,36 @@ namespace NaturalWeather
                 if (w.Land(lat, lon) > 0.3f) continue; // the whole basin is land
                 // Track and strengthen stepwise: westward in the trades, recurving east past 20 to 27
                 // degrees, growing over open sea and dying over land or poleward.
-                double eyeX = lat, eyeY = lon, dt = age / 24;
+                double eyeLat = lat, eyeLon = lon, dt = age / 24;
                 float e = 0, n = 0, peak = 0;
                 float env = 0.55f + 0.45f * Noise.Unit(Noise.Hash(h ^ 5));
-                float decay = 0;
+                float strength = 0;
                 for (int step = 0; step < 24; step++)
                 {
-                    float reca = Noise.Smooth(20, 27, (float)Math.Abs(eyeX));
+                    float recurve = Noise.Smooth(20, 27, (float)Math.Abs(eyeLat));
                     // At Trade 5 the storm drifts west at 3.5–5.5 m/s before recurving and east at
                     // 6 m/s after.
-                    e = (-(3.5f + 2 * Noise.Unit(Noise.Hash(h ^ 6))) * (1 - reca) + 6 * reca) * (c.Trade / 5);
+                    e = (-(3.5f + 2 * Noise.Unit(Noise.Hash(h ^ 6))) * (1 - recurve) + 6 * recurve) * (c.Trade / 5);
                     n = spin * (0.7f + 0.6f * Noise.Unit(Noise.Hash(h ^ 7)));
-                    eyeX += (n * dt) / w.Radius / Deg;
-                    eyeY = Wrap(eyeY + (e * dt) / (w.Radius * Math.Max(0.2, Math.Cos(eyeX * Deg))) / Deg);
-                    float land = w.Land(eyeX, eyeY);
-                    float north = Noise.Smooth(26, 34, (float)Math.Abs(eyeX));
+                    eyeLat += (n * dt) / w.Radius / Deg;
+                    eyeLon = Wrap(eyeLon + (e * dt) / (w.Radius * Math.Max(0.2, Math.Cos(eyeLat * Deg))) / Deg);
+                    float land = w.Land(eyeLat, eyeLon);
+                    float poleward = Noise.Smooth(26, 34, (float)Math.Abs(eyeLat));
                     // Strength grows at 1/(0.3·life) per second over open sea and decays in
-                    // proportion to itself over land or poleward. Once land + north exceeds 1, the
+                    // proportion to itself over land or poleward. Once land + poleward exceeds 1, the
                     // growth term turns negative too.
-                    decay += (float)(dt / (life * 0.3)) * (1 - land - north)
-                           - (float)(dt / (life * 0.12)) * (land + north) * decay;
-                    decay = Noise.Clamp01(decay);
+                    strength += (float)(dt / (life * 0.3)) * (1 - land - poleward)
+                              - (float)(dt / (life * 0.12)) * (land + poleward) * strength;
+                    strength = Noise.Clamp01(strength);
                 }
-                peak = decay * env * (1 - Noise.Smooth(0.8f, 1, (float)(age / life)));
+                peak = strength * env * (1 - Noise.Smooth(0.8f, 1, (float)(age / life)));
                 if (peak < 0.12f) continue;
                 // Speed is 12 + 62 × peak: the weakest kept storm (0.12) reaches about 19 m/s, a
                 // full one 74 m/s.
                 list.Add(new Cyclone
                 {
                     Id = (int)h & int.MaxValue,
-                    Lat = eyeX, Lon = eyeY,
+                    Lat = eyeLat, Lon = eyeLon,
                     Rmw = 9000 + 7000 * Noise.Unit(Noise.Hash(h ^ 8)),
                     Speed = 12 + 62 * peak, Now = peak, Spin = spin,
                     MoveE = e, MoveN = n
@@ -487,7 +484,7 @@ namespace NaturalWeather
                 {
                     Id = 7,
                     Lat = CentreLat + on / w.Radius / Deg,
-                    Lon = CentreLon + oe / (w.Radius * Math.Cos(-0.0016964600329384882)) / Deg,
+                    Lon = CentreLon + oe / (w.Radius * Math.Cos(CentreLat * Deg)) / Deg,
                     Rmw = 11000,
                     Speed = (12 + 54 * 0.85f) * Model.ChosenWeight,
                     Now = 0.85f * Model.ChosenWeight,
@@ -572,7 +569,7 @@ namespace NaturalWeather
         static List<Squall> MakeSqualls(World w, double ut)
         {
             Climate c = w.Climate;
-            bool pressed = Model.Chosen == 18 && w.Name == "Kerbin";
+            bool pressed = Model.Chosen == Model.HeldSquall && w.Name == "Kerbin";
             if (!pressed && (c.Storms <= 0.2f || c.Lightning <= 0))
                 return noSqualls;
             var list = new List<Squall>();
@@ -621,13 +618,13 @@ namespace NaturalWeather
             {
                 // A 1500 s cycle at 17 m/s west: the line crosses the centre about 941 s in and
                 // ends 9.5 km west of it.
-                double ang = ut % 1500, q2 = 16000 - 17 * ang;
-                float a = Noise.Smooth(0, 60, (float)ang) * (1 - Noise.Smooth(1380, 1500, (float)ang));
+                double cycle = ut % 1500, oe = 16000 - 17 * cycle;
+                float a = Noise.Smooth(0, 60, (float)cycle) * (1 - Noise.Smooth(1380, 1500, (float)cycle));
                 list.Add(new Squall
                 {
                     Id = 9,
                     Lat = CentreLat,
-                    Lon = CentreLon + q2 / (w.Radius * Math.Cos(-0.0016964600329384882)) / Deg,
+                    Lon = CentreLon + oe / (w.Radius * Math.Cos(CentreLat * Deg)) / Deg,
                     AlongE = 0, AlongN = 1, MoveE = -17, MoveN = 0,
                     Length = 90000,
                     Now = Model.ChosenWeight * a,

@@ -88,9 +88,9 @@ namespace NaturalWeather {
 
       // what the sky follows is the day the star comes round in, which locked worlds do not know
       Day = body.solarDayLength > 1 ? body.solarDayLength : Math.Max(1, body.rotationPeriod);
-      uint name = 0;
-      foreach (char c in Name) name = Noise.Hash(name ^ c);
-      Seed = Noise.Hash(name ^ 0x5BD1E995);
+      uint hash = 0;
+      foreach (char c in Name) hash = Noise.Hash(hash ^ c);
+      Seed = Noise.Hash(hash ^ 0x5BD1E995);
       Climate = Climate.Of(body);
       // NaN marks that the star has not been seen yet, and SunLongitude gives 0 until Keep sets
       // it.
@@ -103,9 +103,9 @@ namespace NaturalWeather {
       // were.
       CelestialBody sun = Planetarium.fetch != null ? Planetarium.fetch.Sun : null;
       if (sun != null && Body != sun) {
-        Vector3d dir = sun.position;
-        SunLat = Body.GetLatitude(dir, false);
-        SunLon = Body.GetLongitude(dir, false);
+        Vector3d sunPos = sun.position;
+        SunLat = Body.GetLatitude(sunPos, false);
+        SunLon = Body.GetLongitude(sunPos, false);
         SunAt = ut;
       }
       if (temps == null && Air) MakeTemps();
@@ -158,11 +158,11 @@ namespace NaturalWeather {
         }
         // Rows run south to north and columns west to east, matching the lookups in Ground and
         // EastLand.
-        int lat = i / MapW;
-        int lon = i % MapW;
+        int row = i / MapW;
+        int col = i % MapW;
 
         // the middle of the cell is where its land is decided by
-        double la = -90 + (lat + 0.5) * 180.0 / MapH, lo = -180 + (lon + 0.5) * 360.0 / MapW;
+        double la = -90 + (row + 0.5) * 180.0 / MapH, lo = -180 + (col + 0.5) * 360.0 / MapW;
         float h;
         try {
           h = (float)Body.TerrainAltitude(la, lo, true);
@@ -216,7 +216,7 @@ namespace NaturalWeather {
             int lx = x % MapW;
             // Any height above zero is land and resets the run; otherwise the run grows by one
             // step, capped at 1e8. On a 600 km world a step at the equator is about 29.5 km.
-            held = map[y * MapW + lx] > 0 ? 0 : (float)Math.Min(held + step, 1e8f);
+            held = map[y * MapW + lx] > 0 ? 0 : Math.Min(held + step, 1e8f);
             if (x < MapW) lands[y * MapW + lx] = held;
           }
         }
@@ -244,8 +244,7 @@ namespace NaturalWeather {
     public float Land(double lat, double lon) {
       // Worlds without oceans count as land everywhere.
       if (!Body.ocean) return 1;
-      float h = Ground(lat, lon);
-      return Noise.Smooth(-60, 60, h);
+      return Noise.Smooth(-60, 60, Ground(lat, lon));
     }
 
     /// <summary>A temperature for every place's height, asked of the sky's own model once, so that
