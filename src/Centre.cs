@@ -121,12 +121,12 @@ namespace NaturalWeather
             if (!WeatherDriver.Place(out body, out lat, out lon, out height, out perimeter) || !body.atmosphere || !(bool)Weather.On || !Model.Allowed(body))
             {
                 GUILayout.Label(body != null && !body.atmosphere ? "No air here, so no weather: " + body.bodyName + "." : Weather.Status,
-                    Host.Rich, new GUILayoutOption[] { });
+                    Host.Rich);
                 return;
             }
             World w = World.Of(body);
             double ut = Planetarium.GetUniversalTime();
-            GUILayout.Label(Where(w, lat, lon, ut), Host.Small, new GUILayoutOption[] { });
+            GUILayout.Label(Where(w, lat, lon, ut), Host.Small);
 
             switch (tab)
             {
@@ -192,32 +192,32 @@ namespace NaturalWeather
         static void DrawNow(World w, double lat, double lon, double ut)
         {
             GUILayout.Space(4);
-            GUILayout.Label("<b>The observation</b> (as an automatic weather station reports it: a METAR)", Host.Rich, new GUILayoutOption[] { });
+            GUILayout.Label("<b>The observation</b> (as an automatic weather station reports it: a METAR)", Host.Rich);
             var r = now;
-            if (r == null) { GUILayout.Label("Reading the weather...", Host.Small, new GUILayoutOption[] { }); return; }
-            GUILayout.Label("<size=15><color=#bdf2bd>" + r.Metar + "</color></size>", Host.Rich, new GUILayoutOption[] { });
-            GUILayout.Label(r.Words, Host.Rich, new GUILayoutOption[] { });
+            if (r == null) { GUILayout.Label("Reading the weather...", Host.Small); return; }
+            GUILayout.Label("<size=15><color=#bdf2bd>" + r.Metar + "</color></size>", Host.Rich);
+            GUILayout.Label(r.Words, Host.Rich);
 
             if (r.Warnings.Length > 0 || Icing.Report.Length > 0 || Lightning.Report.Length > 0)
             {
                 GUILayout.Space(6);
-                GUILayout.Label("<b>Warnings</b>", Host.Rich, new GUILayoutOption[] { });
-                if (r.Warnings.Length > 0) GUILayout.Label("<color=#ff8a7a>" + r.Warnings + "</color>", Host.Rich, new GUILayoutOption[] { });
-                if (Icing.Report.Length > 0) GUILayout.Label("<color=#a8d8ff>" + Icing.Report + "</color>", Host.Rich, new GUILayoutOption[] { });
+                GUILayout.Label("<b>Warnings</b>", Host.Rich);
+                if (r.Warnings.Length > 0) GUILayout.Label("<color=#ff8a7a>" + r.Warnings + "</color>", Host.Rich);
+                if (Icing.Report.Length > 0) GUILayout.Label("<color=#a8d8ff>" + Icing.Report + "</color>", Host.Rich);
                 if (Lightning.Report.Length > 0)
-                    GUILayout.Label("<color=#ffe08a>Lightning: " + Lightning.Report + "</color>", Host.Rich, new GUILayoutOption[] { });
+                    GUILayout.Label("<color=#ffe08a>Lightning: " + Lightning.Report + "</color>", Host.Rich);
             }
 
             var verdict = Launch.Now;             // the go/no-go verdict
             if (Launch.Where.Length > 0 && verdict != null && verdict.Rules.Count > 0)
             {
                 GUILayout.Space(6);
-                GUILayout.Label("<b>Launch weather</b> at " + Launch.Where + ": " + (verdict.Go ? "<color=#8fd18f>GO</color>" : "<color=#ff8a7a>NO GO</color> (" + verdict.First.ToLowerInvariant() + ")"), Host.Rich, new GUILayoutOption[] { });
+                GUILayout.Label("<b>Launch weather</b> at " + Launch.Where + ": " + (verdict.Go ? "<color=#8fd18f>GO</color>" : "<color=#ff8a7a>NO GO</color> (" + verdict.First.ToLowerInvariant() + ")"), Host.Rich);
                 foreach (var g in verdict.Rules)
                 {
                     GUILayout.BeginHorizontal();
-                    GUILayout.Label(g.Go ? "<color=#8fd18f>go</color>" : "<color=#ff8a7a>no go</color>", Host.Small, new GUILayoutOption[] { GUILayout.Width(44) });
-                    GUILayout.Label("<b>" + g.Name + "</b>: " + g.Value + (g.Limit.Length > 0 ? "  <color=#aaaaaa>(" + g.Limit + ")</color>" : ""), Host.Small, new GUILayoutOption[] { });
+                    GUILayout.Label(g.Go ? "<color=#8fd18f>go</color>" : "<color=#ff8a7a>no go</color>", Host.Small, GUILayout.Width(44));
+                    GUILayout.Label("<b>" + g.Name + "</b>: " + g.Value + (g.Limit.Length > 0 ? "  <color=#aaaaaa>(" + g.Limit + ")</color>" : ""), Host.Small);
                     GUILayout.EndHorizontal();
                 }
                 var track = Launch.Forecast;       // the same verdict over the next three hours
@@ -236,28 +236,28 @@ namespace NaturalWeather
                             .Append(" ").Append(track[i].Chance >= 50 ? "<color=#ff8a7a>" : track[i].Chance >= 20 ? "<color=#e8d17a>" : "<color=#8fd18f>")
                             .Append(track[i].Chance).Append("%</color>   ");
                     }
-                    GUILayout.Label(line.ToString(), Host.Small, new GUILayoutOption[] { });
+                    GUILayout.Label(line.ToString(), Host.Small);
                 }
             }
 
             GUILayout.Space(8);
-            GUILayout.Label("<color=#aaaaaa>How to read a METAR: the station (ZZZZ: none, the craft's own reading), the day and time (Z: the world's own clock), the wind (where from, in tens of degrees, and knots; G its gusts), visibility in metres (9999: 10 km or more), the weather (+ heavy, - light; RA rain, SN snow, SH showers, TS thunder, FZ freezing, FG fog, BR mist), the clouds (FEW, SCT, BKN, OVC, their bases in hundreds of feet; CB a thunderstorm's), temperature/dew point (M below zero), Q the pressure in hPa, RMK remarks.</color>", Host.Small, new GUILayoutOption[] { });
+            GUILayout.Label("<color=#aaaaaa>How to read a METAR: the station (ZZZZ: none, the craft's own reading), the day and time (Z: the world's own clock), the wind (where from, in tens of degrees, and knots; G its gusts), visibility in metres (9999: 10 km or more), the weather (+ heavy, - light; RA rain, SN snow, SH showers, TS thunder, FZ freezing, FG fog, BR mist), the clouds (FEW, SCT, BKN, OVC, their bases in hundreds of feet; CB a thunderstorm's), temperature/dew point (M below zero), Q the pressure in hPa, RMK remarks.</color>", Host.Small);
         }
 
         // --- Map -------------------------------------------------------------------------------------------
 
         static WeatherMap.Show Layers()
         {
-            WeatherMap.Show shown = 0;
-            if (satellite == 1) shown |= WeatherMap.Show.Infrared;
-            if (satellite == 2) shown |= WeatherMap.Show.Visible;
-            if (radar) shown |= WeatherMap.Show.Radar;
-            if (pressure) shown |= WeatherMap.Show.Pressure;
-            if (wind) shown |= WeatherMap.Show.Wind;
-            if (lightning) shown |= WeatherMap.Show.Lightning;
-            if (paths) shown |= WeatherMap.Show.Paths;
-            if (temperature) shown |= WeatherMap.Show.Temperature;
-            return shown;
+            WeatherMap.Show layers = 0;
+            if (satellite == 1) layers |= WeatherMap.Show.Infrared;
+            if (satellite == 2) layers |= WeatherMap.Show.Visible;
+            if (radar) layers |= WeatherMap.Show.Radar;
+            if (pressure) layers |= WeatherMap.Show.Pressure;
+            if (wind) layers |= WeatherMap.Show.Wind;
+            if (lightning) layers |= WeatherMap.Show.Lightning;
+            if (paths) layers |= WeatherMap.Show.Paths;
+            if (temperature) layers |= WeatherMap.Show.Temperature;
+            return layers;
         }
 
         // The map asked for, at the time ahead: it is rendered again only once its key changes.
@@ -284,27 +284,27 @@ namespace NaturalWeather
             {
                 if (!mapWork.IsFaulted)
                 {
-                    WeatherMap w1 = mapWork.Result;
+                    WeatherMap map = mapWork.Result;
                     // The texture is rebuilt only when the size changes: 500 by 500 for the
                     // ranges, 640 by 320 for the world.
-                    if (mapTexture == null || mapTexture.width != w1.Width || mapTexture.height != w1.Height)
+                    if (mapTexture == null || mapTexture.width != map.Width || mapTexture.height != map.Height)
                     {
                         if (mapTexture != null) { UnityEngine.Object.Destroy(mapTexture); }
-                        mapTexture = new Texture2D(w1.Width, w1.Height, TextureFormat.RGBA32, false);
+                        mapTexture = new Texture2D(map.Width, map.Height, TextureFormat.RGBA32, false);
                         mapTexture.wrapMode = TextureWrapMode.Clamp;
                         mapTexture.filterMode = FilterMode.Bilinear;
                         mapTexture.hideFlags = HideFlags.HideAndDontSave;
                     }
                     // The pixels are copied on the main thread, because Unity's texture calls are
                     // not made from the worker.
-                    mapTexture.SetPixels32(w1.Pixels);
+                    mapTexture.SetPixels32(map.Pixels);
                     mapTexture.Apply(false);
                     // After Apply the texture holds its own copy. The array goes back to the pool,
                     // and the map's reference is dropped so nothing reads the array once it is
                     // reused.
-                    Canvas.Free(w1.Pixels);         // the array returns to its pool
-                    w1.Pixels = null;
-                    shown = w1;
+                    Canvas.Free(map.Pixels);         // the array returns to its pool
+                    map.Pixels = null;
+                    shown = map;
                 }
                 else Weather.Log("the map failed: " + mapWork.Exception?.GetBaseException());
                 // This is cleared whether the render worked or failed. On a failure the last good
@@ -336,7 +336,7 @@ namespace NaturalWeather
                 if (GUILayout.Toggle(range == i, Ranges[i], GUI.skin.button, GUILayout.Width(70)) && range != i)
                     range = i;
             GUILayout.Space(12);
-            GUILayout.Label("Satellite:", Host.Small, new GUILayoutOption[] { GUILayout.Width(56) });
+            GUILayout.Label("Satellite:", Host.Small, GUILayout.Width(56));
             // These toggles act as radio buttons: the one already on keeps setting the same value.
             if (GUILayout.Toggle(satellite == 1, "Infrared", GUI.skin.button, GUILayout.Width(70))) satellite = 1;
             if (GUILayout.Toggle(satellite == 2, "Visible", GUI.skin.button, GUILayout.Width(62))) satellite = 2;
@@ -344,25 +344,25 @@ namespace NaturalWeather
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
-            radar = GUILayout.Toggle(radar, "Radar", new GUILayoutOption[] { GUILayout.Width(84) });
-            pressure = GUILayout.Toggle(pressure, "Pressure and fronts", new GUILayoutOption[] { GUILayout.Width(178) });
-            wind = GUILayout.Toggle(wind, "Wind", new GUILayoutOption[] { GUILayout.Width(76) });
-            lightning = GUILayout.Toggle(lightning, "Lightning", new GUILayoutOption[] { GUILayout.Width(108) });
-            paths = GUILayout.Toggle(paths, "Paths and tracks", new GUILayoutOption[] { GUILayout.Width(160) });
-            temperature = GUILayout.Toggle(temperature, "Temperature", new GUILayoutOption[] { GUILayout.Width(130) });
+            radar = GUILayout.Toggle(radar, "Radar", GUILayout.Width(84));
+            pressure = GUILayout.Toggle(pressure, "Pressure and fronts", GUILayout.Width(178));
+            wind = GUILayout.Toggle(wind, "Wind", GUILayout.Width(76));
+            lightning = GUILayout.Toggle(lightning, "Lightning", GUILayout.Width(108));
+            paths = GUILayout.Toggle(paths, "Paths and tracks", GUILayout.Width(160));
+            temperature = GUILayout.Toggle(temperature, "Temperature", GUILayout.Width(130));
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
-            GUILayout.Label(Ahead(ahead), Host.Small, new GUILayoutOption[] { GUILayout.Width(190) });                  // the forecast: up to 24 h ahead, 3 h behind
+            GUILayout.Label(Ahead(ahead), Host.Small, GUILayout.Width(190));                  // the forecast: up to 24 h ahead, 3 h behind
             float was = ahead;
             // The slider snaps to quarter hours. For example, 1.37 becomes 5.48, rounds to 5, and
             // gives 1.25.
-            ahead = Mathf.Round(GUILayout.HorizontalSlider(ahead, -3, 24, new GUILayoutOption[] { GUILayout.Width(380) }) * 4) / 4;   // steps of 15 min
+            ahead = Mathf.Round(GUILayout.HorizontalSlider(ahead, -3, 24, GUILayout.Width(380)) * 4) / 4;   // steps of 15 min
             // Any move of the slider stops the play loop. Play itself changes ahead only in Tick,
             // so it never trips this.
             if (ahead != was) playing = false;
-            if (GUILayout.Button("Now", new GUILayoutOption[] { GUILayout.Width(50) })) { ahead = 0; playing = false; }
-            if (GUILayout.Button(playing ? "Stop" : "Play", new GUILayoutOption[] { GUILayout.Width(56) })) playing = !playing;
+            if (GUILayout.Button("Now", GUILayout.Width(50))) { ahead = 0; playing = false; }
+            if (GUILayout.Button(playing ? "Stop" : "Play", GUILayout.Width(56))) playing = !playing;
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
 
@@ -372,7 +372,7 @@ namespace NaturalWeather
             // The side panel is never narrower than 160. In the 930-wide window, a 500-wide map
             // leaves about 416.
             side = Mathf.Max(160, room.width - size - 14);     // the panel the map leaves
-            Rect at = GUILayoutUtility.GetRect(size, height, new GUILayoutOption[] { GUILayout.Width(size), GUILayout.Height(height) });
+            Rect at = GUILayoutUtility.GetRect(size, height, GUILayout.Width(size), GUILayout.Height(height));
             // The image is painted only on Repaint; layout passes just reserve the rectangle.
             if (Event.current.type == EventType.Repaint)
             {
@@ -385,7 +385,7 @@ namespace NaturalWeather
                     else Shadowed(new Rect(at.x + L.X, at.y + L.Y - 6, 90, 14), L.Text, Tag, L.Colour);
             if (mapWork != null) Shadowed(new Rect(at.x + 6, at.y + at.height - 18, 200, 14), "drawing...", Tag, Color.white);
             GUILayout.Space(8);
-            GUILayout.BeginVertical(new GUILayoutOption[] { GUILayout.Width(side) });
+            GUILayout.BeginVertical(GUILayout.Width(side));
             Pointed(w, at, shown, lat, lon);
             Legend(shown);
             GUILayout.EndVertical();
@@ -418,32 +418,32 @@ namespace NaturalWeather
 
         static void Pointed(World w, Rect at, WeatherMap m, double lat, double lon)
         {
-            Vector2 at2 = Event.current.mousePosition;
-            if (m != null && m.View != null && at.Contains(at2))
+            Vector2 mouse = Event.current.mousePosition;
+            if (m != null && m.View != null && at.Contains(mouse))
             {
-                Vector2 in_ = at2 - new Vector2(at.x, at.y);
+                Vector2 onMap = mouse - new Vector2(at.x, at.y);
                 // A new reading needs the mouse to move over a pixel and 80 ms to pass since the
                 // last one. It is taken only on Repaint, so there is at most one model sample per
                 // frame.
-                if ((in_ - pointedAt).sqrMagnitude > 1f && Time.realtimeSinceStartup - pointedWhen > 0.08f && Event.current.type == EventType.Repaint)
+                if ((onMap - pointedAt).sqrMagnitude > 1f && Time.realtimeSinceStartup - pointedWhen > 0.08f && Event.current.type == EventType.Repaint)
                 {
-                    pointedAt = in_; pointedWhen = Time.realtimeSinceStartup;
+                    pointedAt = onMap; pointedWhen = Time.realtimeSinceStartup;
                     // The mouse position is scaled from the drawn rectangle to map pixels. The
                     // ratio is 1 while the rectangle keeps the map's size.
-                    m.View.ToPlace(in_.x * m.Width / at.width, in_.y * m.Height / at.height, out double plat, out double plon);
+                    m.View.ToPlace(onMap.x * m.Width / at.width, onMap.y * m.Height / at.height, out double plat, out double plon);
                     var b = Model.Sample(w, plat, plon, m.Ut);
                     var here = Model.Build(w, plat, plon, m.Ut, ref b, Model.RegionCells(w, plat, plon, m.Ut));
                     double distance = Model.Distance(w, lat, lon, plat, plon);
-                    Model.Toward(lat, lon, plat, plon, out float to_east, out float to_north);
+                    Model.Toward(lat, lon, plat, plon, out float toEast, out float toNorth);
                     // Atan2(east, north) gives a compass bearing clockwise from north. Repeat
                     // folds it into 0..360, so a point due east gives 90 and due west gives 270.
-                    int bearing = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(to_east, to_north) * Mathf.Rad2Deg, 360));
+                    int bearing = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(toEast, toNorth) * Mathf.Rad2Deg, 360));
                     // Temperature is in kelvin and distance in metres here. A land fraction over
                     // one half counts as land.
                     pointedSaid = "<b>" + Deg(plat, "N", "S") + " " + Deg(plon, "E", "W") + "</b>\n" + (distance / 1000).ToString("F0") + " km at " + bearing.ToString("000") + "° from here\n" + Words(here) + "\n" + (here.Temperature - 273.15f).ToString("F0") + " °C, " + Synoptic.Pressure(w, plat, plon, m.Ut, b).ToString("F0") + " hPa" + (b.Land > 0.5f ? ", over land" : ", over the sea");
                 }
             }
-            GUILayout.Label(pointedSaid.Length > 0 ? pointedSaid : "<color=#aaaaaa>Point at the map for the weather there.</color>", Host.Small, new GUILayoutOption[] { GUILayout.Width(side), GUILayout.Height(84) });
+            GUILayout.Label(pointedSaid.Length > 0 ? pointedSaid : "<color=#aaaaaa>Point at the map for the weather there.</color>", Host.Small, GUILayout.Width(side), GUILayout.Height(84));
         }
 
         public static string Words(Keystone.WeatherHere h)
@@ -475,31 +475,31 @@ namespace NaturalWeather
             GUILayout.Space(6);
             if (radar)
             {
-                GUILayout.Label("<b>Radar</b> (dBZ): light to heavy rain, hail at 55+; snow in blues, freezing rain and ice pellets in pinks", Host.Small, new GUILayoutOption[] { GUILayout.Width(side) });
+                GUILayout.Label("<b>Radar</b> (dBZ): light to heavy rain, hail at 55+; snow in blues, freezing rain and ice pellets in pinks", Host.Small, GUILayout.Width(side));
                 // 15 swatches of 5..75 dBZ, the colours the radar layer gives.
-                Rect strip = GUILayoutUtility.GetRect(side, 12, new GUILayoutOption[] { GUILayout.Width(side) });
+                Rect strip = GUILayoutUtility.GetRect(side, 12, GUILayout.Width(side));
                 // With the narrowest panel, 160, each swatch is about 10.7 wide. It never exceeds
                 // 20.
                 float w = Mathf.Min(20, side / 15f);            // never wider than the panel
                 if (Event.current.type == EventType.Repaint)
                     for (int i = 0; i < 15; i++)
                         Fill(new Rect(strip.x + i * w, strip.y, w - 1, 10), WeatherMap.RadarColour(5 + i * 5, 0));
-                Rect labels = GUILayoutUtility.GetRect(side, 12, new GUILayoutOption[] { GUILayout.Width(side) });
+                Rect labels = GUILayoutUtility.GetRect(side, 12, GUILayout.Width(side));
                 // Every second swatch gets its number: 5, 15 … 75, eight labels.
                 for (int i = 0; i < 15; i += 2)
                     GUI.Label(new Rect(labels.x + i * w, labels.y - 2, 30, 14), (5 + i * 5).ToString(), Tag);
             }
             // Isobars are 1 hPa apart at 100 km, 2 at 400 km, and 4 at 1600 km and the world.
             if (pressure)
-                GUILayout.Label("<b>Pressure</b>: isobars every " + (range >= 2 ? "4" : range == 1 ? "2" : "1") + " hPa (their last two figures), H and L with the centre's pressure. <color=#6f9bff>Cold front</color> (triangles), <color=#ff6655>warm front</color> (half-discs), <color=#c67df2>occluded</color>, <color=#e98ae6>squall line</color> (dashed): the symbols on the side the front is moving to.", Host.Small, new GUILayoutOption[] { GUILayout.Width(side) });
+                GUILayout.Label("<b>Pressure</b>: isobars every " + (range >= 2 ? "4" : range == 1 ? "2" : "1") + " hPa (their last two figures), H and L with the centre's pressure. <color=#6f9bff>Cold front</color> (triangles), <color=#ff6655>warm front</color> (half-discs), <color=#c67df2>occluded</color>, <color=#e98ae6>squall line</color> (dashed): the symbols on the side the front is moving to.", Host.Small, GUILayout.Width(side));
             if (lightning)
-                GUILayout.Label(range >= 2 ? "<b>Lightning</b>: the strikes to the ground of the last 5 minutes, a dot each; <color=#ffffff>white</color> under 2 min, <color=#fff04d>yellow</color> to 5." : "<b>Lightning</b>, the last 20 minutes: + to the ground, · in the cloud; <color=#ffffff>white</color> under 2 min, <color=#fff04d>yellow</color> 5, <color=#ff9a26>orange</color> 10, <color=#f2331a>red</color> 15, <color=#9a1410>dark red</color> 20.", Host.Small, new GUILayoutOption[] { GUILayout.Width(side) });
+                GUILayout.Label(range >= 2 ? "<b>Lightning</b>: the strikes to the ground of the last 5 minutes, a dot each; <color=#ffffff>white</color> under 2 min, <color=#fff04d>yellow</color> to 5." : "<b>Lightning</b>, the last 20 minutes: + to the ground, · in the cloud; <color=#ffffff>white</color> under 2 min, <color=#fff04d>yellow</color> 5, <color=#ff9a26>orange</color> 10, <color=#f2331a>red</color> 15, <color=#9a1410>dark red</color> 20.", Host.Small, GUILayout.Width(side));
             if (paths)
-                GUILayout.Label("<b>Paths</b>: <color=#ff8c80>lows</color> and <color=#ffd94d>tropical cyclones</color> from 6 h back (line) to 12 h ahead (dashes; a cyclone's a day), a dot each 3 h. <b>Storm tracks</b> as a radar follows them: the <color=#ffeb73>thunderstorms</color> and <color=#d9ebff>showers</color>, their last hour (dots) and next (ticks each 15 min).", Host.Small, new GUILayoutOption[] { GUILayout.Width(side) });
+                GUILayout.Label("<b>Paths</b>: <color=#ff8c80>lows</color> and <color=#ffd94d>tropical cyclones</color> from 6 h back (line) to 12 h ahead (dashes; a cyclone's a day), a dot each 3 h. <b>Storm tracks</b> as a radar follows them: the <color=#ffeb73>thunderstorms</color> and <color=#d9ebff>showers</color>, their last hour (dots) and next (ticks each 15 min).", Host.Small, GUILayout.Width(side));
             if (wind)
-                GUILayout.Label("<b>Wind</b> at 10 m, barbs from where it blows: a short barb 5 knots, a long one 10, a pennant 50.", Host.Small, new GUILayoutOption[] { GUILayout.Width(side) });
+                GUILayout.Label("<b>Wind</b> at 10 m, barbs from where it blows: a short barb 5 knots, a long one 10, a pennant 50.", Host.Small, GUILayout.Width(side));
             if (m != null && m.Said.Length > 0)
-                GUILayout.Label("<color=#999999>" + m.Said + "</color>", Host.Small, new GUILayoutOption[] { GUILayout.Width(side) });
+                GUILayout.Label("<color=#999999>" + m.Said + "</color>", Host.Small, GUILayout.Width(side));
         }
 
         sealed class NowSaid

@@ -8,7 +8,7 @@ namespace NaturalWeather
     internal sealed class ChartView
     {
         private const double Deg = Math.PI / 180.0;
-        public readonly double Lat0, Lon0, Radius, MetresPerPixel;
+        public readonly double Lat0, Lon0, Radius, PerPixel;
         public readonly bool Whole;
         public readonly int W, H;
 
@@ -24,7 +24,7 @@ namespace NaturalWeather
             Whole = whole;
             // E.g. w 720 over the planet gives 0.5 degrees per pixel; halfWidth 500000 m with w
             // 500 gives 2000 m per pixel.
-            MetresPerPixel = whole ? 360.0 / w : 2.0 * halfWidth / w;
+            PerPixel = whole ? 360.0 / w : 2.0 * halfWidth / w;
         }
 
         // for the whole planet, columns count longitudes eastward with the chart's own longitude in
@@ -44,10 +44,10 @@ namespace NaturalWeather
             double c = Math.Acos(Math.Max(-1, Math.Min(1, cos)));
             // k tends to 1 as c tends to 0, so the centre avoids 0/0.
             double k = c < 1e-9 ? 1.0 : c / Math.Sin(c);
-            double ex = k * Math.Cos(phi) * Math.Sin(dLon);                               // east of the station, in radians
-            double wy = k * (Math.Cos(phi0) * Math.Sin(phi) - Math.Sin(phi0) * Math.Cos(phi) * Math.Cos(dLon));  // and north
-            x = (float)(0.5 * W + ex * Radius / MetresPerPixel);
-            y = (float)(0.5 * H - wy * Radius / MetresPerPixel);
+            double east = k * Math.Cos(phi) * Math.Sin(dLon);                               // east of the station, in radians
+            double north = k * (Math.Cos(phi0) * Math.Sin(phi) - Math.Sin(phi0) * Math.Cos(phi) * Math.Cos(dLon));  // and north
+            x = (float)(0.5 * W + east * Radius / PerPixel);
+            y = (float)(0.5 * H - north * Radius / PerPixel);
             // False for places more than a quarter of a great circle from the station; x and y are
             // still set.
             return c < Math.PI / 2;
@@ -63,21 +63,21 @@ namespace NaturalWeather
                 return;
             }
             // Pixel offset from the centre turned into radians of arc.
-            double east = (x - 0.5 * W) * MetresPerPixel / Radius, north = (0.5 * H - y) * MetresPerPixel / Radius;
+            double east = (x - 0.5 * W) * PerPixel / Radius, north = (0.5 * H - y) * PerPixel / Radius;
             double rho = Math.Sqrt(east * east + north * north), phi0 = Lat0 * Deg;
             // At the centre rho is zero and the formulas below would divide by it.
             if (rho < 1e-12) { lat = Lat0; lon = Lon0; return; }
-            double c = Math.Sin(rho), cos = Math.Cos(rho);
-            lat = Math.Asin(Math.Max(-1, Math.Min(1, cos * Math.Sin(phi0) + north * c * Math.Cos(phi0) / rho))) / Deg;
-            lon = Synoptic.Wrap(Lon0 + Math.Atan2(east * c, rho * Math.Cos(phi0) * cos - north * Math.Sin(phi0) * c) / Deg);
+            double sin = Math.Sin(rho), cos = Math.Cos(rho);
+            lat = Math.Asin(Math.Max(-1, Math.Min(1, cos * Math.Sin(phi0) + north * sin * Math.Cos(phi0) / rho))) / Deg;
+            lon = Synoptic.Wrap(Lon0 + Math.Atan2(east * sin, rho * Math.Cos(phi0) * cos - north * Math.Sin(phi0) * sin) / Deg);
         }
 
         public float Pixels(double metres)
         {
-            if (!Whole) return (float)(metres / MetresPerPixel);
+            if (!Whole) return (float)(metres / PerPixel);
             // metres / (Radius * Deg) is degrees of arc, e.g. 111 km on a 6371 km radius is about
             // 1 degree, 2 pixels at 0.5 degrees per pixel.
-            return (float)(metres / (Radius * Deg) / MetresPerPixel);       // metres as degrees of arc on the globe
+            return (float)(metres / (Radius * Deg) / PerPixel);       // metres as degrees of arc on the globe
         }
     }
 }

@@ -30,10 +30,10 @@ namespace NaturalWeather
 
         public static void Load()
         {
-            Keystone.Mod k = Weather.Page;
-            if (k == null) return;
-            Typed = k.Kept("city") ?? "";
-            string place = k.Kept("cityplace");
+            Keystone.Mod page = Weather.Page;
+            if (page == null) return;
+            Typed = page.Kept("city") ?? "";
+            string place = page.Kept("cityplace");
             if (!string.IsNullOrEmpty(place))
             {
                 // Written by Fetch as name|country|lat|lon; if it cannot be read, found stays
@@ -46,10 +46,10 @@ namespace NaturalWeather
                     Place = f[0] + (f[1].Length > 0 ? ", " + f[1] : "");
                 }
             }
-            CityWeather saved = Unpack(k.Kept("cityweather"));
+            CityWeather kept = Unpack(page.Kept("cityweather"));
             // Kept weather is used only while a city is named; its age comes from its own fetch
             // time.
-            if (saved != null && Typed.Length > 0) { saved.Name = Place; Overrides.City = saved; Words = Say(saved); }
+            if (kept != null && Typed.Length > 0) { kept.Name = Place; Overrides.City = kept; Words = Say(kept); }
             // Fetch fresh weather on the first Tick.
             nextFetch = 0;
         }
@@ -128,10 +128,10 @@ namespace NaturalWeather
             }
             // Invariant formatting keeps a dot as the decimal mark whatever the culture; wind
             // comes in m/s.
-            string url2 = "https://api.open-meteo.com/v1/forecast?latitude=" + lat.ToString("F4", CultureInfo.InvariantCulture)
+            string forecastUrl = "https://api.open-meteo.com/v1/forecast?latitude=" + lat.ToString("F4", CultureInfo.InvariantCulture)
                         + "&longitude=" + lon.ToString("F4", CultureInfo.InvariantCulture)
                         + "&current=temperature_2m,precipitation,snowfall,weather_code,cloud_cover_low,cloud_cover_mid,cloud_cover_high,wind_speed_10m,wind_direction_10m,wind_gusts_10m&wind_speed_unit=ms&timezone=GMT";
-            using (UnityWebRequest req = UnityWebRequest.Get(url2))
+            using (UnityWebRequest req = UnityWebRequest.Get(forecastUrl))
             {
                 req.timeout = 15;
                 yield return req.SendWebRequest();
@@ -186,24 +186,24 @@ namespace NaturalWeather
             // matched.
             int at = json.IndexOf("\"current\":", StringComparison.Ordinal);
             if (at < 0) return null;
-            string c = json.Substring(at);
-            var w = new CityWeather();
+            string current = json.Substring(at);
+            var weather = new CityWeather();
             double v;
             // Temperature is required; every other value stays at zero when missing.
-            if (!Number(c, "temperature_2m", out v)) return null;
-            w.Temperature = (float)v;
-            if (Number(c, "precipitation", out v)) w.Precipitation = (float)v;
-            if (Number(c, "snowfall", out v)) w.Snowfall = (float)v;
-            if (Number(c, "weather_code", out v)) w.Code = (int)v;
+            if (!Number(current, "temperature_2m", out v)) return null;
+            weather.Temperature = (float)v;
+            if (Number(current, "precipitation", out v)) weather.Precipitation = (float)v;
+            if (Number(current, "snowfall", out v)) weather.Snowfall = (float)v;
+            if (Number(current, "weather_code", out v)) weather.Code = (int)v;
             // Percent becomes a fraction: 75 gives 0.75.
-            if (Number(c, "cloud_cover_low", out v)) w.CloudLow = (float)(v / 100);
-            if (Number(c, "cloud_cover_mid", out v)) w.CloudMid = (float)(v / 100);
-            if (Number(c, "cloud_cover_high", out v)) w.CloudHigh = (float)(v / 100);
-            if (Number(c, "wind_speed_10m", out v)) w.WindSpeed = (float)v;
-            if (Number(c, "wind_direction_10m", out v)) w.WindFrom = (float)v;
-            if (Number(c, "wind_gusts_10m", out v)) w.WindGusts = (float)v;
-            w.Visibility = w.Foggy ? 250f : 20000f;
-            return w;
+            if (Number(current, "cloud_cover_low", out v)) weather.CloudLow = (float)(v / 100);
+            if (Number(current, "cloud_cover_mid", out v)) weather.CloudMid = (float)(v / 100);
+            if (Number(current, "cloud_cover_high", out v)) weather.CloudHigh = (float)(v / 100);
+            if (Number(current, "wind_speed_10m", out v)) weather.WindSpeed = (float)v;
+            if (Number(current, "wind_direction_10m", out v)) weather.WindFrom = (float)v;
+            if (Number(current, "wind_gusts_10m", out v)) weather.WindGusts = (float)v;
+            weather.Visibility = weather.Foggy ? 250f : 20000f;
+            return weather;
         }
 
         static bool Number(string text, string key, out double value)

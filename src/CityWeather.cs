@@ -38,10 +38,9 @@ namespace NaturalWeather
 
         public string Words()
         {
-            string d = Describe(Code);
             // Gusts are shown only when they beat the mean by more than 2: speed 5 with gusts 7
             // shows none, with gusts 7.5 shows them.
-            return d + ", " + Temperature.ToString("F0") + " °C, wind " + WindSpeed.ToString("F0")
+            return Describe(Code) + ", " + Temperature.ToString("F0") + " °C, wind " + WindSpeed.ToString("F0")
                  + " m/s from the " + Compass(WindFrom) + (WindGusts > WindSpeed + 2f ? ", gusts " + WindGusts.ToString("F0") : "");
         }
 

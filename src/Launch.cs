@@ -108,17 +108,17 @@ namespace NaturalWeather
                 Forecast = new Slot[0];
                 return;
             }
-            World earth = World.Of(body);
+            World w = World.Of(body);
             double ut = Planetarium.GetUniversalTime();
             // Only one judgement runs at a time.
             if (judging == null)
-                judging = Task.Run(() => Judge(earth, lat, lon, ut));
+                judging = Task.Run(() => Judge(w, lat, lon, ut));
             if (working == null && Time.realtimeSinceStartup > forecastAt)
             {
                 // Set before starting, so the forecast is asked for at most once a minute of real
                 // time.
                 forecastAt = Time.realtimeSinceStartup + 60f;
-                working = Task.Run(() => Ahead(earth, lat, lon, ut));
+                working = Task.Run(() => Ahead(w, lat, lon, ut));
             }
         }
 
@@ -171,11 +171,11 @@ namespace NaturalWeather
 
             // 1. The wind 49 m up the pad, with its gusts.
             Vector3 pad = Model.Mean(col, gnd + 49.0, 49);
-            float mean = Model.Sigmas(col, gnd + 49.0, 49, out _, out _, out float sigma);
+            float sigU = Model.Sigmas(col, gnd + 49.0, 49, out _, out _, out _);
             float speed = new Vector2(pad.x, pad.y).magnitude;
             // Only the sustained speed is judged; the gusts are shown only, as speed plus 2.5
             // times the value from Sigmas. For example, 10 m/s with 1.2 shows gusts to 13.
-            Add(v, "Wind at the pad", speed.ToString("F1") + " m/s (gusts to " + (speed + 2.5f * mean).ToString("F0") + ")",
+            Add(v, "Wind at the pad", speed.ToString("F1") + " m/s (gusts to " + (speed + 2.5f * sigU).ToString("F0") + ")",
                 "no more than " + PadWind.ToString("F1") + " m/s sustained, 49 m up", speed <= PadWind);
 
             // 2. Shear aloft: the sharpest change of wind with height, climbing half a kilometre at
@@ -205,7 +205,7 @@ namespace NaturalWeather
             // 3. Lightning: any thunderstorm within ten nautical miles now or at any point in the
             // past half hour, and the anvil of a strong one near the pad now.
             bool strong = false, anvil = false;
-            double strongest = double.MaxValue;
+            double nearestStrong = double.MaxValue;
             var cells = new List<WeatherCell>();
             // Seven samples five minutes apart, now and back to thirty minutes ago.
             for (int k = 0; k <= 6; k++)   // every sixth of the past half hour, measured back from now
@@ -214,7 +214,7 @@ namespace NaturalWeather
                 double utk = ut - k * Lookback / 6.0;
                 // The 15 km added lists cells whose centres lie beyond ten nautical miles but
                 // whose edges may reach inside.
-                Model.Cells(w, lat, lon, 18520.0 + 15000.0, utk, cells);
+                Model.Cells(w, lat, lon, Lightning + 15000.0, utk, cells);
                 foreach (WeatherCell c in cells)
                 {
                     if (!c.Thunder)
@@ -225,21 +225,21 @@ namespace NaturalWeather
                     if (c.Strength > 0.25f && d - c.Radius < Lightning)
                     {
                         strong = true;
-                        strongest = Math.Min(strongest, d);
+                        nearestStrong = Math.Min(nearestStrong, d);
                     }
                     // Only for storms now, stronger than 0.4, reaching out to twice the radius.
                     if (k == 0 && c.Strength > 0.4f && d - 2.0 * c.Radius < Lightning)
                         anvil = true;
                 }
             }
-            Add(v, "Lightning", strong ? "within " + (Math.Max(0.0, strongest) / 1000.0).ToString("F0") + " km in the last 30 minutes" : "none near",
+            Add(v, "Lightning", strong ? "within " + (Math.Max(0.0, nearestStrong) / 1000.0).ToString("F0") + " km in the last 30 minutes" : "none near",
                 "none within 18.5 km (10 nautical miles) for 30 minutes", !strong);
             Add(v, "Storm anvils", anvil ? "within 18.5 km" : "none near", "none within 18.5 km", !anvil);
 
             // 4. Tornadoes: any twister within 20 km of the pad.
-            bool tough = Violent.Nearest(w, col.Twisters, lat, lon, out Twister twister, out double away) && away < 20000.0;
+            bool twisterNear = Violent.Nearest(w, col.Twisters, lat, lon, out Twister twister, out double away) && away < 20000.0;
             // Fails only when a twister is found and it is under 20 km away.
-            Add(v, "Tornadoes", tough ? (twister.Water ? "a waterspout " : "a tornado ") + (away / 1000.0).ToString("F0") + " km off" : "none near", "none within 20 km", !tough);
+            Add(v, "Tornadoes", twisterNear ? (twister.Water ? "a waterspout " : "a tornado ") + (away / 1000.0).ToString("F0") + " km off" : "none near", "none within 20 km", !twisterNear);
 
             // 5. Precipitation falling on it now.
             Add(v, "Precipitation", h.Hail > 0.05f ? "hail at the pad" : h.Rain > 0.03f ? Panel.Falling(h) + " at the pad" : "none", "none",

@@ -92,7 +92,7 @@ namespace NaturalWeather
             int slots = (int)(Span / Step) + 1;       // the day, and the end of it
             Made m = new Made { W = w, Lat = lat, Lon = lon, Ut = ut, Slots = new Slot[slots] };
             List<WeatherCell> cells = new List<WeatherCell>();
-            float day = (float)w.SunLat;
+            float declination = (float)w.SunLat;
 
             for (int i = 0; i < slots; i++)
             {
@@ -125,10 +125,10 @@ namespace NaturalWeather
                 float sunLon = (float)(w.SunLon - 360.0 * (t - w.SunAt) / Math.Max(w.Day, 1));
                 // The sine of the sun's height, with SunLat taken as its declination for the whole
                 // day; above zero the sun is up.
-                double sun = Math.Sin(lat * Math.PI / 180) * Math.Sin(day * Math.PI / 180)
-                    + Math.Cos(lat * Math.PI / 180) * Math.Cos(day * Math.PI / 180) * Math.Cos((lon - sunLon) * Math.PI / 180);
+                double sun = Math.Sin(lat * Math.PI / 180) * Math.Sin(declination * Math.PI / 180)
+                    + Math.Cos(lat * Math.PI / 180) * Math.Cos(declination * Math.PI / 180) * Math.Cos((lon - sunLon) * Math.PI / 180);
 
-                Slot slot = new Slot
+                m.Slots[i] = new Slot
                 {
                     Ut = t, H = here, B = b,
                     T = here.Temperature - 273.15f,
@@ -145,7 +145,6 @@ namespace NaturalWeather
                     Seeing = here.Seeing,
                     Day = sun > 0
                 };
-                m.Slots[i] = slot;
             }
 
             // the chance of rain or snow taken as the hour's highest.
@@ -226,11 +225,11 @@ namespace NaturalWeather
             for (float p = Mathf.Ceil(plo / 2) * 2; p <= phi; p += span > 14 ? 4 : 2)
                 m.Labels.Add(new WeatherMap.Label { X = Width - Right + 4, Y = PressureY(p), Text = p.ToString("F0"), Colour = new Color(0.85f, 0.85f, 0.85f) });
 
-            List<Vector2> t0 = new List<Vector2>(), td = new List<Vector2>(), pr = new List<Vector2>();
-            for (int i = 0; i < n; i++) { t0.Add(new Vector2(X(i), TempY(s[i].T))); td.Add(new Vector2(X(i), TempY(s[i].Td))); pr.Add(new Vector2(X(i), PressureY(s[i].P))); }
+            List<Vector2> temperature = new List<Vector2>(), td = new List<Vector2>(), pr = new List<Vector2>();
+            for (int i = 0; i < n; i++) { temperature.Add(new Vector2(X(i), TempY(s[i].T))); td.Add(new Vector2(X(i), TempY(s[i].Td))); pr.Add(new Vector2(X(i), PressureY(s[i].P))); }
             c.Lines(pr, new Color(0.85f, 0.85f, 0.85f, 0.7f), 1.2f, 5, 3); // the pressure, dashes
             c.Lines(td, new Color(0.35f, 0.85f, 0.4f), 1.8f);       // the dew point
-            c.Lines(t0, new Color(1, 0.35f, 0.3f), 2.2f);           // the temperature
+            c.Lines(temperature, new Color(1, 0.35f, 0.3f), 2.2f);           // the temperature
 
             // cloud, in three bands, high to low, paler and more solid the more cover.
             float band = PanelHigh[1] / 3f;
@@ -293,8 +292,8 @@ namespace NaturalWeather
                 // From is where the wind comes from. With y running down the screen, a north wind
                 // (0°) points the arrow down and an east wind (90°) points it left, the way it
                 // blows.
-                Vector2 dir = new Vector2(-Mathf.Sin(a), Mathf.Cos(a)), c2 = new Vector2(X(Math.Min(n - 1, i + 2)), PanelTop[3] + PanelHigh[3] - 10);
-                Vector2 tip = c2 + dir * 7, tail = c2 - dir * 7;
+                Vector2 dir = new Vector2(-Mathf.Sin(a), Mathf.Cos(a)), centre = new Vector2(X(Math.Min(n - 1, i + 2)), PanelTop[3] + PanelHigh[3] - 10);
+                Vector2 tip = centre + dir * 7, tail = centre - dir * 7;
                 Vector2 side = new Vector2(dir.y, -dir.x);
                 c.Line(tail.x, tail.y, tip.x, tip.y, new Color(0.9f, 0.9f, 0.9f), 1.3f);
                 c.Triangle(tip + dir * 2, tip - dir * 3 + side * 3, tip - dir * 3 - side * 3, new Color(0.9f, 0.9f, 0.9f));

@@ -18,7 +18,7 @@ namespace NaturalWeather
 
         public static void Draw()
         {
-            using (new GUILayout.HorizontalScope(Array.Empty<GUILayoutOption>()))
+            using (new GUILayout.HorizontalScope())
             {
                 if (GUILayout.Button(Centre.Open ? "Shut the weather centre" : "Open the weather centre",
                     GUILayout.Width(190)))
@@ -84,7 +84,7 @@ namespace NaturalWeather
                     (lv.Go ? "<color=#8fd18f>GO</color>" : "<color=#ff8a7a>NO GO</color> (" +
                         lv.First.ToLowerInvariant() + ")"), Keystone.Host.Rich);
                 foreach (Launch.Rule rl in lv.Rules)
-                    using (new GUILayout.HorizontalScope(Array.Empty<GUILayoutOption>()))
+                    using (new GUILayout.HorizontalScope())
                     {
                         GUILayout.Label(rl.Go ? "<color=#8fd18f>go</color>" : "<color=#ff8a7a>no go</color>",
                             Keystone.Host.Small, GUILayout.Width(44));
@@ -116,17 +116,17 @@ namespace NaturalWeather
             }
 
             GUILayout.Space(6);
-            using (new GUILayout.HorizontalScope(Array.Empty<GUILayoutOption>()))
+            using (new GUILayout.HorizontalScope())
             {
                 GUILayout.Label("City", GUILayout.Width(40));
                 // Enter in the box is "use that place, and wait for the weather
                 // there" — the button beside it is for when it is already typed.
                 const string HereName = "keystone:Natural Weather:city";
                 Event ke = Event.current;
-                bool field = GUI.GetNameOfFocusedControl() == HereName;
+                bool focused = GUI.GetNameOfFocusedControl() == HereName;
                 // Enter is read and used up before the text field is drawn; drawn first, the field
                 // would take the key itself.
-                bool enter = field && ke.type == EventType.KeyDown &&
+                bool enter = focused && ke.type == EventType.KeyDown &&
                              (ke.keyCode == KeyCode.Return || ke.keyCode == KeyCode.KeypadEnter);
                 if (enter) ke.Use();
                 // The name must be set just before the field it belongs to, or the focus test
@@ -134,7 +134,7 @@ namespace NaturalWeather
                 GUI.SetNextControlName(HereName);
                 typing = GUILayout.TextField(typing ?? City.Typed, 60, GUILayout.Width(200));
                 // A click anywhere outside the place box puts it down.
-                if (field && ke.type == EventType.MouseDown &&
+                if (focused && ke.type == EventType.MouseDown &&
                     !GUILayoutUtility.GetLastRect().Contains(ke.mousePosition)) enter = true;
                 // The button is drawn before enter is tested, so it is laid out on every event;
                 // with enter tested first, a key or click event would skip it and the controls

@@ -26,7 +26,7 @@ internal static class Sounding
 	/// −100 makes the first Tick start work at once. Shut resets it so a reopened view recomputes
 	/// immediately.
 	/// </summary>
-	private static float made = -100f;
+	private static float madeAt = -100f;
 
 	private static Made shown;
 	private static Task<Made> work;
@@ -36,7 +36,7 @@ internal static class Sounding
 	{
 		// A HideAndDontSave texture is not freed with the scene, so it is destroyed here.
 		if (texture != null) { UnityEngine.Object.Destroy(texture); texture = null; }
-		shown = null; work = null; made = -100f;
+		shown = null; work = null; madeAt = -100f;
 	}
 
 	public static void Tick(World w, double lat, double lon, double alt, double ut)
@@ -67,11 +67,11 @@ internal static class Sounding
 			work = null;
 		}
 
-		if (work == null && Time.realtimeSinceStartup - made > 10f)
+		if (work == null && Time.realtimeSinceStartup - madeAt > 10f)
 		{
 			// The stamp is taken at launch, so ten seconds count from start to start. No new work
 			// begins while one is running.
-			made = Time.realtimeSinceStartup;
+			madeAt = Time.realtimeSinceStartup;
 			work = Task.Run(() => Make(w, lat, lon, ut));
 		}
 	}
@@ -121,7 +121,7 @@ internal static class Sounding
 		var near = new List<WeatherCell>();
 		Model.Cells(w, lat, lon, 30000.0, ut, near);
 		var h = Model.Build(w, lat, lon, ut, ref b, near);
-		var o = Model.ColumnAt(w, lat, lon, ut);
+		var col = Model.ColumnAt(w, lat, lon, ut);
 		m.H = h; m.B = b;
 
 		float ground = Mathf.Max(0f, b.Ground);
@@ -130,7 +130,7 @@ internal static class Sounding
 
 		float t0 = h.Temperature - 273.15f;
 		float td0 = Synoptic.DewPoint(b, h) - 273.15f;
-		float lapse = w.Temperature(lat, ground) - 273.15f;
+		float climateGround = w.Temperature(lat, ground) - 273.15f;
 
 		// The cloud base of a parcel lifted dry-adiabatic: the spread between its
 		// temperature and its dew point closes at about 8 K a kilometre, so it is
@@ -152,10 +152,10 @@ internal static class Sounding
 
 			// The air's temperature: the climate's at this height, with the
 			// surface's excess over it fading away within the first kilometres.
-			bool noted = Among(h.Low, z) || Among(h.Middle, z) || Among(h.High, z);
+			bool inCloud = Among(h.Low, z) || Among(h.Middle, z) || Among(h.High, z);
 			// The surface excess decays with an e-folding depth of 1200 m. Example: 5 K at the
 			// ground leaves 5·e⁻¹ ≈ 1.8 K at 1200 m.
-			float env = w.Temperature(lat, z) - 273.15f + (t0 - lapse) * Mathf.Exp(-above / 1200f);
+			float env = w.Temperature(lat, z) - 273.15f + (t0 - climateGround) * Mathf.Exp(-above / 1200f);
 			if (b.Nose > 0.01f)
 			{
 				// The boundary layer's lid: a warm bump centred 1800 m up.
@@ -165,11 +165,11 @@ internal static class Sounding
 			// The dew point: falling at 1.8 K/km below the cloud base, the air's own
 			// temperature inside cloud, and well drier than the air above the base
 			// wherever there is none.
-			float moisten = z <= m.Lcl ? td0 - 1.8f * above / 1000f : noted ? env : env - 12f - 4f * Mathf.Clamp01((z - m.Lcl) / 4000f);
-			if (noted) { moisten = env; }
+			float dew = z <= m.Lcl ? td0 - 1.8f * above / 1000f : inCloud ? env : env - 12f - 4f * Mathf.Clamp01((z - m.Lcl) / 4000f);
+			if (inCloud) { dew = env; }
 
 			// The dew point is never above the temperature.
-			moisten = Mathf.Min(moisten, env);
+			dew = Mathf.Min(dew, env);
 
 			if (z > ground)
 			{
@@ -201,23 +201,23 @@ internal static class Sounding
 			else if (buoy < 0f) { m.Cin += buoy * STEP; }
 			if (m.Freeze < 0f && env <= 0f) { m.Freeze = z; }
 
-			var wind = Model.Mean(o, z, above);
-			float hv = Model.Sigmas(o, z, Mathf.Max(1f, above), out _, out _, out _);
+			var wind = Model.Mean(col, z, above);
+			float sigma = Model.Sigmas(col, z, Mathf.Max(1f, above), out _, out _, out _);
 
 			m.Levels.Add(new Level
 			{
-				Z = z, T = env, Td = moisten, Parcel = tp,
-				Sigma = hv, WindE = wind.x, WindN = wind.y,
-				Cloud = noted,
-				Ice = noted && env <= 0f && env >= -20f,
+				Z = z, T = env, Td = dew, Parcel = tp,
+				Sigma = sigma, WindE = wind.x, WindN = wind.y,
+				Cloud = inCloud,
+				Ice = inCloud && env <= 0f && env >= -20f,
 			});
 		}
 
-		m.JetH = o.JetH;
-		m.JetSpeed = Mathf.Sqrt(o.JE * o.JE + o.JN * o.JN);
+		m.JetH = col.JetH;
+		m.JetSpeed = Mathf.Sqrt(col.JE * col.JE + col.JN * col.JN);
 		// This is the direction the jet blows from, clockwise from north. Example: a jet blowing
 		// due east (JE>0, JN=0) gives atan2(−JE, 0) = −90°, wrapped to 270°, from the west.
-		m.JetFrom = Mathf.Repeat(Mathf.Atan2(-o.JE, -o.JN) * Mathf.Rad2Deg, 360f);
+		m.JetFrom = Mathf.Repeat(Mathf.Atan2(-col.JE, -col.JN) * Mathf.Rad2Deg, 360f);
 
 		Draw(m);
 		return m;
@@ -238,10 +238,9 @@ internal static class Sounding
 		// The skew-T plot, its temperature range set by the air itself: a
 		// height scale in place of pressure, labelled to match.
 		const float plotW = Width - Left - Right, plotH = Height - TopMargin - Bottom;
-		float tLeft0 = m.Levels[0].T;
 		// The axis is always 60 °C wide, starting 40 below the ground temperature floored to tens.
 		// Example: 17 °C gives floor(−2.3)·10 = −30, so the axis runs −30 to 30.
-		float tLeft = Mathf.Floor((tLeft0 - 40f) / 10f) * 10f;
+		float tLeft = Mathf.Floor((m.Levels[0].T - 40f) / 10f) * 10f;
 		float tRight = tLeft + 60f;
 
 		float PY(float z) { return TopMargin + plotH * (1f - (z - m.Ground) / (m.Top - m.Ground)); }
@@ -380,9 +379,9 @@ internal static class Sounding
 		var side = new Vector2(from.y, -from.x);
 		if (!northern) { side = -side; }
 		// Counts 5-knot units. Example: 65 kn is 13 units, which draws 1 flag, 1 long and 1 short.
-		int kts = Mathf.RoundToInt(speed / 5f);
-		int flags = kts / 10; kts -= flags * 10;
-		int longs = kts / 2; kts -= longs * 2;
+		int fives = Mathf.RoundToInt(speed / 5f);
+		int flags = fives / 10; fives -= flags * 10;
+		int longs = fives / 2; fives -= longs * 2;
 		float at = 0f;
 		for (int i = 0; i < flags; i++)
 		{
@@ -398,7 +397,7 @@ internal static class Sounding
 			c.Line(p0.x, p0.y, p1.x, p1.y, grey, 1.2f);
 			at += 2.8f;
 		}
-		if (kts > 0)
+		if (fives > 0)
 		{
 			// A lone short barb is set back one spacing from the tip.
 			if (at == 0f) { at = 2.8f; }

@@ -55,10 +55,10 @@ namespace NaturalWeather
         static string Bearing(World w, double lat, double lon, double la, double lo, out double distance)
         {
             distance = Model.Distance(w, lat, lon, la, lo);
-            Model.Toward(lat, lon, la, lo, out float e, out float t);
+            Model.Toward(lat, lon, la, lo, out float e, out float n);
             // Atan2(east, north) gives a bearing clockwise from north, and Repeat folds negatives,
             // so -90 becomes 270.
-            int b = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(e, t) * Mathf.Rad2Deg, 360));
+            int b = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(e, n) * Mathf.Rad2Deg, 360));
             return (distance / 1000).ToString("F0") + " km at " + b.ToString("000") + "°";
         }
 
@@ -115,13 +115,13 @@ namespace NaturalWeather
                 };
                 if (p.Kind == Synoptic.SystemKind.Low)
                 {
-                    float here = Synoptic.Pressure(w, p.Points[0].x, p.Points[0].y, ut);
+                    float centre = Synoptic.Pressure(w, p.Points[0].x, p.Points[0].y, ut);
                     // With half-hour steps, index 6 is three hours ahead; shorter lists use their
                     // last entry.
-                    float deeper = p.Strength[0], deeperStill = p.Strength[Math.Min(p.Strength.Count - 1, 6)];
+                    float strengthNow = p.Strength[0], strengthLater = p.Strength[Math.Min(p.Strength.Count - 1, 6)];
                     row.Kind = "Low";
-                    row.Strength = here.ToString("F0") + " hPa, " + (deeperStill > deeper + 0.03f ? "deepening"
-                                 : deeperStill < deeper - 0.03f ? "filling" : "mature");
+                    row.Strength = centre.ToString("F0") + " hPa, " + (strengthLater > strengthNow + 0.03f ? "deepening"
+                                 : strengthLater < strengthNow - 0.03f ? "filling" : "mature");
                 }
                 else if (p.Kind == Synoptic.SystemKind.Cyclone)
                 {
