@@ -213,17 +213,17 @@ namespace NaturalWeather
                 var reach = Mathf.Clamp(0.5f * Mathf.Max(size.x, Mathf.Max(size.y, size.z)), 2f, 20f);
                 // Metres turned into degrees of arc: on a 600000 m radius, 10 m is 10 / 600000 *
                 // 180 / π ≈ 0.00095°.
-                var dLon = reach / b.Radius * 180.0 / Math.PI;
+                var dArc = reach / b.Radius * 180.0 / Math.PI;
                 // A degree of longitude shrinks with the cosine of latitude; the 0.05 floor keeps
                 // the step finite near the poles, where the cosine goes to zero.
-                var dLon2 = dLon / Math.Max(0.05, Math.Cos(lat * Math.PI / 180.0));
+                var dLon = dArc / Math.Max(0.05, Math.Cos(lat * Math.PI / 180.0));
                 var dLat = reach / b.Radius * 180.0 / Math.PI;
                 w0 = Sample(w, lat, lon, alt, above, ut);
                 // Other vessels get no gradients, so At gives them the middle's wind at every
                 // point.
                 if (v != FlightGlobals.ActiveVessel) { ge = gn = gu = Vector3.zero; return; }
-                var eE = Sample(w, lat, lon + dLon2, alt, above, ut);
-                var eW = Sample(w, lat, lon - dLon2, alt, above, ut);
+                var eE = Sample(w, lat, lon + dLon, alt, above, ut);
+                var eW = Sample(w, lat, lon - dLon, alt, above, ut);
                 var eN = Sample(w, lat + dLat, lon, alt, above, ut);
                 var eS = Sample(w, lat - dLat, lon, alt, above, ut);
                 var eU = Sample(w, lat, lon, alt + reach, above + reach, ut);
@@ -297,7 +297,7 @@ namespace NaturalWeather
                 // twelve instructions before the store. A store without it is logged once, with those
                 // instructions, while no site has been found.
                 if (!(list[i].operand is FieldInfo f) || f.Name != "dragVector" || list[i].opcode.Name != "stfld") continue;
-                var frame = false;
+                var sawFrame = false;
                 var sb = new System.Text.StringBuilder();
                 // At most twelve instructions before the store, and never before the start of the
                 // method.
@@ -305,12 +305,12 @@ namespace NaturalWeather
                 {
                     sb.Append(list[j].opcode.Name).Append(' ')
                       .Append(list[j].operand is MemberInfo m ? m.Name : list[j].operand != null ? list[j].operand.ToString() : "").Append("; ");
-                    if (list[j].operand is MethodBase mb && mb.Name == "GetFrameVelocity") frame = true;
-                    if (list[j].operand is FieldInfo fi && fi.Name.IndexOf("FrameVelocity", StringComparison.OrdinalIgnoreCase) >= 0 && list[j].opcode.Name.StartsWith("ldfld", StringComparison.Ordinal)) frame = true;
+                    if (list[j].operand is MethodBase mb && mb.Name == "GetFrameVelocity") sawFrame = true;
+                    if (list[j].operand is FieldInfo fi && fi.Name.IndexOf("FrameVelocity", StringComparison.OrdinalIgnoreCase) >= 0 && list[j].opcode.Name.StartsWith("ldfld", StringComparison.Ordinal)) sawFrame = true;
                 }
                 // Only the first store without the frame velocity is logged while no site has been
                 // found, so the log names what the game's code looked like.
-                if (!frame) { if (dragSites == 0) Weather.Log("a store to dragVector without the frame's velocity before it: " + sb); continue; }
+                if (!sawFrame) { if (dragSites == 0) Weather.Log("a store to dragVector without the frame's velocity before it: " + sb); continue; }
                 // The stack holds the part and the new drag vector here; pushing the method's Part
                 // argument and calling Dragged(Vector3, Part) swaps the value for one with the
                 // wind taken off, so the store keeps its shape.

@@ -205,13 +205,13 @@ namespace NaturalWeather
             // 1/M is the sine of the Mach angle. side2 is cos² of the angle between the flight
             // line and the camera, and being inside the cone means cos² > 1 − 1/M². Example: Mach
             // 2 gives 0.75, a 30° cone behind the craft.
-            float cta = 1f / mach;
+            float sinCone = 1f / mach;
             Vector3 d = going / speed;
             float a = Vector3.Dot(toCam, d);                   // negative once behind
             float side2 = a * a / (far * far);
-            bool inside = a < 0f && side2 > 1f - cta * cta;
+            bool inside = a < 0f && side2 > 1f - sinCone * sinCone;
             // Rearm only after the listener is comfortably outside again.
-            if (!inside && (a > 0f || side2 < (1f - cta * cta) * 0.95f)) k.Armed = true;
+            if (!inside && (a > 0f || side2 < (1f - sinCone * sinCone) * 0.95f)) k.Armed = true;
             // The boom plays only on entering the cone, and at most once per arming.
             if (inside && !k.Inside && k.Armed)
             {
@@ -227,16 +227,16 @@ namespace NaturalWeather
             // Volume falls with distance over size, rises weakly with Mach, and scales with the
             // root of pressure against 101.325 kPa. Example: 20 m, 2000 m, Mach 2 at sea level
             // gives about 0.33.
-            float dBA = 9f * Mathf.Pow(length / far, 0.75f) * Mathf.Pow(s, 0.125f)
+            float volume = 9f * Mathf.Pow(length / far, 0.75f) * Mathf.Pow(s, 0.125f)
                 * Mathf.Sqrt(Mathf.Clamp01(Mathf.Max(pressureKpa, 0f) / 101.325f));
-            dBA = Mathf.Clamp01(dBA) * GameSettings.SHIP_VOLUME;
-            if (dBA < 0.01f) return;
+            volume = Mathf.Clamp01(volume) * GameSettings.SHIP_VOLUME;
+            if (volume < 0.01f) return;
             // This is the N-wave length in seconds, held within 0.03–0.45.
-            float rise = Mathf.Clamp(0.32f * mach * Mathf.Pow(far, 0.25f) * Mathf.Pow(length, 0.75f)
+            float wave = Mathf.Clamp(0.32f * mach * Mathf.Pow(far, 0.25f) * Mathf.Pow(length, 0.75f)
                 / (c * Mathf.Pow(s, 0.375f)), 0.03f, 0.45f);
             // Consecutive booms get different seeds, so they do not sound identical.
             int seed = ++lastSeed + id;
-            var clip = Make(rise, far, seed);
+            var clip = Make(wave, far, seed);
             var voice = Voice();
             // Only clips this class generated are destroyed when a voice is reused.
             if (voice.clip != null && voice.clip.name == "Natural Weather boom") Destroy(voice.clip);
@@ -244,7 +244,7 @@ namespace NaturalWeather
             // A little toward the source: the arrival is the loudest part, and it ought
             // to come from overhead rather than from the camera's own height.
             voice.transform.position = at + toCam - toCam / far * 30f;
-            voice.volume = dBA;
+            voice.volume = volume;
             voice.pitch = 1f;
             voice.Play();
         }
@@ -272,9 +272,9 @@ namespace NaturalWeather
         static AudioClip Make(float wave, float far, int seed)
         {
             var rng = new System.Random(seed);
-            float lead = 1.6f;
+            float tail = 1.6f;
             // The clip is the wave plus 1.6 s of tail. Example: 0.2 s gives 79380 samples.
-            int n = (int)((wave + lead) * 44100f);
+            int n = (int)((wave + tail) * Rate);
             float[] s = new float[n];
             float atm = Mathf.Clamp01(far / 8000f);
             // The shock front softens with distance up to 8 km, going from 0.04 ms to about 1.5
@@ -301,7 +301,7 @@ namespace NaturalWeather
             }
             // The air soaks up top first, with distance.
             float hz = Mathf.Clamp(9000f * Mathf.Pow(400f / Mathf.Max(far, 400f), 0.8f), 600f, 9000f);
-            float al = 1f - Mathf.Exp(-2f * Mathf.PI * hz / 44100f);
+            float al = 1f - Mathf.Exp(-2f * Mathf.PI * hz / Rate);
             float x = 0f, y = 0f, peak = 1e-6f;
             for (int i = 0; i < n; i++) { x += (s[i] - x) * al; y += (x - y) * al; s[i] = y; peak = Mathf.Max(peak, Mathf.Abs(y)); }
             // Slow drift must be removed before leveling, or it soaks the level.

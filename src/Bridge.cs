@@ -38,7 +38,7 @@ namespace NaturalWeather
         public static Dictionary<string, object> Report(Vessel vessel)
         {
             Dictionary<string, object> o = new Dictionary<string, object>();
-            o["mod"] = "Natural Weather 0.8.0";
+            o["mod"] = "Natural Weather " + Weather.Version;
             // Each early return gives a partial report that carries a note.
             if (Weather.On == null || !Weather.On) { o["on"] = false; o["note"] = "Natural Weather is switched off: still air and clear skies."; return o; }
             CelestialBody body; double lat, lon, alt; float agl;
@@ -64,8 +64,7 @@ namespace NaturalWeather
                         { "cover", R(cl.Cover, 2) }, { "base_m", Math.Round(cl.Base) }, { "top_m", Math.Round(cl.Top) } });
             o["clouds"] = clouds;
             // Samples 10 m above the ground below the place.
-            Vector3 y = Provider.Local(w, lat, lon, alt - agl + 10, 10f, ut, false);
-            o["wind_10m"] = Wind(y);
+            o["wind_10m"] = Wind(Provider.Local(w, lat, lon, alt - agl + 10, 10f, ut, false));
             o["gusts_ms"] = R(s.Gusts, 1);
             if (HighLogic.LoadedSceneIsFlight && vessel != null)
             {
@@ -75,14 +74,14 @@ namespace NaturalWeather
                 o["wind_moves_craft"] = Weather.Push && (Weather.Tip || !vessel.LandedOrSplashed);
                 if (Weather.Push)
                 {
-                    Vector3 lift = Aero.OnCraft(vessel);
+                    Vector3 windNow = Aero.OnCraft(vessel);
                     Provider.Axes(body, vessel.CoMD, out Vector3d ve, out Vector3d vn, out Vector3d vu);
                     o["wind_on_craft_now"] = new Dictionary<string, object> {
-                        { "east_ms", R(Vector3d.Dot(lift, ve)) }, { "north_ms", R(Vector3d.Dot(lift, vn)) },
-                        { "up_ms", R(Vector3d.Dot(lift, vu)) }, { "note", "gusts and all, this moment" } };
+                        { "east_ms", R(Vector3d.Dot(windNow, ve)) }, { "north_ms", R(Vector3d.Dot(windNow, vn)) },
+                        { "up_ms", R(Vector3d.Dot(windNow, vu)) }, { "note", "gusts and all, this moment" } };
                     // Airspeed is surface velocity minus the wind acting on the craft now.
-                    Vector3d s2 = vessel.srf_velocity - lift;
-                    o["airspeed_ms"] = R(s2.magnitude);
+                    Vector3d air = vessel.srf_velocity - windNow;
+                    o["airspeed_ms"] = R(air.magnitude);
                     o["ground_speed_ms"] = R(vessel.srfSpeed);
                 }
             }

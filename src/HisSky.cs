@@ -373,16 +373,16 @@ namespace NaturalWeather
                     if (c < 0.02f) continue;
                     // If the vertical ray saw nothing, the shell's bounds stand in. Subtracting
                     // the sea radius turns radii into altitudes above sea level.
-                    float wBase = (bottom < float.MaxValue ? bottom : inner) - sealvl;
-                    float top2 = (top > float.MinValue ? top : outer) - sealvl;
-                    float aboveGround = wBase - (float)ground;
+                    float cloudBase = (bottom < float.MaxValue ? bottom : inner) - sealvl;
+                    float cloudTop = (top > float.MinValue ? top : outer) - sealvl;
+                    float aboveGround = cloudBase - (float)ground;
                     // Below 2500 m above the ground is low, up to 6500 m is middle, and higher is
                     // high. A base below the ground falls into low.
                     int band = aboveGround < 2500f ? 0 : aboveGround < 6500f ? 1 : 2;
                     Keystone.CloudKind kind;
                     if (band == 2) kind = Keystone.CloudKind.Cirrus;
                     else if (band == 1) kind = c > 0.75f ? Keystone.CloudKind.Altostratus : Keystone.CloudKind.Altocumulus;
-                    else kind = top2 - wBase > 2500f && stormy >= 0.5f ? Keystone.CloudKind.Cumulonimbus
+                    else kind = cloudTop - cloudBase > 2500f && stormy >= 0.5f ? Keystone.CloudKind.Cumulonimbus
                         : c > 0.75f ? Keystone.CloudKind.Stratocumulus : Keystone.CloudKind.Cumulus;
 
                     // The layer is a value copy and is written back below.
@@ -396,8 +396,8 @@ namespace NaturalWeather
                     // Covers combine as overlapping fractions: 0.5 and 0.4 give 1 - 0.5 × 0.6 =
                     // 0.7, which never exceeds 1.
                     slot.Cover = 1 - (1 - slot.Cover) * (1 - c);
-                    slot.Base = Math.Min(slot.Base, wBase);
-                    slot.Top = Math.Max(slot.Top, top2);
+                    slot.Base = Math.Min(slot.Base, cloudBase);
+                    slot.Top = Math.Max(slot.Top, cloudTop);
                     slot.Water = Math.Max(slot.Water, Mathf.Clamp01(wet));
                     measured[band] = slot;
                 }

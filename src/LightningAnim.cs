@@ -82,9 +82,9 @@ namespace NaturalWeather
         private void Animate(Camera cam)
         {
             // The brightest flash, the nearest ground flash, the light on the scene, and the bolt that gets the lamp.
-            float flash = 0, nearFlash = 0, lightFor = 0, lightAt = 0, eighth = 0, blue = 0, lampFor = 0;
+            float flash = 0, nearFlash = 0, lightFor = 0, lightAt = 0, evenBest = 0, evenEnv = 0, lampFor = 0;
             Vector3 dir = Vector3.up, lightDir = Vector3.up, litDir = Vector3.up, nearAt = Vector3.zero;
-            Bolt under = null; float lampFrom = 0;
+            Bolt lampBolt = null; float lampEnv = 0;
             live.Clear();
 
             // Backwards, so that RemoveAt does not skip an entry.
@@ -109,21 +109,21 @@ namespace NaturalWeather
                 // The light's source: partway up the bolt.
                 float lampHeight = b.F.Ground ? (b.F.Top - b.F.Bottom) * 0.35f : (b.F.Top - b.F.Bottom) * 0.8f;
                 Vector3 lampAt = (Vector3)(foot + u * lampHeight);
-                float lampLift = 200f, lampD = Math.Max(lampLift, (lampAt - camPos).magnitude);
+                float lampLeast = 200f, lampD = Math.Max(lampLeast, (lampAt - camPos).magnitude);
                 // The distance is held at 200 m or more; at 4000 m the light is halved, at 8000 m
                 // it is a fifth.
-                float lampNow2 = env * (b.F.Ground ? 1.6f : 0.9f) / (1f + lampD / 4000f * (lampD / 4000f));
+                float lightHere = env * (b.F.Ground ? 1.6f : 0.9f) / (1f + lampD / 4000f * (lampD / 4000f));
                 Vector3 lampTo = lampAt - camPos;
                 Vector3 litFromHere = lampTo.normalized;
                 // A craft strike's struck point if it is over 30 m up; otherwise 30 m above the
                 // foot.
                 Vector3 nearPoint = b.OnCraft && b.Through.z > 30 ? (Vector3)(foot + e * b.Through.x + n * b.Through.y + u * b.Through.z)
                     : (Vector3)(foot) + (Vector3)u * 30f;
-                if (lampNow2 > flash) { flash = lampNow2; dir = litFromHere; }
+                if (lightHere > flash) { flash = lightHere; dir = litFromHere; }
                 // Ground and cloud strokes weigh very differently in the even light: 0.010 against
                 // 0.12.
-                float litOne = lampNow2 * (b.F.Ground ? evenStroke : evenCloud);
-                if (litOne > eighth) { eighth = litOne; blue = env; litDir = litFromHere; }
+                float litOne = lightHere * (b.F.Ground ? evenStroke : evenCloud);
+                if (litOne > evenBest) { evenBest = litOne; evenEnv = env; litDir = litFromHere; }
 
                 // The ground stroke that gets the lamp: by brightness and distance.
                 if (b.F.Ground && b.Distance < 25000f)
@@ -131,7 +131,7 @@ namespace NaturalWeather
                     // The lamp goes to the brightest stroke after distance; at 1 km a stroke
                     // counts half.
                     float captured = env / (1f + b.Distance * b.Distance / 1.0e6f);
-                    if (captured > lampFor) { lampFor = captured; under = b; lampFrom = env; }
+                    if (captured > lampFor) { lampFor = captured; lampBolt = b; lampEnv = env; }
                 }
 
                 // A nearby ground flash lights the ground close by.
@@ -143,38 +143,38 @@ namespace NaturalWeather
                 // A ground stroke pulls the light towards its foot, the more the nearer it is.
                 if (b.F.Ground)
                 {
-                    Vector3 litTo = nearPoint - camPos; float lit01 = litTo.magnitude;
+                    Vector3 litTo = nearPoint - camPos; float litDist = litTo.magnitude;
                     // 25 d² / 6.25e6 is (d / 500 m)², so at 500 m the pull is 3 × env, and at 2500
                     // m it is 6 × env / 26.
-                    float pull = env * 6f / (1f + 25f * lit01 * lit01 / 6.25e6f);
-                    litFromHere = (litFromHere * lampNow2 + litTo.normalized * pull).normalized;
-                    lampNow2 += pull;
+                    float pull = env * 6f / (1f + 25f * litDist * litDist / 6.25e6f);
+                    litFromHere = (litFromHere * lightHere + litTo.normalized * pull).normalized;
+                    lightHere += pull;
                 }
-                if (lampNow2 > lightFor) { lightFor = lampNow2; lightDir = litFromHere; lightAt = env; }
+                if (lightHere > lightFor) { lightFor = lightHere; lightDir = litFromHere; lightAt = env; }
 
                 // Whether it is drawn in front of the clouds.
                 b.Front = Clouds.Drawing && (!Clouds.Split || b.Distance > 450)
-                    && (b.Under >= 1e6f ? true : b.Body.GetAltitude((Vector3d)camPos) < b.F.Bottom + b.Under);
+                    && (b.Under >= 1e6f || b.Body.GetAltitude((Vector3d)camPos) < b.F.Bottom + b.Under);
                 if (b.Drawn) Draw(b, cam, foot, e, n, u, seen);
             }
             // In gamma space the flash strength is raised to 2.2 and the day share to 1/2.2; in
             // linear space both are used as they are.
             bool raw = QualitySettings.activeColorSpace == ColorSpace.Linear;
             // The ratio of lit strength to envelope is capped at 8.
-            float env2 = lightAt > 0 ? Mathf.Min(8, lightFor / lightAt) * (raw ? lightAt : Mathf.Pow(lightAt, 2.2f)) : 0;
+            float litAll = lightAt > 0 ? Mathf.Min(8, lightFor / lightAt) * (raw ? lightAt : Mathf.Pow(lightAt, 2.2f)) : 0;
             float day = ByDay(cam), lite = Weather.Times(Weather.BoltBright) * lightGain * day;
             float light = Weather.Times(Weather.BoltBright) * lightGain * (raw ? day : Mathf.Pow(day, 1 / 2.2f));
             bool can = !lightDark && Weather.Flashes;
-            litNow = can && lightFor > 0.01f ? env2 * lite : 0;
+            litNow = can && lightFor > 0.01f ? litAll * lite : 0;
             litFrom = lightDir; litRound = lightRound;
             // Mode 4: the even light comes from the strongest stroke all round, and one chosen
             // bolt gets the real lamp.
             if (lightAs == 4)
             {
-                float lampsE2 = blue > 0 ? eighth / blue * (raw ? blue : Mathf.Pow(blue, 2.2f)) : 0;
-                litNow = can && eighth > 2e-4f ? lampsE2 * lite : 0;
+                float litEven = evenEnv > 0 ? evenBest / evenEnv * (raw ? evenEnv : Mathf.Pow(evenEnv, 2.2f)) : 0;
+                litNow = can && evenBest > 2e-4f ? litEven * lite : 0;
                 litFrom = litDir; litRound = 0.5f;
-                Lamped(can ? under : null, lampFrom * light, cam);
+                Lamped(can ? lampBolt : null, lampEnv * light, cam);
             }
             else { if (lightAs != 3) litNow = 0; Lamped(null, 0, cam); }
             // Keystone is told the light as the mode leaves it.
@@ -306,12 +306,12 @@ namespace NaturalWeather
                 // Segments wholly above the cut are not drawn.
                 if (Mathf.Min(zK, zI) >= cut) continue;
                 Vector3 pK = placed[keep], p = placed[i];
-                Vector3 incK = sideIn[i], inI = sideIn[i];
-                bool bentToK = onward[keep] == i && hung[keep] >= 0 && Across(sideIn[i], sideIn[keep], out incK);
+                Vector3 inK = sideIn[i], inI = sideIn[i];
+                bool bentToK = onward[keep] == i && hung[keep] >= 0 && Across(sideIn[i], sideIn[keep], out inK);
                 bool bentToI = onward[i] >= 0 && Across(sideIn[i], sideIn[onward[i]], out inI);
                 // A segment crossing the cut is clipped there and marked bent, so no cap sticks
                 // out at the cut.
-                if (zK > cut) { pK = Vector3.Lerp(p, pK, (cut - zI) / (zK - zI)); zK = cut; incK = sideIn[i]; bentToK = true; }
+                if (zK > cut) { pK = Vector3.Lerp(p, pK, (cut - zI) / (zK - zI)); zK = cut; inK = sideIn[i]; bentToK = true; }
                 else if (zI > cut) { p = Vector3.Lerp(pK, p, (cut - zK) / (zI - zK)); zI = cut; inI = sideIn[i]; bentToI = true; }
                 float wI = b.Weight[i];
                 // The alpha fades to zero over fade metres below the cut.
@@ -329,11 +329,11 @@ namespace NaturalWeather
 
                 // Core into submesh 1 and glow into submesh 0, matching the material order glow,
                 // core.
-                Strip(pK, incK * keepHalf, keepFade, p, inI * mainHalf, mainFade, tris1);
-                Strip(pK, incK * keepGlowHalf, keepFade * 0.5f, p, inI * mainGlowHalf, mainFade * 0.5f, tris0);
+                Strip(pK, inK * keepHalf, keepFade, p, inI * mainHalf, mainFade, tris1);
+                Strip(pK, inK * keepGlowHalf, keepFade * 0.5f, p, inI * mainGlowHalf, mainFade * 0.5f, tris0);
                 Vector3 along = (p - pK).normalized;
                 // Free ends get a cap half a width long, fading to zero alpha.
-                if (!bentToK) { Strip(pK, incK * keepHalf, keepFade, pK - along * keepHalf, incK * keepHalf, 0, tris1); Strip(pK, incK * keepGlowHalf, keepFade * 0.5f, pK - along * keepGlowHalf, incK * keepGlowHalf, 0, tris0); }
+                if (!bentToK) { Strip(pK, inK * keepHalf, keepFade, pK - along * keepHalf, inK * keepHalf, 0, tris1); Strip(pK, inK * keepGlowHalf, keepFade * 0.5f, pK - along * keepGlowHalf, inK * keepGlowHalf, 0, tris0); }
                 if (!bentToI) { Strip(p, inI * mainHalf, mainFade, p + along * mainHalf, inI * mainHalf, 0, tris1); Strip(p, inI * mainGlowHalf, mainFade * 0.5f, p + along * mainGlowHalf, inI * mainGlowHalf, 0, tris0); }
             }
 

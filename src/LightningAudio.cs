@@ -98,10 +98,10 @@ namespace NaturalWeather
             // As long as the farthest segment takes to be heard, plus a tail.
             float end = nearest;
             for (int i = 0; i < dist.Length; i++) if (dist[i] > end) end = dist[i];
-            const float Slow = 343f;
+            const float SoundSpeed = 343f;
             // The spread of arrival times plus 3.5 s, at most 14 s; for example a 2 km spread
             // gives about 9.3 s.
-            int outLen = (int)(Mathf.Min(14f, (end - nearest) / Slow + 3.5f) * Rate);
+            int outLen = (int)(Mathf.Min(14f, (end - nearest) / SoundSpeed + 3.5f) * Rate);
             float[] outv = new float[outLen];
             System.Random rng = new System.Random(seed);
 
@@ -111,7 +111,7 @@ namespace NaturalWeather
                 // Index 0 and points without a parent have no length and are skipped.
                 if (len[i] <= 0) continue;
                 // Pulses falling beyond the clip's end are cut off by the loop's bound.
-                int idx = (int)((dist[i] - nearest) / Slow * Rate);
+                int idx = (int)((dist[i] - nearest) / SoundSpeed * Rate);
                 // 4 ms at close range, 8 ms at 1500 m.
                 float natural = 0.004f * (1f + dist[i] / 1500f);
                 int rampIn = Mathf.Max(4, (int)(natural * Rate));
@@ -140,15 +140,15 @@ namespace NaturalWeather
             float env = 0, release = Mathf.Exp(-4f / Rate);
             for (int j = 0; j < outLen; j++) { env = Mathf.Max(Mathf.Abs(outv[j]), env * release); envelope[j] = env; }
             // White noise through two 90 Hz one-pole low-passes.
-            float air2 = 0, branch = 0, attach = Mathf.Exp(-2f * Mathf.PI * 90f / Rate);
-            float peed = 1e-9f;
-            for (int j = 0; j < outLen; j++) peed = Mathf.Max(peed, Mathf.Abs(outv[j]));
+            float low1 = 0, low2 = 0, noisePass = Mathf.Exp(-2f * Mathf.PI * 90f / Rate);
+            float pulsePeak = 1e-9f;
+            for (int j = 0; j < outLen; j++) pulsePeak = Mathf.Max(pulsePeak, Mathf.Abs(outv[j]));
             for (int j = 0; j < outLen; j++)
             {
                 float noise = (float)(rng.NextDouble() * 2 - 1);
-                air2 = (1 - attach) * noise + attach * air2;
-                branch = (1 - attach) * air2 + attach * branch;
-                outv[j] += branch * 14f * envelope[j] + branch * 3f * peed * Mathf.Exp(-j / (Rate * 2.2f));
+                low1 = (1 - noisePass) * noise + noisePass * low1;
+                low2 = (1 - noisePass) * low1 + noisePass * low2;
+                outv[j] += low2 * 14f * envelope[j] + low2 * 3f * pulsePeak * Mathf.Exp(-j / (Rate * 2.2f));
             }
 
             // A few echoes.
@@ -163,10 +163,10 @@ namespace NaturalWeather
             float peak = 1e-9f;
             for (int j = 0; j < outLen; j++) peak = Mathf.Max(peak, Mathf.Abs(outv[j]));
             // The last second fades out, or the whole clip if it is shorter.
-            int end2 = Math.Min(outLen, Rate);
+            int fadeLen = Math.Min(outLen, Rate);
             for (int j = 0; j < outLen; j++)
             {
-                float fade = j > outLen - end2 ? (float)(outLen - j) / end2 : 1f;
+                float fade = j > outLen - fadeLen ? (float)(outLen - j) / fadeLen : 1f;
                 outv[j] = outv[j] / peak * 0.9f * fade;
             }
             return outv;

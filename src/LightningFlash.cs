@@ -22,13 +22,13 @@ namespace NaturalWeather
             WeatherHere here = Model.Here(w, la, lo, ut);
 
             // The chance of a strike from the storm about the craft.
-            float hear = 0;
+            float chance = 0;
             if (HisSky.On)
             {
                 // With HisSky on, the chance comes from the storm value, and only below the low
                 // and middle cloud tops.
                 if (here.Storm >= 0.3f && h < Math.Max(here.Low.Top, here.Middle.Top))
-                    hear = 0.0042f * here.Storm * here.Storm;
+                    chance = 0.0042f * here.Storm * here.Storm;
             }
             else foreach (WeatherCell c in Model.RegionCells(w, la, lo, ut))
             {
@@ -38,17 +38,17 @@ namespace NaturalWeather
                 if (dist > c.Radius) continue;
                 float closeness = 1f - (float)(dist / c.Radius);
                 // For example, strength 1 at the cell's centre gives 0.0042 per check.
-                hear = Mathf.Max(hear, 0.003f * c.Strength * c.Strength * (0.4f + closeness));
+                chance = Mathf.Max(chance, 0.003f * c.Strength * c.Strength * (0.4f + closeness));
             }
 
             // A climbing craft with engines burning inside a cold cloud draws strikes more readily.
             bool cumulo = here.Low.Cover > 0.3f && h > here.Low.Base && h < here.Low.Top || here.Middle.Cover > 0.5f && h > here.Middle.Base && h < here.Middle.Top;
             // Cold means the freezing level lies below the cloud top.
             bool cold = Model.ColumnAt(w, la, lo, ut).B.Freeze < Math.Max(here.Low.Top, here.Middle.Top);
-            if (cumulo && cold && v.verticalSpeed > 60 && Burning(v)) hear = hear * 4f + (here.Storm > 0.1f ? 0.004f : 0.0012f);
-            // The chance per check is half of hear; for example 0.0042 gives about 0.2 % every
+            if (cumulo && cold && v.verticalSpeed > 60 && Burning(v)) chance = chance * 4f + (here.Storm > 0.1f ? 0.004f : 0.0012f);
+            // The chance per check is half of that; for example 0.0042 gives about 0.2 % every
             // half second.
-            if (hear <= 0 || UnityEngine.Random.value > hear * 0.5f) return;
+            if (chance <= 0 || UnityEngine.Random.value > chance * 0.5f) return;
             Strike(v, here);
         }
 
@@ -56,7 +56,7 @@ namespace NaturalWeather
         {
             foreach (Part p in v.parts)
                 foreach (PartModule m in p.Modules)
-                    if (m is ModuleEngines && ((ModuleEngines)m).EngineIgnited && ((ModuleEngines)m).finalThrust > 0.5f * ((ModuleEngines)m).maxThrust * 0.1f) return true;
+                    if (m is ModuleEngines eng && eng.EngineIgnited && eng.finalThrust > 0.5f * eng.maxThrust * 0.1f) return true;
             return false;
         }
 
@@ -89,10 +89,10 @@ namespace NaturalWeather
             Vector3d foot = body.GetWorldSurfacePosition(f.Latitude, f.Longitude, f.Bottom);
             Vector3d e, n, u;
             Provider.Axes(body, foot, out e, out n, out u);
-            Vector3d under = (Vector3d)chosen.transform.position - foot;
+            Vector3d toPart = (Vector3d)chosen.transform.position - foot;
             // The struck point is never below the foot; the channel carries on to the ground only
             // when the craft is not landed or splashed.
-            Begin(f, cam, new Vector3((float)Vector3d.Dot(under, e), (float)Vector3d.Dot(under, n), Mathf.Max(0, (float)Vector3d.Dot(under, u))), true, !v.LandedOrSplashed);
+            Begin(f, cam, new Vector3((float)Vector3d.Dot(toPart, e), (float)Vector3d.Dot(toPart, n), Mathf.Max(0, (float)Vector3d.Dot(toPart, u))), true, !v.LandedOrSplashed);
             ScreenMessages.PostScreenMessage("Struck by lightning!", 4f, ScreenMessageStyle.UPPER_LEFT);
 
             // It heats the struck part's skin, short of its limit, and knocks out SAS for a moment.

@@ -272,7 +272,7 @@ namespace NaturalWeather
     /// kind of weather chosen for everywhere in and out, adds the weather's components to the
     /// scene, and keeps the settings page's status line up to date.
     /// </summary>
-    [KSPAddon((KSPAddon.Startup)(-3), false)]
+    [KSPAddon(KSPAddon.Startup.FlightAndKSC, false)]
     public sealed class WeatherDriver : MonoBehaviour
     {
         public static WeatherDriver Instance;

@@ -91,7 +91,7 @@ namespace NaturalWeather
         public static void Axes(CelestialBody body, Vector3d world,
             out Vector3d east, out Vector3d north, out Vector3d up)
         {
-            up = (world - (Vector3d)body.position).normalized;
+            up = (world - body.position).normalized;
             Vector3d spin = body.transform.up;
             // North is the spin axis with its upward part removed; at a pole that leaves nothing,
             // hence the fallback.
@@ -136,7 +136,7 @@ namespace NaturalWeather
             if (!Allowed(body) || !OnMain || Weather.Light == null || !Weather.Light) return Keystone.WeatherShade.Clear;
             float now = Time.realtimeSinceStartup;
             Vector3d way = toSun.normalized;
-            int free = -1;        // the nearest recent answer to ease from
+            int easeFrom = -1;        // the nearest recent answer to ease from
             // 250000 is 500 m squared: only answers within 500 m and under 1 s old are eased from.
             double nearest = 250000;
             for (int i = 0; i < shades.Length; i++)
@@ -150,7 +150,7 @@ namespace NaturalWeather
                 if (now - s.at < ShadeKept && moved < 400) return Eased(s, now);
                 // A call from a few metres away a moment later is the same
                 // weather, and for a moment the same answer.
-                if (moved < nearest && now - s.at < 1f) { nearest = moved; free = i; }
+                if (moved < nearest && now - s.at < 1f) { nearest = moved; easeFrom = i; }
             }
             double lat = body.GetLatitude(world, false);
             double lon = body.GetLongitude(world, false);
@@ -160,13 +160,13 @@ namespace NaturalWeather
                 (float)Vector3d.Dot(way, east), (float)Vector3d.Dot(way, north), (float)Vector3d.Dot(way, up), ut);
             // Where a recent answer is near, ease from it to the new one;
             // elsewhere take the new one at once.
-            Keystone.WeatherShade now2 = free >= 0 && !TestSteps ? Eased(shades[free], now) : target;
+            Keystone.WeatherShade answer = easeFrom >= 0 && !TestSteps ? Eased(shades[easeFrom], now) : target;
             int oldest = 0;
             // Unused entries have at = 0 and are filled first; on a tie the lowest index goes.
             for (int i = 1; i < shades.Length; i++) if (shades[i].at < shades[oldest].at) oldest = i;
             shades[oldest] = new KeptShade { at = now, body = body, world = world, way = way,
-                from = now2, shade = target };
-            return now2;
+                from = answer, shade = target };
+            return answer;
         }
 
         private static Keystone.WeatherShade Eased(KeptShade s, float now)

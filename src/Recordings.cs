@@ -64,11 +64,9 @@ namespace NaturalWeather
             Ask();
             if (gone || names.Count == 0) return null;
 
-            {
-                // Any exception here silences all recordings from then on.
-                try { c = Ready(name); }
-                catch (System.Exception) { gone = true; return null; }
-            }
+            // Any exception here silences all recordings from then on.
+            try { c = Ready(name); }
+            catch (System.Exception) { gone = true; return null; }
             if (c != null) found[name] = c;
             return c;
         }
