@@ -11,8 +11,8 @@ using Xunit;
 
 namespace NaturalWeather.Tests
 {
-    // The weather centre (J6) with its map (issue 5), the page's panel (J7), the launch verdict (J8)
-    // and the climates from config and the cloud climatology (J21).
+    // The weather centre with its map, the page's panel, the launch verdict
+    // and the climates from config and the cloud climatology.
     public class CentreTests
     {
         // Frames at the wall clock's pace, as the game runs them, until the plug-in's workers have
@@ -66,7 +66,7 @@ namespace NaturalWeather.Tests
             Assert.Empty(Player.Errors);
         }
 
-        // Issue 5: the radar where the model has rain and where it has none (a stormy 800 km square, wide
+        // The radar where the model has rain and where it has none (a stormy 800 km square, wide
         // enough to hold both); H and L at the pressure's extremes.
         [Fact]
         public void AMapAgreesWithTheModelAtTwoPoints()
@@ -181,7 +181,7 @@ namespace NaturalWeather.Tests
             finally { Model.Chosen = 0; Model.ChosenWeight = 0; Model.Forget(); }
         }
 
-        // J21: NATURAL_WEATHER_CLIMATE in a cfg and Kerbin's cloud climatology in PluginData, in a GameData of the test's own.
+        // NATURAL_WEATHER_CLIMATE in a cfg and Kerbin's cloud climatology in PluginData, in a GameData of the test's own.
         [Fact]
         public void ClimatesComeFromConfigAndTheCloudClimatologyIsReadAndUsed()
         {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace NaturalWeather.Tests
 {
-    // Issue 7: a real city's weather, fetched from the weather server stand-in (in-process, on a free
+    // A real city's weather, fetched from the weather server stand-in (in-process, on a free
     // port, the engine stand-in pointed at it by NATURAL_WEATHER_WEB); Kerbin round the space centre follows it.
     public class CityTests
     {
@@ -57,7 +57,7 @@ namespace NaturalWeather.Tests
                 Assert.NotEqual(1 - Math.Exp(-2.6 / 8), h.Rain, 3);
                 Assert.True(Math.Abs(h.Temperature - (273.15 + 11.4)) > 0.1, "still London's temperature");
 
-                // Issue 22: the button reads Again with the name unchanged, and fetches its weather once more.
+                // The button reads Again with the name unchanged, and fetches its weather once more.
                 var asked = new StringWriter();
                 server.Log = asked;
                 Player.Click("Again");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace NaturalWeather.Tests
 {
-    // Issue 4: the mod's own clouds, made by the game's loader in flight.
+    // The mod's own clouds, made by the game's loader in flight.
     public class CloudsTests
     {
         [Fact]
@@ -58,7 +58,7 @@ namespace NaturalWeather.Tests
             Assert.Empty(cam.GetCommandBuffers(CameraEvent.AfterForwardOpaque).Where(b => b.name == "Natural Weather: clouds"));
             Assert.False(his.forceRenderingOff);
 
-            // Issue 22: a map asked for another world while the last world's is still being made.
+            // A map asked for another world while the last world's is still being made.
             var map = new CloudMap();
             double ut = Planetarium.GetUniversalTime();
             map.Update(kerbin, ut, 0, 0, 3, true);

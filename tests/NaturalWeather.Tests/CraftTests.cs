@@ -8,8 +8,8 @@ using Xunit;
 
 namespace NaturalWeather.Tests
 {
-    // The jobs on a craft in flight: the wind on it (J5), the weather for other mods (J4), ice on it
-    // (J15) and hail breaking its panels (J11).
+    // The jobs on a craft in flight: the wind on it, the weather for other mods, ice on it
+    // and hail breaking its panels.
     public class CraftTests
     {
         // The wind at a part when the physics step ran: the game's clock moves on after it, in the frame's
@@ -90,7 +90,7 @@ namespace NaturalWeather.Tests
             Assert.True((bool)report["wind_moves_craft"]);
             foreach (string key in "sky temperature_c clouds wind_10m wind_at_craft wind_on_craft_now airspeed_ms wind_aloft".Split(' '))
                 Assert.True(report.ContainsKey(key), "no " + key);
-            // Issue 22: the light toward the sun as it stands, its distance and all, is the light toward its way
+            // The light toward the sun as it stands, its distance and all, is the light toward its way
             // (1 km up where the sun is high).
             Vector3d at = b.position + (Worlds.Sun.position - b.position).normalized * (b.Radius + 1000), toSun = Worlds.Sun.position - at;
             Provider.Axes(b, at, out Vector3d east, out Vector3d north, out Vector3d up);
@@ -157,7 +157,7 @@ namespace NaturalWeather.Tests
         public void LargeHailBreaksExtendedPanels()
         {
             Player.BootForTests();
-            // Issue 22: ice pellets in a wind stronger than their fall keep most of the drift they start with.
+            // Ice pellets in a wind stronger than their fall keep most of the drift they start with.
             Player.Scene("flight", "weather=12", "wind=2");
             Player.Run(2);
             var pellets = SightSoundTests.Named<ParticleSystem>("pellets");

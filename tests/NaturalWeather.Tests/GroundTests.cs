@@ -8,7 +8,7 @@ using Xunit;
 
 namespace NaturalWeather.Tests
 {
-    // Issue 8, in flight: wet ground and standing water, drops on the glass, thrown water, lying
+    // In flight: wet ground and standing water, drops on the glass, thrown water, lying
     // snow and drifting snow, with their passes on the scene camera.
     public class GroundTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace NaturalWeather.Tests
 {
-    // Issue 6: a kind of weather held everywhere, eased in and out by the driver; held storms give cells.
+    // A kind of weather held everywhere, eased in and out by the driver; held storms give cells.
     public class HeldWeatherTests
     {
         // Sets the page's choice and runs frames of 0.1 s (the easing goes by frame time) until the

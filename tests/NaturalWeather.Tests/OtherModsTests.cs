@@ -8,7 +8,7 @@ using Xunit;
 
 namespace NaturalWeather.Tests
 {
-    // Issue 9: the other mods the plug-in finds by name. The plug-in looks for them once a game, as the
+    // The other mods the plug-in finds by name. The plug-in looks for them once a game, as the
     // game loads every mod before its first scene, so each joint runs in a game of its own: the example,
     // in a process of its own, with the mod's argument; its last lines say what the plug-in made of it.
     public class OtherModsTests

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace NaturalWeather.Tests
 {
-    // Issue 10: a hurricane's pressure, and recorded thunder kept over a scene change.
+    // A hurricane's pressure, and recorded thunder kept over a scene change.
     public class SlipsTests
     {
         [Fact]

@@ -41,7 +41,7 @@ namespace NaturalWeather.Tests
             Assert.Empty(Player.Errors);
         }
 
-        // Issue 17: a place and time have the same weather in every start of the game (a world's seed
+        // A place and time have the same weather in every start of the game (a world's seed
         // is its name's), so a saved game finds its weather again.
         [Fact]
         public void TheSameArgumentsGiveTheSameWeatherInAnotherStart()
